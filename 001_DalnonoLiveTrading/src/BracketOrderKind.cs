@@ -1,0 +1,7 @@
+namespace Dalnono.LiveTrading;
+
+internal enum BracketOrderKind
+{
+    StopLoss,
+    TakeProfit
+}

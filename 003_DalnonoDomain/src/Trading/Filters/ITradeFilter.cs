@@ -1,0 +1,6 @@
+namespace Dalnono.Domain.Trading.Filters;
+
+public interface ITradeFilter
+{
+    TradeFilterDecision Evaluate(TradeFilterContext context, TradeFilterOptions options);
+}

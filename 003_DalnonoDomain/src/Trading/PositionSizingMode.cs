@@ -1,0 +1,17 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using static Dalnono.Domain.Trading.MoneyManagementMath;
+
+namespace Dalnono.Domain.Trading;
+
+/// <summary>
+/// Serialized by name; Fixed is the zero default value.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum PositionSizingMode
+{
+    Fixed,
+    Martingale,
+    AntiMartingale
+}

@@ -1,0 +1,10 @@
+namespace Dalnono.Domain.Validation;
+
+/// <summary>
+/// Standard is the zero default.
+/// </summary>
+public enum BacktestRiskRuleCapabilityScope
+{
+    Standard,
+    Portfolio
+}
