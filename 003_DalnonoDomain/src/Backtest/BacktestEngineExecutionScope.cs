@@ -7,4 +7,6 @@ public enum BacktestEngineExecutionScope
 {
     Standard = 0,
     PortfolioChild = 1,
+    Default = Standard,
+    CandlesProvidedTrade = PortfolioChild,
 }

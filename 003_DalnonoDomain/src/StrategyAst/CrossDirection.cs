@@ -17,4 +17,8 @@ public enum CrossDirection
     /// Мертвый крест：比较left快线Сверху Вниз穿越right慢线.
     /// </summary>
     DeathCross = 1,
+    Up = GoldenCross,
+    Above = GoldenCross,
+    Below = DeathCross,
+    CrossDown = DeathCross,
 }

@@ -1323,7 +1323,7 @@ public static class LegacyStrategyExecutionMappingPlanner
             issues.Add(new LegacyStrategyExecutionMappingIssue(
                 "invalid_time_stop_configuration",
                 "持仓超时退出至少需要设置持仓分钟数或持仓 K 线数。",
-                path: "riskRules"));
+                RelatedRuleId: "riskRules"));
             return null;
         }
 
@@ -1409,7 +1409,7 @@ public static class LegacyStrategyExecutionMappingPlanner
                 issues.Add(new LegacyStrategyExecutionMappingIssue(
                     "legacy_execution_unknown_risk_rule_kind",
                     $"Risk rule '{typeName}' at riskRules[{i}] is not mapped by the legacy adapter; the OfType<T>() filter would silently drop it and the run's risk envelope would change.",
-                    path: $"riskRules[{i}]"));
+                    RelatedRuleId: $"riskRules[{i}]"));
             }
         }
     }

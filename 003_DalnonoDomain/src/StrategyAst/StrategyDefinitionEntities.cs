@@ -10,6 +10,10 @@ public enum StrategyEvaluatorMode
 {
     CustomDsl = 0,
     Ast = 1,
+    Legacy = CustomDsl,
+    LegacyCustomDslV1 = CustomDsl,
+    LegacyStrategyRuntime = CustomDsl,
+    AstExecutor = Ast,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -17,4 +21,7 @@ public enum TradeActionType
 {
     Open = 0,
     Close = 1,
+    Enter = Open,
+    OpenPosition = Open,
+    Exit = Close,
 }

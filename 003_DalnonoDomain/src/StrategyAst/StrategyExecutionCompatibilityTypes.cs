@@ -11,6 +11,10 @@ public enum StrategyExecutionSourceKind
     /// </summary>
     AstBacked = 0,
     PureLegacy = 1,
+    LegacyTemplate = PureLegacy,
+    StrategyDefinition = AstBacked,
+    StrategyAst = AstBacked,
+    LegacyStrategy = PureLegacy,
 }
 
 /// <summary>
@@ -51,4 +55,8 @@ public enum StrategyExecutionEnvironment
     Backtest = 0,
     Live = 1,
     Replay = 2,
+    BacktestIsolated = Backtest,
+    Preview = 3,
+    HostExecutionBrowser = 4,
+    Auto = 5,
 }

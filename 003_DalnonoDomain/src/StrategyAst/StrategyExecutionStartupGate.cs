@@ -30,7 +30,7 @@ public static class StrategyExecutionStartupGate
                         CodePureLegacyAstModeUnsupported,
                         StrategyExecutionCompatibilitySeverity.Error,
                         $"SourceKind=PureLegacy requires EvaluatorMode=CustomDsl but the start-up request supplied {request.EvaluatorMode}.",
-                        Path: "sourceKind")
+                        RelatedNodeId: "sourceKind")
                 },
                 request.EvaluatorMode,
                 request.Environment);
@@ -47,7 +47,7 @@ public static class StrategyExecutionStartupGate
                         CodeStrategyAstMissing,
                         StrategyExecutionCompatibilitySeverity.Error,
                         $"SourceKind=AstBacked requires a non-null StrategyAst for evaluator={request.EvaluatorMode} but the start-up request did not supply one.",
-                        Path: "strategyAst")
+                        RelatedNodeId: "strategyAst")
                 },
                 request.EvaluatorMode,
                 request.Environment);
@@ -65,7 +65,7 @@ public static class StrategyExecutionStartupGate
                         CodeStrategyAstMissing,
                         StrategyExecutionCompatibilitySeverity.Error,
                         "SourceKind=PureLegacy must not supply a canonical StrategyAst; the legacy path will synthesise its own AST from the template id and config.",
-                        Path: "strategyAst")
+                        RelatedNodeId: "strategyAst")
                 },
                 request.EvaluatorMode,
                 request.Environment);

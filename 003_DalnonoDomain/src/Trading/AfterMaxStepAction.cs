@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Dalnono.Domain.Trading.MoneyManagementMath;
 
 namespace Dalnono.Domain.Trading;
 
@@ -14,5 +13,8 @@ public enum AfterMaxStepAction
     Block,
     Hold,
     ResetToBase,
-    CooldownThenReset
+    CooldownThenReset,
+    StopAfterMax = Block,
+    Continue = Hold,
+    Cooldown = CooldownThenReset,
 }

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Dalnono.Domain.Trading.MoneyManagementMath;
 
 namespace Dalnono.Domain.Trading;
 
@@ -15,4 +14,13 @@ public enum CapitalMode
     QuoteAmount,
     BaseQuantity,
     EquityPercent,
+    FixedValue = QuoteAmount,
+    FixedAmount = QuoteAmount,
+    Quote = QuoteAmount,
+    FixedQuantity = BaseQuantity,
+    Base = BaseQuantity,
+    Percentage = EquityPercent,
+    Percent = EquityPercent,
+    NotConfigured = Unknown,
+    Unspecified = Unknown,
 }

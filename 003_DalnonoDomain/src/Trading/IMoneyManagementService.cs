@@ -5,7 +5,7 @@ namespace Dalnono.Domain.Trading;
 /// </summary>
 public interface IMoneyManagementService
 {
-    (MoneyManagementCalculation calculation, MoneyManagementSummary summary) CalculateNextOrderSize(
+    (MoneyManagementCalculation Calculation, MoneyManagementSummary? UpdatedSummary) CalculateNextOrderSize(
         MoneyManagementConfig config,
         MoneyManagementState state,
         decimal accountEquity,

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Dalnono.Domain.Trading.MoneyManagementMath;
 
 namespace Dalnono.Domain.Trading;
 
@@ -13,5 +12,10 @@ public enum MoneyManagementBaseSizingMode
 {
     FixedAmount,
     EquityPercent,
-    BaseQuantity
+    BaseQuantity,
+    FixedQuantity = BaseQuantity,
+    Quote = FixedAmount,
+    Fixed = FixedAmount,
+    AbsoluteAmount = FixedAmount,
+    CashAmount = FixedAmount,
 }

@@ -73,7 +73,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
                     cooldownReason);
                 return (new MoneyManagementCalculation(
                     0m,
-                    HitPositionRatioLimit: false,
+                    HitMaxPositionRatioLimit: false,
                     IsBlocked: true,
                     BlockReason: cooldownReason,
                     HitMaxSteps: true), cooldownSummary);
@@ -106,7 +106,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
                     ? $"Sizing step {currentStep} is at MaxSteps ({normalized.MaxSteps}) while AfterMaxStepAction is CooldownThenReset; refused entry until next trade close triggers the cooldown."
                     : $"Sizing step {currentStep} reached MaxSteps ({normalized.MaxSteps}) and AfterMaxStepAction is Block; new entries are refused.";
             var blockedMaxSummary = UpdateSummary(summary, normalized, currentStep, 0m, false, hitMaxSteps: true, blockReason: blockReason);
-            return (new MoneyManagementCalculation(0m, HitPositionRatioLimit: false, IsBlocked: true, BlockReason: blockReason, HitMaxSteps: true), blockedMaxSummary);
+            return (new MoneyManagementCalculation(0m, HitMaxPositionRatioLimit: false, IsBlocked: true, BlockReason: blockReason, HitMaxSteps: true), blockedMaxSummary);
         }
 
         // Base size resolution: absolute (default ON, back-compat preserving) or as a
@@ -134,7 +134,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
             state.LastCalculatedOrderSize = 0m;
             var blockReason = $"Sequence cost {state.CumulativeSequenceCost + orderSizeAfterMaxPositionRatio:0.########} would exceed MaxSequenceNotional {normalized.MaxSequenceNotional:0.########}.";
             var sequenceSummary = UpdateSummary(summary, normalized, currentStep, 0m, hitLimit, hitMaxSequenceNotional: true, blockReason: blockReason);
-            return (new MoneyManagementCalculation(0m, HitPositionRatioLimit: hitLimit, IsBlocked: true, BlockReason: blockReason, HitMaxSequenceNotional: true), sequenceSummary);
+            return (new MoneyManagementCalculation(0m, HitMaxPositionRatioLimit: hitLimit, IsBlocked: true, BlockReason: blockReason, HitMaxSequenceNotional: true), sequenceSummary);
         }
 
         // v0.4.22 Seat 3A — MaxTotalPositionRatio cap. The aggregate of all currently-open
@@ -146,7 +146,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
             state.LastCalculatedOrderSize = 0m;
             var blockReason = $"Total position notional {currentPositionNotional + orderSizeAfterMaxPositionRatio:0.########} would exceed MaxTotalPositionRatio {normalized.MaxTotalPositionRatio:P} of equity.";
             var totalSummary = UpdateSummary(summary, normalized, currentStep, 0m, hitLimit, hitMaxTotalPositionRatio: true, blockReason: blockReason);
-            return (new MoneyManagementCalculation(0m, HitPositionRatioLimit: hitLimit, IsBlocked: true, BlockReason: blockReason, HitMaxTotalPositionRatio: true), totalSummary);
+            return (new MoneyManagementCalculation(0m, HitMaxPositionRatioLimit: hitLimit, IsBlocked: true, BlockReason: blockReason, HitMaxTotalPositionRatio: true), totalSummary);
         }
 
         // Writes the clamped step back, so a negative or over-cap stored step is repaired on a

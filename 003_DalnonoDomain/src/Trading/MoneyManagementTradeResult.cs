@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Dalnono.Domain.Trading.MoneyManagementMath;
 
 namespace Dalnono.Domain.Trading;
 
@@ -13,5 +12,7 @@ public enum MoneyManagementTradeResult
 {
     None,
     Win,
-    Loss
+    Loss,
+    BreakEven,
+    Breakeven = BreakEven,
 }

@@ -15,5 +15,8 @@ public enum OrderType
     StopLossLimit,
     TakeProfit,
     TakeProfitLimit,
-    Oco
+    Oco,
+    MarketLike = Market,
+    StopMarket = StopLoss,
+    TakeProfitMarket = TakeProfit,
 }

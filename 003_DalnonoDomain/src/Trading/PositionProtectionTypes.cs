@@ -77,7 +77,7 @@ public sealed record PositionProtectionSettings(
             AtrStopLossPeriod = AtrStopLossPeriod <= 0 ? 14 : AtrStopLossPeriod,
             AtrStopLossMultiplier = AtrStopLossMultiplier <= 0m ? 2m : AtrStopLossMultiplier,
             StructureStopLoss = EnableStructureStopLoss
-                ? (StructureStopLoss ?? new StructureStopLossConfig()).Normalize()
+                ? (StructureStopLoss ?? new StructureStopLossConfig(0, 0, default, 0m, default, false)).Normalize()
                 : StructureStopLoss?.Normalize(),
             TakeProfitPercent = TakeProfitPercent < 0m ? 0m : TakeProfitPercent,
             TimeStopMinutes = EnableTimeStop && TimeStopMinutes <= 0 ? 240 : TimeStopMinutes,

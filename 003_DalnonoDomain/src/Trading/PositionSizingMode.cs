@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Dalnono.Domain.Trading.MoneyManagementMath;
 
 namespace Dalnono.Domain.Trading;
 
@@ -13,5 +12,8 @@ public enum PositionSizingMode
 {
     Fixed,
     Martingale,
-    AntiMartingale
+    AntiMartingale,
+    Disabled = Fixed,
+    NoStake = Fixed,
+    Unspecified = Fixed,
 }

@@ -6,5 +6,6 @@ namespace Dalnono.Domain.Validation;
 public enum BacktestRiskRuleCapabilityScope
 {
     Standard,
-    Portfolio
+    Portfolio,
+    Symbol = Standard,
 }

@@ -11,5 +11,8 @@ public enum DecisionTraceType
     StopLoss,
     TakeProfit,
     OrderRejected,
-    OrderFilled
+    OrderFilled,
+    BuySignal = EntrySignal,
+    SellSignal = ExitSignal,
+    PositionClosed = OrderFilled,
 }

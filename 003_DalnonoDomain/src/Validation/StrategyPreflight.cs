@@ -31,12 +31,12 @@ public sealed record StrategyPreflightContext
     /// <summary>
     /// 倉位保護設定。
     /// </summary>
-    public PositionProtectionSettings PositionProtection { get; init; } = new();
+    public PositionProtectionSettings PositionProtection { get; init; } = PositionProtectionSettings.None;
 
     /// <summary>
     /// 風險設定檔。
     /// </summary>
-    public Dalnono.Domain.Risk.RiskProfile RiskProfile { get; init; } = new();
+    public Dalnono.Domain.Risk.RiskProfile RiskProfile { get; init; } = Dalnono.Domain.Risk.RiskProfile.None;
 }
 
 /// <summary>

@@ -6,5 +6,7 @@ namespace Dalnono.Domain.Backtest.Enums;
 public enum BetStrategy
 {
     Standard = 0,
-    Martingale = 1
+    Martingale = 1,
+    Fixed = Standard,
+    Martin = Martingale,
 }

@@ -44,5 +44,9 @@ public enum CloseTradeReason
     /// <summary>
     /// Close from time-based stop rules such as holding duration or cooldown.
     /// </summary>
-    TimeStop
+    TimeStop,
+    SellSignal = CloseSignal,
+    ExitSignal = CloseSignal,
+    TrailingStopLoss = TrailingStop,
+    TimeStopLoss = TimeStop,
 }

@@ -14,5 +14,7 @@ public enum TradeAdvice
     
     Short = -1,
     
-    Double = 2
+    Double = 2,
+    None = Hold,
+    LongAndShort = Double,
 }

@@ -12,5 +12,7 @@ public enum TradeAmountManagerType
     /// <summary>Volatility-based sizing.</summary>
     VolatilityBased = 3,
     /// <summary>Risk-per-trade sizing.</summary>
-    RiskPerTrade = 4
+    RiskPerTrade = 4,
+    Fixed = FixedAmount,
+    FIXED = FixedAmount,
 }

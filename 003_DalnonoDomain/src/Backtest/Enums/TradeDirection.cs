@@ -9,5 +9,8 @@ public enum TradeDirection
     /// The signs are +1 and -1, so a value can be multiplied by a price move to give signed PnL.
     /// </summary>
     Long = 1,
-    Short = -1
+    Short = -1,
+    Buy = Long,
+    LONG = Long,
+    Sell = Short,
 }

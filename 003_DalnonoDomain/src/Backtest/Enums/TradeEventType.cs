@@ -11,5 +11,10 @@ public enum TradeEventType
     CloseByStopLoss = 4,
     CloseByTakeProfit = 5,
     CloseByTrailingStop = 6,
-    FilterBlocked = 7
+    FilterBlocked = 7,
+    Rejected = FilterBlocked,
+    Loss = CloseByStopLoss,
+    Win = CloseByTakeProfit,
+    TrailingStopLoss = CloseByTrailingStop,
+    Close = CloseBySignal,
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Dalnono.Domain.StrategyAst.Stats;
 using Dalnono.Domain.Trading;
 
 namespace Dalnono.Domain.StrategyAst.Capability;
