@@ -1,10 +1,16 @@
 using System.Collections.Concurrent;
+using Dalnono.Domain.Market.Abstractions;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Market.ValueObjects;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
+using Dalnono.LiveTrading.Events;
 using Dalnono.LiveTrading.Execution;
+using Dalnono.LiveTrading.Metrics;
 using Dalnono.LiveTrading.Portfolio;
+using Dalnono.Strategies.Backtesting;
+using Dalnono.Strategies.Core;
+using Dalnono.Strategies.Context;
 
 namespace Dalnono.LiveTrading;
 

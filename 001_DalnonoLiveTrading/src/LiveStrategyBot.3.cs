@@ -2,6 +2,7 @@ using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
+using Dalnono.Strategies.Core;
 
 namespace Dalnono.LiveTrading;
 

@@ -2,8 +2,12 @@ using Dalnono.LiveTrading.Abstractions;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Dalnono.Domain.Trading;
+using Dalnono.Domain.Market.Backtest;
 using Dalnono.Domain.Market.Entities;
+using Dalnono.Strategies.Core;
 using CandleEntity = Dalnono.Domain.Market.Entities.Candle;
+using CandleValue = Dalnono.Domain.Market.ValueObjects.Candle;
+using CandleInterval = Dalnono.Domain.Market.ValueObjects.CandleInterval;
 namespace Dalnono.LiveTrading;
 
 public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHealthAwareBot

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Signals;
+using Dalnono.Domain.Strategies;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.LiveTrading.Configuration;

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dalnono.Domain.Market.Entities;
+using Dalnono.Domain.Market.Primitives;
 using Dalnono.Domain.Market.ValueObjects;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.StrategyAst;

@@ -4,6 +4,8 @@ using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Signals;
 using Dalnono.Domain.Trading;
+using Dalnono.Strategies.LLM;
+using Dalnono.Strategies.Pine;
 using Microsoft.Extensions.Options;
 using Dalnono.LiveTrading.Configuration;
 using Dalnono.Domain.Market;

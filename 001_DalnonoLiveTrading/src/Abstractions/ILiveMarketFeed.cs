@@ -1,3 +1,4 @@
+using Dalnono.Domain.Candles;
 
 namespace Dalnono.LiveTrading.Abstractions;
 

@@ -8,5 +8,5 @@ public interface ISymbolMapper
     /// </summary>
     string ToExchangeSymbol(string internalSymbol, string marketType);
     string ToInternalSymbol(string exchangeSymbol, string marketType);
-    (string BaseAsset, string QuoteAsset) ResolveAssets(string internalSymbol);
+    (string, string) ResolveAssets(string internalSymbol);
 }

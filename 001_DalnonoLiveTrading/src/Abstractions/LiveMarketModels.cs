@@ -1,4 +1,6 @@
+using Dalnono.Domain.Exchanges;
 using Dalnono.Domain.Market;
+using Dalnono.Domain.Portfolios;
 
 namespace Dalnono.LiveTrading.Abstractions;
 

@@ -1,3 +1,5 @@
+using Dalnono.Domain.Entities;
+using Dalnono.Domain.Products;
 
 namespace Dalnono.LiveTrading.Money;
 

@@ -8,6 +8,5 @@ public enum BacktestParameterSource
     Inherited,
     Overridden,
     Task,
-    Default,
-    Legacy
+    Default
 }

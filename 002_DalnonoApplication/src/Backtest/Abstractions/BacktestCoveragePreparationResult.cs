@@ -30,7 +30,7 @@ public sealed record BacktestCoveragePreparationResult(
             RequestedStart,
             RequestedEnd,
             IsCovered,
-            CanAutoClamp: false,
+            IsPartial: false,
             IsCovered ? RequestedEnd : LastAvailableEnd,
             FirstAvailableStart,
             LastAvailableEnd,

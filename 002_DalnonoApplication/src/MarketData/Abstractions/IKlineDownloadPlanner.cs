@@ -1,4 +1,5 @@
 using Dalnono.Application.MarketData.Contracts;
+using Dalnono.Domain.Market.Enums;
 using System;
 using System.Collections.Generic;
 using System.Threading;
