@@ -42,7 +42,4 @@ internal sealed class BookOrder
     public long Updated { get; set; }
 
     public bool IsOpen => Status is "NEW" or "PARTIALLY_FILLED";
-
-    /// <summary>Filled amount in the units the order was sized in.</summary>
-    public decimal FilledInOrderUnits => QuoteSized ? ExecutedQuote : IsSwap ? (ExecutedBase / Spec.ContractValue) : ExecutedBase;
 }

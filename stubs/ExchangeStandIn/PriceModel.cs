@@ -13,8 +13,11 @@ namespace ExchangeStandIn;
 /// </summary>
 internal static class PriceModel
 {
-    private const long Minute = 60_000, Hour = 3_600_000;
-    private static readonly ConcurrentDictionary<(ulong, long), Agg> HourCache = new();
+    private const long Minute = 60_000, Hour = 3_600_000, Day = 86_400_000;
+    private static readonly ConcurrentDictionary<(ulong, long, long), Agg> BlockCache = new();
+
+    /// <summary>No candles before 2017-01-01 UTC, as if every pair was listed then (the archive starts there too).</summary>
+    public const long Listing = 1_483_228_800_000;
 
     /// <summary>Aggregate of a run of minutes.</summary>
     private readonly record struct Agg(double O, double H, double L, double C, double V, double Q, long N, double Tb, double Tbq)
@@ -27,7 +30,7 @@ internal static class PriceModel
     /// <summary>Price of the pair at <paramref name="ms"/>.</summary>
     public static double Price(SymbolSpec spec, long ms)
     {
-        var s = Seed(spec.Key);
+        var s = spec.Seed;
         var t = ms / 1000.0;
         double Wave(double period, double amp, int salt) => amp * Math.Sin(2 * Math.PI * t / period + 2 * Math.PI * Unit(s, 0, salt));
         var x = Wave(604_800, 0.06, 1) + Wave(86_400, 0.02, 2) + Wave(10_800, 0.008, 3) + Wave(2_400, 0.003, 4)
@@ -53,11 +56,12 @@ internal static class PriceModel
         var opens = new List<long>();
         if (from is { } f)
         {
-            for (var o = iv.Floor(f) < f ? iv.Next(iv.Floor(f)) : iv.Floor(f); o <= last && opens.Count < limit; o = iv.Next(o)) opens.Add(o);
+            for (var o = iv.Floor(f) < f ? iv.Next(iv.Floor(f)) : iv.Floor(f); o <= last && opens.Count < limit; o = iv.Next(o))
+                if (o >= Listing) opens.Add(o);
         }
         else
         {
-            for (var o = last; opens.Count < limit; o = iv.Prev(o)) opens.Add(o);
+            for (var o = last; opens.Count < limit && o >= Listing; o = iv.Prev(o)) opens.Add(o);
             opens.Reverse();
         }
         return opens.Select(o => Candle(spec, iv, o, now)).ToList();
@@ -65,7 +69,7 @@ internal static class PriceModel
 
     private static Agg Seconds(SymbolSpec spec, long a, long b)
     {
-        var s = Seed(spec.Key);
+        var s = spec.Seed;
         var o = Price(spec, a);
         var c = Price(spec, Math.Max(b, a));
         var full = b - a >= 1000;
@@ -77,19 +81,23 @@ internal static class PriceModel
         return new Agg(o, h, l, c, v, v * (o + c) / 2, (long)Math.Round(v / minuteVol * 150) + 1, tb, tb * (o + c) / 2);
     }
 
-    /// <summary>Aggregates the minutes of [a, b) up to <paramref name="now"/>, using cached whole past hours.</summary>
-    private static Agg Range(SymbolSpec spec, long a, long b, long now, bool useCache = true)
+    /// <summary>
+    /// Aggregates the minutes of [a, b) up to <paramref name="now"/>. Whole past UTC days and hours come
+    /// from a cache (blocks no longer than <paramref name="maxBlock"/>), so long candles stay cheap.
+    /// </summary>
+    private static Agg Range(SymbolSpec spec, long a, long b, long now, long maxBlock = Day)
     {
-        var seed = Seed(spec.Key);
         Agg? acc = null;
         for (var m = a; m < b && m < now;)
         {
             Agg part;
-            if (useCache && m % Hour == 0 && m + Hour <= b && m + Hour <= now)
+            var block = maxBlock >= Day && m % Day == 0 && m + Day <= b && m + Day <= now ? Day
+                      : maxBlock >= Hour && m % Hour == 0 && m + Hour <= b && m + Hour <= now ? Hour : 0;
+            if (block > 0)
             {
                 var start = m;
-                part = HourCache.GetOrAdd((seed, m / Hour), _ => Range(spec, start, start + Hour, start + Hour, false));
-                m += Hour;
+                part = BlockCache.GetOrAdd((spec.Seed, block, m), _ => Range(spec, start, start + block, start + block, block == Day ? Hour : 0));
+                m += block;
             }
             else if (m + Minute <= now)
             {
@@ -115,7 +123,7 @@ internal static class PriceModel
 
     private static Agg Minute1(SymbolSpec spec, long m)
     {
-        var s = Seed(spec.Key);
+        var s = spec.Seed;
         var i = m / Minute;
         var o = Price(spec, m);
         var c = Price(spec, m + Minute);

@@ -22,6 +22,9 @@ internal sealed record SymbolSpec(string Key, string Base, string Quote, double 
     /// <summary>Symbols listed by exchangeInfo / instruments when no symbol is asked for.</summary>
     public static readonly string[] Listed = ["BTCUSDT", "ETHUSDT", "BNBUSDT", "SOLUSDT", "XRPUSDT", "DOGEUSDT", "ADAUSDT", "LTCUSDT", "ETHBTC", "BTCUSDC"];
 
+    /// <summary>Hash of the pair that phases its price series.</summary>
+    public ulong Seed { get; } = PriceModel.Seed(Key);
+
     public string PriceFormat => "F" + PriceDecimals;
     public decimal Tick => Pow10(-PriceDecimals);
     public decimal Step => Pow10(-QtyDecimals);
@@ -57,8 +60,6 @@ internal sealed record SymbolSpec(string Key, string Base, string Quote, double 
         return new SymbolSpec(b + q, b, q, price, Math.Clamp(5 - mag, 2, 8), Math.Clamp(baseMag + 1, 0, 8));
     }
 
-    /// <summary>Binance-style symbol of this pair.</summary>
-    public string BinanceSymbol => Key;
     /// <summary>OKX spot instId of this pair.</summary>
     public string OkxSpot => Base + "-" + Quote;
     /// <summary>OKX linear swap instId of this pair.</summary>
