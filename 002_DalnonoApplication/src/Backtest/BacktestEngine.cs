@@ -174,9 +174,9 @@ public static class BacktestExecutionConfigMerger
         // When no rules were resolved, the AST gets an empty list rather than null, so the mapping
         // below always receives a collection.
         var signalProducingAst = baseAst with { RiskRules = rawRiskRules?.ToList() ?? new List<RiskRuleAst>() };
-        // projectRiskRules is false, so the rules stay on the AST while the profile and protection
-        // come from mapping; only the branches below decide which of these are used.
-        var mapping = StrategyPipelineAdapter.ToLegacyExecution(signalProducingAst, projectRiskRules: false);
+        // The mapping leaves the rules on the AST while the profile and protection come from it;
+        // only the branches below decide which of these are used.
+        var mapping = StrategyPipelineAdapter.ToLegacyExecution(signalProducingAst, moneyManagementResolvedExternally: false);
 
         RiskProfile? riskProfile;
         PositionProtectionSettings? protection;

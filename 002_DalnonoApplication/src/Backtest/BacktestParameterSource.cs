@@ -8,5 +8,6 @@ public enum BacktestParameterSource
     Inherited,
     Overridden,
     Task,
-    Default
+    Default,
+    Legacy
 }

@@ -23,4 +23,5 @@ public enum CapitalMode
     Percent = EquityPercent,
     NotConfigured = Unknown,
     Unspecified = Unknown,
+    QuoteWithPosition = Unknown,
 }

@@ -1,4 +1,3 @@
-using Dalnono.Application.Risk;
 using Dalnono.Domain.Trading;
 
 namespace Dalnono.Backtest.PortfolioBacktest;

@@ -312,14 +312,13 @@ public sealed class StrategySignalEvaluator : IStrategySignalEvaluator
         IndicatorCache? indicatorCache = null,
         IndicatorSeriesCache? seriesCache = null)
     {
-        // barIndex is passed as 0 for every bar, so the recorded values come from whatever
-        // ResolveValue treats as offset 0 on the history ending at the current bar, not from the
-        // loop's bar index.
+        // A lookback of 0 for every bar, so the recorded values come from the history ending at
+        // the current bar, not from the loop's bar index.
         var resolved = StrategyConditionEvaluator.ResolveValue(
             value,
             history,
-            barIndex: 0,
-            indicatorCache: indicatorCache,
+            lookbackBars: 0,
+            cache: indicatorCache,
             seriesCache: seriesCache);
         // Values that cannot be resolved, for example on bars too early for the indicator, are
         // omitted rather than recorded as zero.

@@ -30,7 +30,7 @@ public sealed record BacktestCoveragePreparationResult(
             RequestedStart,
             RequestedEnd,
             IsCovered,
-            IsPartial: false,
+            CanAutoClamp: false,
             IsCovered ? RequestedEnd : LastAvailableEnd,
             FirstAvailableStart,
             LastAvailableEnd,

@@ -9,5 +9,7 @@ public enum BacktestJobStatus
     Running,
     Completed,
     Failed,
-    Cancelled
+    Cancelled,
+    Succeeded = Completed,
+    Canceled = Cancelled
 }

@@ -1,8 +1,6 @@
 using System;
-using Dalnono.Domain.Chart;
 using Dalnono.Domain.Market;
 using Dalnono.Domain.Trading;
-using Dalnono.Domain.Trading.Enums;
 
 namespace Dalnono.Application.Backtest.Abstractions
 {

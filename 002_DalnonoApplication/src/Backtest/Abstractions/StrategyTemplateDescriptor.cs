@@ -6,10 +6,10 @@ namespace Dalnono.Application.Backtest.Abstractions;
 /// </summary>
 public sealed record StrategyTemplateDescriptor(
     string Id,                  // e.g., "IndicatorThreshold"
-    string Name,                // Human-friendly name
+    string DisplayName,         // Human-friendly name
     string Description,         // Short description
     // declarative config fields for building UI forms
-    IReadOnlyList<StrategyConfigFieldDescriptor> Fields
+    IReadOnlyList<StrategyConfigFieldDescriptor> SupportedConfigFields
 );
 
 /// <summary>
@@ -18,7 +18,7 @@ public sealed record StrategyTemplateDescriptor(
 /// </summary>
 public sealed record StrategyConfigFieldDescriptor(
     string Key,                         // Field key/name, e.g. "ThresholdBoundary"
-    string Label,                       // UI label, can be localized
+    string DisplayName,                 // UI label, can be localized
     string ValueType,                   // "int" | "decimal" | "string" | "bool" | "number"
     bool Required,                      // Whether the field must be provided
     object? DefaultValue,              // Default value if not provided (can be null)

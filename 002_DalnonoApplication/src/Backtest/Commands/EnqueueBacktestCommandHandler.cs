@@ -68,7 +68,7 @@ public sealed class EnqueueBacktestCommandHandler : IRequestHandler<EnqueueBackt
 
         // Normalize runs only after the non-blank check above, and symbols[0] is read straight
         // away, so it must return at least one entry for any non-blank symbol.
-        var symbols = BacktestSymbolNormalizer.Normalize(request.Symbol);
+        var symbols = BacktestSymbolNormalizer.Normalize(request.Symbol, null);
         // The Queued event is published before EnqueueAsync, so a client polling this id sees
         // Queued even while the enqueue is still pending or if it throws.
         var jobState = _store.GetOrCreate(jobId);

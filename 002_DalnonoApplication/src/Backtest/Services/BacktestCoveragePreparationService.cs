@@ -93,7 +93,7 @@ public sealed class BacktestCoveragePreparationService : IBacktestCoveragePrepar
                         Start = requestedStart,
                         End = requestedEnd
                     },
-                    progress: null,
+                    onProgress: null,
                     cancellationToken: cancellationToken);
             }
         }
@@ -218,7 +218,7 @@ public sealed class BacktestCoveragePreparationService : IBacktestCoveragePrepar
             RestStart: restStart,
             RestEnd: restEnd,
             PrepareError: prepareError,
-            Coverage: coverage);
+            FinalCoverage: coverage);
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using Dalnono.Application.MarketData.Contracts;
-using Dalnono.Domain.Market.Enums;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -1,16 +1,11 @@
 using Dalnono.Application.Backtest.Abstractions;
-using Dalnono.Application.Backtest.Models;
 using Dalnono.Backtest.Backtest;
 using Dalnono.Domain.Backtest;
-using Dalnono.Domain.Backtest.Diagnostics;
 using Dalnono.Domain.Backtest.Enums;
-using Dalnono.Domain.CandleData;
 using Dalnono.Domain.Market.Entities;
-using Dalnono.Domain.Market.Enums;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Signals;
 using Dalnono.Domain.StrategyAst;
-using Dalnono.Domain.Trace;
 using Dalnono.Domain.Trading;
 using Dalnono.Domain.Trading.Filters;
 using Dalnono.Domain.Validation;
@@ -796,6 +791,7 @@ public sealed class BacktestEngine : IBacktestEngine
 
             result.DecisionTraces.Add(new DecisionTrace
             {
+                TraceId = Ulid.NewUlid().ToString(),
                 Symbol = symbol,
                 Interval = candle.Interval,
                 BarIndex = barIndex,

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using Dalnono.Application.Backtest.Abstractions;
-using Dalnono.Domain.Backtest.Policies;
 using Dalnono.Domain.Backtest;
 using Dalnono.Domain.Backtest.Enums;
 using Dalnono.Domain.Market.Entities;

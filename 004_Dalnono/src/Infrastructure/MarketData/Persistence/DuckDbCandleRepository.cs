@@ -119,7 +119,7 @@ LIMIT 200000;
         return DeduplicateAndValidateCandles(result);
     }
 
-    public async Task<(DateTime? MinOpenTime, DateTime? MaxOpenTime)> GetCoverageRangeAsync(
+    public async Task<(DateTime? StartTime, DateTime? EndTime)> GetCoverageRangeAsync(
         string marketType,
         string symbol,
         string interval,
