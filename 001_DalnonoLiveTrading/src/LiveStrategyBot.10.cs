@@ -1,16 +1,10 @@
 using System.Collections.Concurrent;
-using Dalnono.Domain.Market.Abstractions;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Market.ValueObjects;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
-using Dalnono.LiveTrading.Events;
 using Dalnono.LiveTrading.Execution;
-using Dalnono.LiveTrading.Metrics;
 using Dalnono.LiveTrading.Portfolio;
-using Dalnono.Strategies.Backtesting;
-using Dalnono.Strategies.Core;
-using Dalnono.Strategies.Context;
 
 namespace Dalnono.LiveTrading;
 
@@ -26,8 +20,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot
         // The keys are copied with ToList before the loop because entries are removed from the
         // cache while iterating.
         foreach (var key in _idempotencyCache.Values
-            .Where(v => v.LastUpdated < cutoff && !activeLocalIds.Contains(v.LocalOrderId))
-            .Select(v => v.IdempotencyKey)
+            .Where(v => v.UpdatedAt < cutoff && !activeLocalIds.Contains(v.LocalOrderId))
+            .Select(v => v.LocalOrderId)
             .ToList())
         {
             // The broker-id mapping is removed first, while the cache entry is still there to
@@ -59,7 +53,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot
             BrokerOrderId: execution.BrokerOrderId,
             Message: execution.Message,
             RequestedAt: requestedAt,
-            FilledAt: execution.Fill.Timestamp,
+            UpdatedAt: execution.Fill.Timestamp,
             Reason: reason,
             OriginalClientOrderId: execution.OriginalClientOrderId,
             Intent: intent);
@@ -189,20 +183,20 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot
             $"Funding cost applied: {update.Cost:0.########} (rate={update.Rate?.ToString("0.########") ?? "unknown"})",
             update.Timestamp,
             price: markPrice > 0 ? markPrice : null,
-            eventKind: "funding_cost");
+            triggerReason: "funding_cost");
 
         // Add funding cost as lifecycle step in audit trail
         var trail = _currentTrail;
-        // Position before and after are written as zero because funding does not change the
-        // position size.
+        // Filled quantity and price are written as zero because funding does not change the
+        // position; the cost goes in as the step's fee.
         trail?.AddLifecycleStep(new OrderLifecycleStep(
-            Step: "funding_cost",
-            Cost: update.Cost,
-            PositionBefore: 0,
-            PositionAfter: 0,
-            Price: null,
-            Message: $"Funding cost {update.Cost:0.########} (rate={update.Rate?.ToString("0.########") ?? "unknown"})",
-            Timestamp: update.Timestamp));
+            Status: "funding_cost",
+            FilledQuantity: 0,
+            AveragePrice: 0,
+            Fee: update.Cost,
+            ExchangeCode: null,
+            ExchangeMessage: $"Funding cost {update.Cost:0.########} (rate={update.Rate?.ToString("0.########") ?? "unknown"})",
+            OccurredAt: update.Timestamp));
     }
 
     /// <summary>

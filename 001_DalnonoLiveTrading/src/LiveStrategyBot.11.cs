@@ -50,7 +50,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                 continue;
             }
 
-            ApplyOrderStatusUpdate(order, order.Symbol, isExternal: true);
+            ApplyOrderStatusUpdate(order, order.Symbol, isExternalWebSocketSource: true);
         }
 
         while (_pendingFundingCosts.TryDequeue(out var funding))
@@ -127,7 +127,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                 $"but bot {BotId} has no active trade or open order for this symbol.",
                 update.Timestamp,
                 default, update.AveragePrice, default, default, default, default, default,
-                reason: "no_owned_order");
+                triggerReason: "no_owned_order");
             return;
         }
 
@@ -184,7 +184,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                     $"deviates more than {FillPriceDeviationThreshold:P0} from mark price {markPrice}.",
                     update.Timestamp,
                     default, effectiveAveragePrice, default, default, default, default,
-                    default, reason: "price_deviation");
+                    default, triggerReason: "price_deviation");
                 return;
             }
         }
@@ -429,7 +429,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                     LiveTradingMessages.SafetyCheckAbnormal,
                     reconciliation.ReconciledAt,
                     riskState: StrategyBehaviorRiskState.Danger,
-                    detail: new Dictionary<string, string> { ["protectionKind"] = kind });
+                    extraData: new Dictionary<string, string> { ["protectionKind"] = kind });
             }
 
             RefreshOperationalState();
@@ -437,7 +437,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             {
                 var state = CaptureRuntimeState();
                 // The save is fire and forget; the caller does not wait for persistence.
-                _ = _botStateStore.SaveAsync(BotId, state, forcePersist: true, CancellationToken.None);
+                _ = _botStateStore.SaveAsync(BotId, state, force: true, CancellationToken.None);
             }
             return;
         }
@@ -459,7 +459,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             if (_botStateStore is not null)
             {
                 var state = CaptureRuntimeState();
-                _ = _botStateStore.SaveAsync(BotId, state, forcePersist: true, CancellationToken.None);
+                _ = _botStateStore.SaveAsync(BotId, state, force: true, CancellationToken.None);
             }
         }
         else

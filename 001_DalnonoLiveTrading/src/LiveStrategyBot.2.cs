@@ -102,7 +102,7 @@ public sealed partial class LiveStrategyBot
             {
                 if (_position.Quantity != 0m && _activeTradeProtection is not null)
                 {
-                    await EvaluatePositionProtectionAsync(candle, cancellationToken, includeClosedCandleProtection: true);
+                    await EvaluatePositionProtectionAsync(candle, cancellationToken, isIntraday: true);
                     completedSuccessfully = true;
                     return;
                 }
@@ -122,7 +122,7 @@ public sealed partial class LiveStrategyBot
             // different prices is still ignored.
             if (_history.Count > 0 && _history[^1].OpenTime == candle.OpenTime)
             {
-                AddEvent("duplicate_candle_ignored", LiveTradingMessages.DuplicateCandle(candle.Symbol, candle.Interval, candle.OpenTime.ToString("O")), candle.CloseTime, Price: candle.Close);
+                AddEvent("duplicate_candle_ignored", LiveTradingMessages.DuplicateCandle(candle.Symbol, candle.Interval, candle.OpenTime.ToString("O")), candle.CloseTime, price: candle.Close);
                 completedSuccessfully = true;
                 return;
             }
@@ -131,7 +131,7 @@ public sealed partial class LiveStrategyBot
             // ascending open-time order.
             if (_history.Count > 0 && candle.OpenTime < _history[^1].OpenTime)
             {
-                AddEvent("out_of_order_candle", LiveTradingMessages.OutOfOrderCandle(candle.Symbol, candle.Interval, candle.OpenTime.ToString("O")), candle.CloseTime, Price: candle.Close);
+                AddEvent("out_of_order_candle", LiveTradingMessages.OutOfOrderCandle(candle.Symbol, candle.Interval, candle.OpenTime.ToString("O")), candle.CloseTime, price: candle.Close);
                 completedSuccessfully = true;
                 return;
             }
@@ -145,13 +145,13 @@ public sealed partial class LiveStrategyBot
                 var fallback = ResolveCandleInterval(candle.Interval);
                 if (expected > fallback)
                 {
-                    AddEvent("data_gap", LiveTradingMessages.CandleDataGap(_history[^1].CloseTime.ToString("O"), candle.OpenTime.ToString("O")), candle.CloseTime, Price: candle.Close);
+                    AddEvent("data_gap", LiveTradingMessages.CandleDataGap(_history[^1].CloseTime.ToString("O"), candle.OpenTime.ToString("O")), candle.CloseTime, price: candle.Close);
                     // While a position is open, the history is kept across the gap so the open
                     // trade keeps its context. When flat, the history is cleared and the strategy
                     // starts again from this candle.
                     if (_position.Quantity != 0m)
                     {
-                        AddEvent("data_gap_active_position", LiveTradingMessages.DataGapActivePosition(_history[^1].CloseTime.ToString("O"), candle.OpenTime.ToString("O")), candle.CloseTime, Price: candle.Close);
+                        AddEvent("data_gap_active_position", LiveTradingMessages.DataGapActivePosition(_history[^1].CloseTime.ToString("O"), candle.OpenTime.ToString("O")), candle.CloseTime, price: candle.Close);
                     }
                     else
                     {
@@ -177,7 +177,7 @@ public sealed partial class LiveStrategyBot
                         "stale_skip",
                         $"Stale candle skipped: {candle.Symbol} {candle.Interval} gap={(int)closedCandleAge.TotalSeconds}s > max={(int)maxClosedCandleAge.TotalSeconds}s.",
                         candle.CloseTime,
-                        Price: candle.Close);
+                        price: candle.Close);
                     _lastClosedCandle = candle;
                     UpdateEquityStats(candle.Close);
                     completedSuccessfully = true;
@@ -210,7 +210,7 @@ public sealed partial class LiveStrategyBot
                 var shadowSignal = _astShadowStrategy.Evaluate(context);
                 if (shadowSignal.Type != signal.Type)
                 {
-                    AddEvent("shadow_divergence", LiveTradingMessages.ShadowDivergence(signal.Type.ToString(), shadowSignal.Type.ToString(), signal.Reason, shadowSignal.Reason, context.BarIndex), candle.CloseTime, Signal: signal.Type.ToString(), Price: candle.Close);
+                    AddEvent("shadow_divergence", LiveTradingMessages.ShadowDivergence(signal.Type.ToString(), shadowSignal.Type.ToString(), signal.Reason, shadowSignal.Reason, context.BarIndex), candle.CloseTime, signalType: signal.Type.ToString(), price: candle.Close);
                 }
             }
 
@@ -221,12 +221,12 @@ public sealed partial class LiveStrategyBot
             _lastDecisionReason = signal.Reason ?? LiveTradingMessages.SignalEvaluationComplete;
             if (signal.Type != SignalType.Hold)
             {
-                AddEvent("signal", signal.Reason ?? signal.Type.ToString(), candle.CloseTime, Signal: signal.Type.ToString(), Price: candle.Close);
+                AddEvent("signal", signal.Reason ?? signal.Type.ToString(), candle.CloseTime, signalType: signal.Type.ToString(), price: candle.Close);
             }
 
             // A protective exit on the closed candle takes precedence over the signal. The signal
             // is still recorded and logged, but it is not applied on this candle.
-            if (await EvaluatePositionProtectionAsync(candle, cancellationToken, includeClosedCandleProtection: false))
+            if (await EvaluatePositionProtectionAsync(candle, cancellationToken, isIntraday: false))
             {
                 _lastClosedCandle = candle;
                 completedSuccessfully = true;
@@ -243,7 +243,7 @@ public sealed partial class LiveStrategyBot
                 // during a pause add no events.
                 if (signal.Type != SignalType.Hold)
                 {
-                    AddEvent("signal_blocked", _protectionReason ?? LiveTradingMessages.ProtectionTemporarilyProtected, candle.CloseTime, Signal: signal.Type.ToString(), Price: candle.Close);
+                    AddEvent("signal_blocked", _protectionReason ?? LiveTradingMessages.ProtectionTemporarilyProtected, candle.CloseTime, signalType: signal.Type.ToString(), price: candle.Close);
                     AddBehaviorEvent(StrategyBehaviorActionType.Pause, BuildProtectionPauseSummary(), candle.CloseTime, riskState: StrategyBehaviorRiskState.Danger);
                 }
 
@@ -287,18 +287,18 @@ public sealed partial class LiveStrategyBot
                 Definition.CredentialId,
                 Definition.Subscription.Exchange,
                 Definition.Subscription.MarketType,
-                PositionDirection: _position.Quantity > 0m ? "Long" : _position.Quantity < 0m ? "Short" : "Flat",
-                PositionQuantity: Math.Abs(_position.Quantity),
-                SignedPositionQuantity: _position.Quantity,
+                Side: _position.Quantity > 0m ? "Long" : _position.Quantity < 0m ? "Short" : "Flat",
+                Quantity: Math.Abs(_position.Quantity),
+                SignedQuantity: _position.Quantity,
                 AveragePrice: _position.AveragePrice,
                 MarkPrice: currentMarkPrice > 0m ? currentMarkPrice : null,
                 UnrealizedPnl: ComputeUnrealizedPnl(currentMarkPrice),
                 OpenedAt: _activeTradeOpenedAt,
                 StopLossPrice: _activeTradeProtection?.StopLossPrice,
                 TakeProfitPrice: _activeTradeProtection?.TakeProfitPrice,
-                LastEvaluatedAt: _lastEvaluatedAt,
+                UpdatedAt: _lastEvaluatedAt,
                 TradeId: _activeTradeId,
-                TradeEpoch: _activeTradeId is null ? null : _activeTradeEpoch)
+                PositionEpoch: _activeTradeId is null ? null : _activeTradeEpoch)
         };
         // The configuration dictionaries are copied with case-insensitive keys, so snapshot
         // consumers cannot change the bot's live configuration.
@@ -306,14 +306,14 @@ public sealed partial class LiveStrategyBot
             BotId: BotId,
             State: _state,
             Subscription: Definition.Subscription,
-            StrategyId: Definition.StrategyTemplateId,
-            StrategyConfiguration: new Dictionary<string, object?>(_strategyConfig, StringComparer.OrdinalIgnoreCase),
-            RiskConfiguration: new Dictionary<string, object?>(_riskConfig, StringComparer.OrdinalIgnoreCase),
+            StrategyTemplateId: Definition.StrategyTemplateId,
+            StrategyConfig: new Dictionary<string, object?>(_strategyConfig, StringComparer.OrdinalIgnoreCase),
+            RiskConfig: new Dictionary<string, object?>(_riskConfig, StringComparer.OrdinalIgnoreCase),
             RiskProfile: _riskProfile,
             PositionProtection: _positionProtectionSettings,
             TradeFilter: _tradeFilterOptions,
             ActivePositionProtection: _activeTradeProtection,
-            CapitalConfiguration: new Dictionary<string, object?>(_capitalConfig, StringComparer.OrdinalIgnoreCase),
+            CapitalConfig: new Dictionary<string, object?>(_capitalConfig, StringComparer.OrdinalIgnoreCase),
             CredentialId: Definition.CredentialId,
             CredentialLabel: Definition.CredentialLabel,
             ExecutionMode: _orderExecutor.ExecutionMode,
@@ -327,11 +327,11 @@ public sealed partial class LiveStrategyBot
             LastCalculatedOrderSize: _moneyManagementState.LastCalculatedOrderSize,
             MoneyManagement: _moneyManagementSummary,
             PositionQuantity: _position.Quantity,
-            AveragePrice: _position.AveragePrice,
+            PositionAveragePrice: _position.AveragePrice,
             ClosedCandleCount: _closedCandleCount,
-            LastSignal: _lastSignal?.Type.ToString(),
+            LastSignalType: _lastSignal?.Type.ToString(),
             LastSignalReason: _lastSignal?.Reason,
-            LastSignalAt: _lastDecisionAt,
+            LastDecisionAt: _lastDecisionAt,
             LastClosedCandle: _lastClosedCandle,
             IsTradeProtected: _isTradeProtected,
             ProtectionKind: _protectionKind,
@@ -348,8 +348,8 @@ public sealed partial class LiveStrategyBot
             RecentOrders: _recentOrders.OrderByDescending(item => item.UpdatedAt).ToList(),
             LastReconciliation: _lastReconciliation,
             StrategyName: _strategyPipeline.Name ?? _strategyPipeline.SourceAst?.Name ?? Definition.StrategyTemplateId,
-            AstSchemaVersion: _strategyPipeline.SourceAst?.SchemaVersion.ToString(),
-            ExecutableSummary: _executablePipeline.Summary,
+            StrategyVersion: _strategyPipeline.SourceAst?.SchemaVersion.ToString(),
+            StrategySummary: _executablePipeline.Summary,
             PipelineState: _pipelineState,
             FilterState: _filterState,
             SignalState: _signalState,
@@ -357,18 +357,18 @@ public sealed partial class LiveStrategyBot
             PositionSizingState: _positionSizingState,
             LastDecision: _lastDecision,
             LastDecisionReason: _lastDecisionReason,
-            LastDecisionAt: _lastEvaluatedAt,
-            RuntimeInstanceId: _activeTradeId,
-            RuntimeEpoch: _activeTradeEpoch,
+            LastEvaluatedAt: _lastEvaluatedAt,
+            ActiveTradeId: _activeTradeId,
+            ActiveTradeEpoch: _activeTradeEpoch,
             PositionDiagnostic: BuildPositionDiagnostic(currentMarkPrice),
             Subscriptions: null,
             SymbolStates: null,
             CurrentPositions: currentPositions,
             LastTickBySymbol: BuildSingleBotLastTickBySymbol(currentMarkPrice),
             FeedStatusBySymbol: BuildSingleBotFeedStatusBySymbol(),
-            EntrySummary: _executablePipeline.EntrySummary,
-            ExitSummary: _executablePipeline.ExitSummary,
-            AfterMaxStepAction: _moneyManagementConfig.AfterMaxStepAction.ToString()) { MarketHealth = _marketHealth };
+            StrategyEntrySummary: _executablePipeline.EntrySummary,
+            StrategyExitSummary: _executablePipeline.ExitSummary,
+            ConfiguredAfterMaxStepAction: _moneyManagementConfig.AfterMaxStepAction.ToString()) { MarketHealth = _marketHealth };
     }
 
     private IReadOnlyDictionary<string, decimal?> BuildSingleBotLastTickBySymbol(decimal currentMarkPrice)
@@ -415,7 +415,7 @@ public sealed partial class LiveStrategyBot
         PeakEquity: _peakEquity,
         MaxDrawdownRatio: _maxDrawdownRatio,
         PositionQuantity: _position.Quantity,
-        AveragePrice: _position.AveragePrice,
+        PositionAveragePrice: _position.AveragePrice,
         ActiveTradeRealizedGrossPnl: _activeTradeRealizedGrossPnl,
         ActiveTradeAccumulatedFees: _activeTradeAccumulatedFees,
         ActiveTradeId: _activeTradeId,
@@ -424,7 +424,7 @@ public sealed partial class LiveStrategyBot
         ActiveTradeEntryPrice: _activeTradeEntryPrice,
         ActiveTradeOpenedAt: _activeTradeOpenedAt,
         ActiveTradeOpenReason: _activeTradeOpenReason,
-        ActivePositionProtection: _activeTradeProtection,
+        ActiveTradeProtection: _activeTradeProtection,
         ActiveTradeEpoch: _activeTradeEpoch,
         TradeCount: _tradeCount,
         WinCount: _winCount,
@@ -432,31 +432,30 @@ public sealed partial class LiveStrategyBot
         ClosedCandleCount: _closedCandleCount,
         LastClosedCandle: _lastClosedCandle,
         LastStreamingCandle: _lastStreamingCandle,
-        RecentCandles: _history.ToList(),
+        History: _history.ToList(),
         RecentTrades: _recentTrades.ToList(),
         JournalTrades: _journalTrades.ToList(),
         RecentOrders: _recentOrders.ToList(),
         RecentEvents: _recentEvents.ToList(),
         RecentBehaviorEvents: _recentBehaviorEvents.ToList(),
-        MoneyManagementSymbol: Definition.Subscription.Symbol,
-        MoneyManagementCurrentMoneyStep: _moneyManagementState.CurrentMoneyStep,
-        MoneyManagementLastTradePnL: _moneyManagementState.LastTradePnL,
-        MoneyManagementLastTradeResult: _moneyManagementState.LastTradeResult.ToString(),
-        MoneyManagementLastCalculatedOrderSize: _moneyManagementState.LastCalculatedOrderSize,
-        MoneyManagementCumulativeRoundingShortfall: _moneyManagementState.CumulativeRoundingShortfall,
-        MoneyManagementCumulativeSequenceCost: _moneyManagementState.CumulativeSequenceCost,
-        IdempotencyCache: _idempotencyCache.Values.ToList(),
-        ConsecutiveLossPauseCooldownUntilUtc: _consecutiveLossPauseState.CooldownExpiresAt,
-        MoneyManagementAfterMaxStepCooldownUntilUtc: _moneyManagementState.AfterMaxStepCooldownUntilUtc,
-        MoneyManagementLastAfterMaxStepAction: _moneyManagementState.LastAfterMaxStepAction.ToString(),
-        MoneyManagementLastAfterMaxStepTriggeredAtUtc: _moneyManagementState.LastAfterMaxStepTriggeredAtUtc,
-        MoneyManagementLastAfterMaxStepReason: _moneyManagementState.LastAfterMaxStepReason,
-        MoneyManagementAfterMaxStepActionResolved: _moneyManagementConfig.AfterMaxStepAction.ToString(),
+        Symbol: Definition.Subscription.Symbol,
+        CurrentMoneyStep: _moneyManagementState.CurrentMoneyStep,
+        LastTradePnL: _moneyManagementState.LastTradePnL,
+        LastTradeResult: _moneyManagementState.LastTradeResult.ToString(),
+        LastCalculatedOrderSize: _moneyManagementState.LastCalculatedOrderSize,
+        CumulativeRoundingShortfall: _moneyManagementState.CumulativeRoundingShortfall,
+        CumulativeSequenceCost: _moneyManagementState.CumulativeSequenceCost,
+        OrderIdempotencyStates: _idempotencyCache.Values.ToList(),
+        ConsecutiveLossCooldownExpiresAt: _consecutiveLossPauseState.CooldownExpiresAt,
+        AfterMaxStepCooldownUntilUtc: _moneyManagementState.AfterMaxStepCooldownUntilUtc,
+        LastAfterMaxStepAction: _moneyManagementState.LastAfterMaxStepAction.ToString(),
+        LastAfterMaxStepTriggeredAtUtc: _moneyManagementState.LastAfterMaxStepTriggeredAtUtc,
+        LastAfterMaxStepReason: _moneyManagementState.LastAfterMaxStepReason,
+        ConfiguredAfterMaxStepAction: _moneyManagementConfig.AfterMaxStepAction.ToString(),
         IsTradeProtected: _isTradeProtected,
         ProtectionKind: _protectionKind,
         ProtectionReason: _protectionReason,
         ProtectionCanResume: _protectionCanResume,
-        LastClosedHtfCandleSequence: 0,
         ActiveTradeEntryClosedCandleCount: _activeTradeEntryClosedCandleCount,
-        ConsecutiveLosses: _consecutiveLossPauseState.ConsecutiveLosses);
+        ConsecutiveLossPauseLossCount: _consecutiveLossPauseState.ConsecutiveLosses);
 }

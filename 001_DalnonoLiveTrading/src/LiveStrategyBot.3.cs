@@ -2,7 +2,6 @@ using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
-using Dalnono.Strategies.Core;
 
 namespace Dalnono.LiveTrading;
 
@@ -176,10 +175,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                         entryPrice,
                         _position.Quantity > decimal.Zero,
                         protectionSettings!,
-                        initialHighSinceEntry: null,
-                        maxHoldingBars: null,
-                        initialTrailingStopPrice: null,
-                        entryOpenedAtUtc: state.ActiveTradeOpenedAt);
+                        entryTime: state.ActiveTradeOpenedAt);
                     if (creationResult.Protection != null)
                     {
                         _activeTradeProtection = creationResult.Protection;
@@ -310,7 +306,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                     UpdatedAt: item.UpdatedAt,
                     Reason: item.Reason,
                     CanRequestCancel: OrderSummarySemantics.CanRequestCancel(normalizedStatus),
-                    IsCancelable: OrderSummarySemantics.IsOpenLikeStatus(normalizedStatus),
+                    IsOpenLikeStatus: OrderSummarySemantics.IsOpenLikeStatus(normalizedStatus),
                     FillRatio: OrderSummarySemantics.CalculateFillRatio(item.RequestedQuantity, item.FilledQuantity));
             })
             .ToList();

@@ -2,12 +2,8 @@ using Dalnono.LiveTrading.Abstractions;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Dalnono.Domain.Trading;
-using Dalnono.Domain.Market.Backtest;
 using Dalnono.Domain.Market.Entities;
-using Dalnono.Strategies.Core;
 using CandleEntity = Dalnono.Domain.Market.Entities.Candle;
-using CandleValue = Dalnono.Domain.Market.ValueObjects.Candle;
-using CandleInterval = Dalnono.Domain.Market.ValueObjects.CandleInterval;
 namespace Dalnono.LiveTrading;
 
 public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHealthAwareBot
@@ -505,6 +501,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 _lastReconciliation = new LiveExecutionReconciliation(
                     _orderExecutor.ExecutionMode,
                     _timeProvider.UtcNow,
+                    BaseAsset: null, QuoteAsset: null, ExchangeCash: null, ExchangePositionQuantity: null,
                     Message: LiveTradingMessages.StartupReconcileFailed(ex.Message),
                     LocalCash: ReconciliationCash,
                     LocalPositionQuantity: _position.Quantity,
@@ -599,7 +596,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             return;
         }
 
-        if (reconciliation.LocalPositionAveragePrice is not { } localAvgPrice || localAvgPrice <= 0m)
+        if (reconciliation.LocalPositionAveragePrice <= 0m)
         {
             return;
         }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Signals;
-using Dalnono.Domain.Strategies;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.LiveTrading.Configuration;
@@ -45,7 +44,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 LiveTradingMessages.ProtectionManuallyResumed
             );
 
-            AddEvent("protection_resumed", LiveTradingMessages.ProtectionManuallyResumed, _timeProvider.UtcNow, triggerPrice: _lastClosedCandle?.Close);
+            AddEvent("protection_resumed", LiveTradingMessages.ProtectionManuallyResumed, _timeProvider.UtcNow, price: _lastClosedCandle?.Close);
             AddBehaviorEvent(
                 StrategyBehaviorActionType.Resume,
                 LiveTradingMessages.ProtectionResumedBehavior,
@@ -127,9 +126,9 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         Candle candle,
         CancellationToken cancellationToken)
     {
-        // Paused and Error bots ignore signals entirely, including exit signals, so open positions
+        // Stopped and Error bots ignore signals entirely, including exit signals, so open positions
         // then depend on protection or a forced close.
-        if (_state == LiveBotState.Paused || _state == LiveBotState.Error)
+        if (_state == LiveBotState.Stopped || _state == LiveBotState.Error)
         {
             return;
         }
@@ -325,9 +324,9 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         CancellationToken cancellationToken,
         bool isIntraday = false)
     {
-        // Paused and Error states also suspend protective closes, so a stop or take-profit cannot
+        // Stopped and Error states also suspend protective closes, so a stop or take-profit cannot
         // fire while in them.
-        if (_state == LiveBotState.Paused || _state == LiveBotState.Error)
+        if (_state == LiveBotState.Stopped || _state == LiveBotState.Error)
         {
             return false;
         }
@@ -404,7 +403,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                     ? "TimeStop"
                     : "StopLoss";
 
-        AddEvent("position_protection_triggered", BuildProtectionTriggeredMessage(closeReason, evaluation.TriggerPrice ?? candle.Close), candle.CloseTime, triggerPrice: evaluation.TriggerPrice ?? candle.Close);
+        AddEvent("position_protection_triggered", BuildProtectionTriggeredMessage(closeReason, evaluation.TriggerPrice ?? candle.Close), candle.CloseTime, price: evaluation.TriggerPrice ?? candle.Close);
         _riskState = new PipelineNodeRuntimeState(LiveTradingMessages.PipelineNodeTriggered, closeReason, candle.CloseTime);
         _lastDecision = LiveTradingMessages.DecisionRiskClose;
         _lastDecisionReason = closeReason;
@@ -428,7 +427,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             AddEvent("protection_close_rejected",
                 $"[{closeReason}] Close order rejected (attempt {_protectionCloseRejectionCount}): {rejectionReason}",
                 candle.CloseTime,
-                triggerPrice: evaluation.TriggerPrice ?? candle.Close);
+                price: evaluation.TriggerPrice ?? candle.Close);
 
             // Escalation ladder: attempt 1 is left for the next evaluation to retry, attempt 2
             // retries at once with a precision-normalized quantity, attempt 3 and beyond block
@@ -451,7 +450,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                     AddEvent("protection_close_quantity_corrected",
                         $"[{closeReason}] Quantity corrected from {closeQuantity} to {correctedQuantity} (precision fix).",
                         candle.CloseTime,
-                        triggerPrice: evaluation.TriggerPrice ?? candle.Close);
+                        price: evaluation.TriggerPrice ?? candle.Close);
 
                     await ExecuteOrderAsync(closeSide, correctedQuantity, candle, closeReason, cancellationToken, evaluation.TriggerPrice);
                 }
@@ -469,7 +468,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 AddEvent("protection_close_permanently_rejected",
                     _protectionReason,
                     candle.CloseTime,
-                    triggerPrice: evaluation.TriggerPrice ?? candle.Close);
+                    price: evaluation.TriggerPrice ?? candle.Close);
                 AddBehaviorEvent(
                     StrategyBehaviorActionType.Pause,
                     _protectionReason,
@@ -577,7 +576,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 $"[{closeReason}] Emergency force-close skipped: derivative trading is disabled. " +
                 $"Manual intervention required to flatten the {Math.Abs(_position.Quantity)} position on the exchange.",
                 candle.CloseTime,
-                triggerPrice: triggerPrice ?? candle.Close);
+                price: triggerPrice ?? candle.Close);
             return;
         }
 
@@ -588,7 +587,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         AddEvent("emergency_force_close_attempt",
             $"[{closeReason}] Attempting emergency force-close of {quantity} @ ~{price}.",
             candle.CloseTime,
-            triggerPrice: price);
+            price: price);
 
         try
         {
@@ -654,7 +653,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 AddEvent("emergency_force_close_success",
                     $"[{closeReason}] Emergency force-close succeeded: {emergencyExecution.FilledQuantity} @ {emergencyExecution.Fill.Price}.",
                     emergencyExecution.Fill.Timestamp,
-                    triggerPrice: emergencyExecution.Fill.Price);
+                    price: emergencyExecution.Fill.Price);
 
                 _protectionCloseRejectionCount = 0;
             }
@@ -663,7 +662,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 AddEvent("emergency_force_close_failed",
                     $"[{closeReason}] Emergency force-close failed: status={emergencyExecution.Status}, message={emergencyExecution.Message}.",
                     candle.CloseTime,
-                    triggerPrice: price);
+                    price: price);
             }
         }
         catch (Exception ex)
@@ -671,7 +670,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             AddEvent("emergency_force_close_error",
                 $"[{closeReason}] Emergency force-close threw: {ex.Message}.",
                 candle.CloseTime,
-                triggerPrice: price);
+                price: price);
         }
     }
 
@@ -699,7 +698,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         // Minutes are rounded up and clamped to at least 1; 90 seconds left becomes 2 and 10
         // seconds becomes 1.
         var minutesRemaining = Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes));
-        AddEvent("position_protection_notice", LiveTradingMessages.TimeStopImminent(minutesRemaining, timeStopCloseTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz")), candle.CloseTime, triggerPrice: candle.Close);
+        AddEvent("position_protection_notice", LiveTradingMessages.TimeStopImminent(minutesRemaining, timeStopCloseTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz")), candle.CloseTime, price: candle.Close);
         _timeStopImminentEventRaised = true;
     }
 }

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dalnono.Domain.Market.Entities;
-using Dalnono.Domain.Market.Primitives;
 using Dalnono.Domain.Market.ValueObjects;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.StrategyAst;
@@ -98,13 +97,13 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             highestEquity,
             drawdownPercent,
             openPositionCount,
-            OpenSymbols: 1,
-            TodayPnl: todayPnl,
+            PendingPositionCount: 1,
+            DailyRealizedPnl: todayPnl,
             DailyLossPercent: dailyLossPercent,
             ConsecutiveLosses: _consecutiveLossPauseState.ConsecutiveLosses,
-            RecentTradeCount: _tradeCount,
-            PauseExpiresAt: _consecutiveLossPauseState.CooldownExpiresAt,
-            TodayFundingCost: _fundingCostTracker.TotalFundingCost);
+            ClosedTradeCount: _tradeCount,
+            CooldownExpiresAt: _consecutiveLossPauseState.CooldownExpiresAt,
+            TotalFundingCost: _fundingCostTracker.TotalFundingCost);
     }
 
     private StrategyEvaluationState BuildEvaluationState(Candle candle)
@@ -196,7 +195,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         // price or an active trade id, is treated as recovery. Cash and fees are booked, but the
         // position, protection and rounding state are left unchanged.
         var recoveryEntryFill = quantityBefore == 0m
-            && (intent is LiveOrderIntent.EntryBuy or LiveOrderIntent.EntrySell)
+            && intent is LiveOrderIntent.Open
             && (averagePriceBefore > 0m || _activeTradeId is not null);
 
         if (!recoveryEntryFill)
@@ -222,7 +221,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 fill.Timestamp,
                 price: fill.Price,
                 localOrderId: fill.OrderId,
-                riskState: "close_fill_excess_capped");
+                triggerReason: "close_fill_excess_capped");
         }
 
         EmitFillDiagnostic(cappedFill, quantityBefore, averagePriceBefore, reason);
@@ -251,9 +250,9 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             fill.Timestamp,
             price: fill.Price,
             localOrderId: fill.OrderId,
-            orderId: fill.OrderId,
-            cancelReason: fill.OrderId,
-            riskState: "stale_close_position_guard");
+            brokerOrderId: fill.OrderId,
+            clientOrderId: fill.OrderId,
+            triggerReason: "stale_close_position_guard");
     }
 
     private void EmitFillDiagnostic(Fill fill, decimal quantityBefore, decimal averagePriceBefore, string? reason)
@@ -383,8 +382,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                         timestamp,
                         price: exchangeAveragePrice,
                         localOrderId: localOrderId,
-                        orderId: brokerOrderId,
-                        riskState: "reduce_only_remaining_cap");
+                        brokerOrderId: brokerOrderId,
+                        triggerReason: "reduce_only_remaining_cap");
                     // costDelta is reset for the capped size, but incrementalAvgPrice was already
                     // computed from the uncapped delta and is not recomputed here.
                     costDelta = remainingAbs * exchangeAveragePrice;
@@ -448,10 +447,10 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                         timestamp,
                         price: exchangeAveragePrice,
                         localOrderId: localOrderId,
-                        orderId: brokerOrderId,
-                        cancelReason: localOrderId,
-                        exchangeStatus: exchangeStatus,
-                        riskState: "position_flat_bracket_guard");
+                        brokerOrderId: brokerOrderId,
+                        clientOrderId: localOrderId,
+                        newStatus: exchangeStatus,
+                        triggerReason: "position_flat_bracket_guard");
                     return;
                 }
             }
@@ -474,9 +473,9 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                         timestamp,
                         price: exchangeAveragePrice,
                         localOrderId: localOrderId,
-                        orderId: brokerOrderId,
-                        exchangeStatus: null,
-                        riskState: "pnl_entry_price_recovery");
+                        brokerOrderId: brokerOrderId,
+                        newStatus: null,
+                        triggerReason: "pnl_entry_price_recovery");
                 }
             }
 
@@ -544,13 +543,13 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 behaviorReason,
                 timestamp,
                 behaviorSide,
-                indicatorContext: new Dictionary<string, string>
+                extraData: new Dictionary<string, string>
                 {
                     ["localOrderId"] = localOrderId,
                     ["executionMode"] = execMode
                 },
-                sourceTradeId: boundTradeId,
-                sourceEpoch: boundEpoch > 0 ? boundEpoch : null);
+                tradeIdOverride: boundTradeId,
+                epochOverride: boundEpoch > 0 ? boundEpoch : null);
 
             // The applied totals are set to the exchange's cumulative values, not the capped ones,
             // so excess removed by a cap is never replayed by a later report.
@@ -600,8 +599,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             AddEvent("external_fill_deduplicated",
                 "External fill for " + (update.ClientOrderId ?? update.BrokerOrderId ?? "unknown") + " deduplicated.",
                 update.Timestamp, price: update.AveragePrice,
-                localOrderId: update.ClientOrderId, orderId: update.BrokerOrderId,
-                riskState: "duplicate");
+                localOrderId: update.ClientOrderId, brokerOrderId: update.BrokerOrderId,
+                triggerReason: "duplicate");
             return;
         }
 
@@ -620,8 +619,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 update.Timestamp,
                 price: update.AveragePrice,
                 localOrderId: update.ClientOrderId,
-                orderId: update.BrokerOrderId,
-                riskState: "not_owned");
+                brokerOrderId: update.BrokerOrderId,
+                triggerReason: "not_owned");
             return;
         }
 
@@ -633,8 +632,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 update.Timestamp,
                 price: update.AveragePrice,
                 localOrderId: update.ClientOrderId,
-                orderId: update.BrokerOrderId,
-                riskState: "unresolvable");
+                brokerOrderId: update.BrokerOrderId,
+                triggerReason: "unresolvable");
             return;
         }
 
@@ -656,8 +655,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                     update.Timestamp,
                     price: update.AveragePrice,
                     localOrderId: localOrderId,
-                    orderId: update.BrokerOrderId,
-                    riskState: "missing_mark_price");
+                    brokerOrderId: update.BrokerOrderId,
+                    triggerReason: "missing_mark_price");
                 return;
             }
         }
@@ -672,8 +671,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 update.Timestamp,
                 price: update.AveragePrice,
                 localOrderId: localOrderId,
-                orderId: update.BrokerOrderId,
-                riskState: "price_deviation");
+                brokerOrderId: update.BrokerOrderId,
+                triggerReason: "price_deviation");
             return;
         }
 

@@ -4,8 +4,6 @@ using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Signals;
 using Dalnono.Domain.Trading;
-using Dalnono.Strategies.LLM;
-using Dalnono.Strategies.Pine;
 using Microsoft.Extensions.Options;
 using Dalnono.LiveTrading.Configuration;
 using Dalnono.Domain.Market;
@@ -100,7 +98,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             "position_protection_initialized",
             $"[Protection] StopLoss={_activeTradeProtection.StopLossPrice?.ToString("0.########") ?? "-"}, AtrStopLoss={(_activeTradeProtection.IsAtrStopLoss ? $"{_activeTradeProtection.AtrStopLossPeriod}x{_activeTradeProtection.AtrStopLossMultiplier?.ToString("0.##")}" : "-")}, StructureStopLoss={(_activeTradeProtection.IsStructureStopLoss ? $"{(_activeTradeProtection.IsTrailingStructureStopLoss ? "Trailing " : string.Empty)}{_activeTradeProtection.StructureLeftBars}/{_activeTradeProtection.StructureRightBars} {_activeTradeProtection.StructureBufferPercent?.ToString("0.##") ?? "0"}% @ {_activeTradeProtection.StructureReferencePrice?.ToString("0.########") ?? "-"}" : "-")}, TakeProfit={_activeTradeProtection.TakeProfitPrice?.ToString("0.########") ?? "-"}, TimeStop={(_activeTradeProtection.TimeStopMinutes.HasValue ? $"{_activeTradeProtection.TimeStopMinutes.Value}m" : "-")}, TrailingStop={_activeTradeProtection.TrailingStopPrice?.ToString("0.########") ?? "-"}",
             fill.Timestamp,
-            averagePrice: _position.AveragePrice);
+            price: _position.AveragePrice);
 
         if (!string.IsNullOrEmpty(protectionResult.FallbackNote))
         {
@@ -234,24 +232,23 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             Side: closeSide,
             Quantity: quantity,
             ReferencePrice: _position.AveragePrice,
-            Timestamp: entryFill.Timestamp,
+            RequestedAt: entryFill.Timestamp,
             PaperRealismEnabled: IsPaperRealismEnabled(),
-            FeeRatePercent: GetPaperFeeRatePercent(),
-            SlippageBps: GetPaperSlippageBps(),
+            PaperFeeRatePercent: GetPaperFeeRatePercent(),
+            PaperSlippageBps: GetPaperSlippageBps(),
             UmLeverage: GetUmLeverage(),
             UmReduceOnly: true,
-            StrategyId: "BracketOCO",
+            Reason: "BracketOCO",
             OrderType: OrderType.Oco,
             LimitPrice: null,
             StopPrice: null,
-            PostOnlyLimitPrice: null,
-            BracketOrder: new BracketOrderRequest(
+            Bracket: new BracketOrderRequest(
                 StopLossPrice: stopLossPrice,
-                StopLossTriggerPrice: stopLossPrice,
+                StopLossLimitPrice: stopLossPrice,
                 TakeProfitPrice: takeProfitPrice,
-                TakeProfitTriggerPrice: takeProfitPrice),
-            OrderBookSnapshot: null,
-            BaseClientOrderId: ocoBaseClientOrderId,
+                TakeProfitLimitPrice: takeProfitPrice),
+            OrderBook: null,
+            OriginalClientOrderId: ocoBaseClientOrderId,
             Intent: LiveOrderIntent.Close);
 
         var execution = await _orderExecutor.ExecuteAsync(request, linkedCts.Token);
@@ -344,20 +341,19 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             Side: closeSide,
             Quantity: quantity,
             ReferencePrice: _position.AveragePrice,
-            Timestamp: entryFill.Timestamp,
+            RequestedAt: entryFill.Timestamp,
             PaperRealismEnabled: IsPaperRealismEnabled(),
-            FeeRatePercent: GetPaperFeeRatePercent(),
-            SlippageBps: GetPaperSlippageBps(),
+            PaperFeeRatePercent: GetPaperFeeRatePercent(),
+            PaperSlippageBps: GetPaperSlippageBps(),
             UmLeverage: GetUmLeverage(),
             UmReduceOnly: true,
-            StrategyId: reason,
+            Reason: reason,
             OrderType: orderType,
             LimitPrice: triggerPrice,
             StopPrice: triggerPrice,
-            PostOnlyLimitPrice: null,
-            BracketOrder: null,
-            OrderBookSnapshot: null,
-            BaseClientOrderId: legBaseClientOrderId,
+            Bracket: null,
+            OrderBook: null,
+            OriginalClientOrderId: legBaseClientOrderId,
             Intent: LiveOrderIntent.Close);
 
         var execution = await _orderExecutor.ExecuteAsync(request, linkedCts.Token);
@@ -450,7 +446,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                         CredentialId: Definition.CredentialId,
                         LocalOrderId: oco.ClientOrderId,
                         BrokerOrderId: oco.BrokerOrderId,
-                        IdempotencyKey: oco.ClientOrderId,
+                        ClientOrderId: oco.ClientOrderId,
                         Exchange: Definition.Subscription.Exchange,
                         MarketType: Definition.Subscription.MarketType,
                         Symbol: Definition.Subscription.Symbol,
@@ -480,7 +476,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                         CredentialId: Definition.CredentialId,
                         LocalOrderId: bracket.ClientOrderId,
                         BrokerOrderId: bracket.BrokerOrderId,
-                        IdempotencyKey: bracket.ClientOrderId,
+                        ClientOrderId: bracket.ClientOrderId,
                         Exchange: Definition.Subscription.Exchange,
                         MarketType: Definition.Subscription.MarketType,
                         Symbol: Definition.Subscription.Symbol,
@@ -527,7 +523,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                         CredentialId: Definition.CredentialId,
                         LocalOrderId: survivingLeg.ClientOrderId,
                         BrokerOrderId: survivingLeg.BrokerOrderId,
-                        IdempotencyKey: survivingLeg.ClientOrderId,
+                        ClientOrderId: survivingLeg.ClientOrderId,
                         Exchange: Definition.Subscription.Exchange,
                         MarketType: Definition.Subscription.MarketType,
                         Symbol: Definition.Subscription.Symbol,

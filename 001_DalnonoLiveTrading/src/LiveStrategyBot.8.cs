@@ -321,8 +321,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             $"sizingValue={ResolveEffectiveSizingValue():0.########}, " +
             $"legacyOrderQuantity={Definition.OrderQuantity:0.########}, " +
             $"markPrice={GetCurrentMarkPrice():0.########})",
-            eventTime: _timeProvider.UtcNow,
-            markPrice: GetCurrentMarkPrice());
+            occurredAt: _timeProvider.UtcNow,
+            price: GetCurrentMarkPrice());
     }
 
     private ExecutableStrategyPipeline ResolveExecutablePipeline()
@@ -523,8 +523,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         AddEvent(
             "position_notional_ceiling_breach",
             diagnostic,
-            eventTime: _timeProvider.UtcNow,
-            markPrice: markPrice);
+            occurredAt: _timeProvider.UtcNow,
+            price: markPrice);
         return diagnostic;
     }
     private void UpdateEquityStats(decimal markPrice)
@@ -669,29 +669,48 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             BotId: BotId,
             Symbol: Definition.Subscription.Symbol,
             SequenceId: _martingaleSequenceId,
-            CurrentStep: newStep,
+            StepIndex: newStep,
             SequenceTradeCount: _martingaleSequenceTradeCount,
-            EvaluatedAt: _timeProvider.UtcNow,
-            Decision: newStep == 0 ? MartingaleDecisionKind.SequenceReset : MartingaleDecisionKind.Advance,
-            Reason: newStep != 0
+            OccurredAt: _timeProvider.UtcNow,
+            Kind: newStep == 0 ? MartingaleDecisionKind.SequenceReset : MartingaleDecisionKind.StepAdvanced,
+            TriggerDescription: newStep != 0
                 ? $"Step {newStep - 1}→{newStep} after loss: -${Math.Abs(netPnl):0.00}"
                 : $"Sequence reset after {(_moneyManagementState.LastTradeResult == MoneyManagementTradeResult.Win ? "win" : "loss")}: +${netPnl:0.00}",
-            CapturedNotionalChanged: netPnl,
-            LastTradeResult: _moneyManagementState.LastTradeResult.ToString(),
+            PreviousTradeRealizedPnl: netPnl,
+            PreviousTradeResult: _moneyManagementState.LastTradeResult.ToString(),
             CumulativeSequencePnl: _martingaleCumulativeSequencePnl,
-            ConfigMode: _moneyManagementConfig.Mode.ToString(),
-            ConfigBaseOrderSize: _moneyManagementConfig.BaseOrderSize,
-            ConfigMultiplier: _moneyManagementConfig.Multiplier,
-            OpenPositionQty: _position.Quantity,
-            AveragePrice: _position.AveragePrice,
-            Cash: _cash,
-            Equity: ComputeEquity(fill.Price),
+            SizingMode: _moneyManagementConfig.Mode.ToString(),
+            BaseOrderSize: _moneyManagementConfig.BaseOrderSize,
+            Multiplier: _moneyManagementConfig.Multiplier,
+            // A trade-result trace sizes no order, so the sizing and cap fields stay zero.
+            TheoreticalDollarSize: 0m,
+            CumulativeShortfall: _moneyManagementState.CumulativeRoundingShortfall,
+            AdjustedDollarSize: 0m,
+            EquityUsed: ComputeEquity(fill.Price),
+            UnrealizedPnl: null,
+            MaxAllowedByRatio: 0m,
+            HitMaxPositionRatio: false,
             MaxSteps: _moneyManagementConfig.MaxSteps,
+            HitMaxSteps: false,
             MaxSequenceNotional: _moneyManagementConfig.MaxSequenceNotional,
+            HitMaxSequenceNotional: false,
             MaxTotalPositionRatio: _moneyManagementConfig.MaxTotalPositionRatio,
-            StopLoss: _activeTradeProtection?.StopLossPrice,
-            TakeProfit: _activeTradeProtection?.TakeProfitPrice,
-            TrailingStop: _activeTradeProtection?.TrailingStopPrice,
+            HitMaxTotalPositionRatio: false,
+            CoinQuantityTheoretical: fill.Quantity,
+            CoinQuantityActual: fill.Quantity,
+            FillPrice: fill.Price,
+            ActualDollarInvested: fill.Price * fill.Quantity,
+            FeePaid: fill.Fee,
+            PositionQuantityAfter: _position.Quantity,
+            PositionAvgPriceAfter: _position.AveragePrice,
+            CashAfter: _cash,
+            EquityAfter: ComputeEquity(fill.Price),
+            StopLossPrice: _activeTradeProtection?.StopLossPrice,
+            TakeProfitPrice: _activeTradeProtection?.TakeProfitPrice,
+            TrailingStopPrice: _activeTradeProtection?.TrailingStopPrice,
+            OrderIdempotencyKey: fill.OrderId,
+            BrokerOrderId: null,
+            StrategySignalReason: reason ?? string.Empty,
             BarIndex: _history.Count - 1));
 
         // Step 0 after the update means the sequence ended, so a new sequence id and counters

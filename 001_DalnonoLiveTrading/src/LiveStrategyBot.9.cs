@@ -1,15 +1,10 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.Json;
-using Dalnono.Domain.Backtesting;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Market.ValueObjects;
-using Dalnono.Domain.Optimization;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Signals;
-using Dalnono.Domain.StrategyConfigurations;
-using Dalnono.Domain.Strategies.Definitions;
-using Dalnono.Domain.Strategies.ValueObjects;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.Strategies;
@@ -217,8 +212,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
       string kind,
       string message,
       DateTimeOffset occurredAt,
-      string signalType,
-      decimal? price,
+      string? signalType = null,
+      decimal? price = null,
       string? localOrderId = null,
       string? brokerOrderId = null,
       string? clientOrderId = null,

@@ -34,7 +34,6 @@ public static class LiveTradingServiceCollectionExtensions
             sp.GetRequiredService<LiveTradingRuntime>());
         services.AddHostedService<LiveTradingRuntime>(sp => sp.GetRequiredService<LiveTradingRuntime>());
         services.AddHostedService<ReconciliationBackgroundService>();
-        services.AddHostedService<ShadowReplayService>();
 
         // EventLogWriter: audit log persistence.
         services.AddSingleton<EventLogWriter>();

@@ -19,6 +19,8 @@ using Dalnono.Application.MarketData.Abstractions;
 using Dalnono.Backtest.Infrastructure;
 using Dalnono.Host.Cloud;
 using Dalnono.Host.Auth;
+using Dalnono.Host.Backtest;
+using Dalnono.Host.Diagnostics;
 using Dalnono.Host.Configuration;
 using Dalnono.Host.Features;
 using Dalnono.Host.LiveTrading;
@@ -317,10 +319,11 @@ internal class Program
             LogRuntimePaths(app.Logger, runtimePaths, app.Environment);
             app.Run();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not HostAbortedException)
         {
             // Covers failures in configuration, service registration, database initialization and
-            // Run alike. The process then exits with code 1.
+            // Run alike. The process then exits with code 1. HostAbortedException is how a test
+            // host (WebApplicationFactory) stops Main after taking the built app, not a failure.
             WriteStartupFailure(ex);
             Environment.ExitCode = 1;
         }

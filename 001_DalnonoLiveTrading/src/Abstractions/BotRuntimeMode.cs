@@ -10,5 +10,7 @@ using System.Text.Json.Serialization;
 public enum BotRuntimeMode
 {
     Simulation,
-    Live
+    Live,
+    /// <summary>Not live: the same value as Simulation.</summary>
+    Shadow = Simulation
 }

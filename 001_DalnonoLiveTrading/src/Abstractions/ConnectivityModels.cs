@@ -42,5 +42,6 @@ public enum ConnectivityFailedStage
     auth,
     receiveFirstMessage,
     timeout,
-    unknown
+    unknown,
+    permission
 }

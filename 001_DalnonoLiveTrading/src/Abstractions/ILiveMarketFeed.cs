@@ -1,4 +1,3 @@
-using Dalnono.Domain.Candles;
 
 namespace Dalnono.LiveTrading.Abstractions;
 

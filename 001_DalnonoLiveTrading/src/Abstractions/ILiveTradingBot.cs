@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Dalnono.Domain.Models;
-using Dalnono.Domain.Models.MarketData;
-using Dalnono.Domain.Models.Orders;
 
 namespace Dalnono.LiveTrading.Abstractions;
 

@@ -8,5 +8,5 @@ public interface ISymbolMapper
     /// </summary>
     string ToExchangeSymbol(string internalSymbol, string marketType);
     string ToInternalSymbol(string exchangeSymbol, string marketType);
-    (string, string) ResolveAssets(string internalSymbol);
+    (string BaseAsset, string QuoteAsset) ResolveAssets(string internalSymbol);
 }

@@ -1,32 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Dalnono.Domain.Instruments;
 
 namespace Dalnono.LiveTrading.Abstractions;
-
-/// <summary>
-/// Members are lowercase, so their names appear lowercase wherever they are turned into text.
-/// </summary>
-public enum ConnectivityCheckStatus
-{
-    passed,
-    failed,
-    skipped,
-    warning
-}
-
-public enum ConnectivityFailedStage
-{
-    preflight,
-    auth,
-    credential_permission,
-    rest_public,
-    rest_account,
-    ws_public,
-    ws_private,
-    ws_keepalive,
-    environment_mismatch
-}
 
 public sealed record ConnectivityCheckKey(
     string Exchange,

@@ -1,6 +1,4 @@
-using Dalnono.Domain.Exchanges;
 using Dalnono.Domain.Market;
-using Dalnono.Domain.Portfolios;
 
 namespace Dalnono.LiveTrading.Abstractions;
 

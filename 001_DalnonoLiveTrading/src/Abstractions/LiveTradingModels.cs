@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Serialization;
-using Dalnono.Domain.Entities;
 using Dalnono.Domain.Market.Entities;
 
 namespace Dalnono.LiveTrading.Abstractions;

@@ -1,7 +1,9 @@
 namespace Dalnono.LiveTrading.Configuration;
 
 /// <summary>
-/// Raw REST settings for the Binance connector.
+/// Raw REST settings for the Binance connector. The per-market URL fields are unset by default;
+/// BinanceEndpointResolver then uses the environment's Binance host, and a set field wins for every
+/// environment (e.g. to point all traffic at a local stand-in).
 /// </summary>
 public sealed class BinanceExecutionOptions
 {
@@ -16,17 +18,19 @@ public sealed class BinanceExecutionOptions
     /// Effective Binance Spot REST base URL after applying environment routing.
     /// </summary>
     public string EffectiveBaseUrl
-        => UseTestnet
+        => SpotPrivateRestBaseUrl
+            ?? (UseTestnet
             ? "https://testnet.binance.vision"
-            : BaseUrl;
+            : BaseUrl);
 
     /// <summary>
     /// Effective Binance USD-M Futures base URL after applying environment routing.
     /// </summary>
     public string EffectiveFuturesBaseUrl
-        => UseTestnet
+        => UsdmPublicRestBaseUrl
+            ?? (UseTestnet
             ? "https://testnet.binancefuture.com"
-            : FuturesBaseUrl;
+            : FuturesBaseUrl);
 
     /// <summary>
     /// Binance Spot base URL. Used directly for Spot calls when
@@ -58,70 +62,71 @@ public sealed class BinanceExecutionOptions
     public long RecvWindow { get; set; } = 5000;
 
     /// <summary>
-    /// Spot public market-data REST base URL. Defaults to Binance's public-data
+    /// Spot public market-data REST base URL. Unset means Binance's public-data
     /// endpoint, which is reachable without trading permissions.
     /// </summary>
-    public string SpotPublicRestBaseUrl { get; set; } = "https://data-api.binance.vision";
+    public string? SpotPublicRestBaseUrl { get; set; }
 
     /// <summary>
     /// Spot private REST base URL. Separated from
     /// <see cref="SpotPublicRestBaseUrl"/> to reserve a future split where account
-    /// reads and order intents may move to a stricter endpoint. Defaults to the
+    /// reads and order intents may move to a stricter endpoint. Unset means the
     /// current signed Spot API host.
     /// </summary>
-    public string SpotPrivateRestBaseUrl { get; set; } = "https://api.binance.com";
+    public string? SpotPrivateRestBaseUrl { get; set; }
 
     /// <summary>
     /// Spot Market Stream WebSocket base URL used for market-data routes such as
-    /// book ticker and trades. Defaults to Binance's public market-data
+    /// book ticker and trades. Unset means Binance's public market-data
     /// host which does not require trading permissions.
     /// </summary>
-    public string SpotPublicWsBaseUrl { get; set; } = "wss://data-stream.binance.vision:443";
+    public string? SpotPublicWsBaseUrl { get; set; }
 
     /// <summary>
-    /// Spot private WebSocket base URL. Keep distinct from the public market-data host.
+    /// Spot private WebSocket base URL, without the /ws path. Keep distinct from the public
+    /// market-data host.
     /// </summary>
-    public string SpotPrivateWsBaseUrl { get; set; } = "wss://stream.binance.com:9443";
+    public string? SpotPrivateWsBaseUrl { get; set; }
 
     /// <summary>
     /// USD-M Futures public market-data REST base URL.
     /// </summary>
-    public string UsdmPublicRestBaseUrl { get; set; } = "https://fapi.binance.com";
+    public string? UsdmPublicRestBaseUrl { get; set; }
 
     /// <summary>
     /// USD-M Futures private REST base URL.
     /// </summary>
-    public string UsdmPrivateRestBaseUrl { get; set; } = "https://fapi.binance.com";
+    public string? UsdmPrivateRestBaseUrl { get; set; }
 
     /// <summary>
     /// USD-M Futures public market-data WebSocket base URL.
     /// </summary>
-    public string UsdmPublicWsBaseUrl { get; set; } = "wss://fstream.binance.com";
+    public string? UsdmPublicWsBaseUrl { get; set; }
 
     /// <summary>
     /// USD-M Futures private/trading WebSocket base URL.
     /// </summary>
-    public string UsdmPrivateWsBaseUrl { get; set; } = "wss://fstream.binance.com";
+    public string? UsdmPrivateWsBaseUrl { get; set; }
 
     /// <summary>
     /// COIN-M Futures public market-data REST base URL.
     /// </summary>
-    public string CoinmPublicRestBaseUrl { get; set; } = "https://dapi.binance.com";
+    public string? CoinmPublicRestBaseUrl { get; set; }
 
     /// <summary>
     /// COIN-M Futures private REST base URL.
     /// </summary>
-    public string CoinmPrivateRestBaseUrl { get; set; } = "https://dapi.binance.com";
+    public string? CoinmPrivateRestBaseUrl { get; set; }
 
     /// <summary>
     /// COIN-M Futures public market-data WebSocket base URL.
     /// </summary>
-    public string CoinmPublicWsBaseUrl { get; set; } = "wss://dstream.binance.com";
+    public string? CoinmPublicWsBaseUrl { get; set; }
 
     /// <summary>
     /// COIN-M Futures private/trading WebSocket base URL.
     /// </summary>
-    public string CoinmPrivateWsBaseUrl { get; set; } = "wss://dstream.binance.com";
+    public string? CoinmPrivateWsBaseUrl { get; set; }
 
     /// <summary>
     /// Per-request timeout for the dedicated <c>HttpClient</c> of this connector.

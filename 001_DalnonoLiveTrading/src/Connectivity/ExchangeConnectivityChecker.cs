@@ -196,21 +196,21 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
             Exchange: exchange,
             Environment: environment,
             MarketType: marketType,
-            ChannelKind: "rest",
+            Protocol: "rest",
             ChannelType: ConnectivityChannelType.publicRest,
             EndpointGroup: $"{endpointGroupPrefix}-public-rest",
             CredentialId: null,
-            Profile: profile);
+            ConnectivityProfile: profile);
 
         yield return new ConnectivityCheckKey(
             Exchange: exchange,
             Environment: environment,
             MarketType: marketType,
-            ChannelKind: "websocket",
+            Protocol: "websocket",
             ChannelType: ConnectivityChannelType.publicMarketWs,
             EndpointGroup: $"{endpointGroupPrefix}-market-ws",
             CredentialId: null,
-            Profile: profile);
+            ConnectivityProfile: profile);
 
         // The account WebSocket is checked only for non-offline bots that have a credential and
         // have the user data stream enabled.
@@ -221,11 +221,11 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
                 Exchange: exchange,
                 Environment: environment,
                 MarketType: marketType,
-                ChannelKind: "websocket",
+                Protocol: "websocket",
                 ChannelType: ConnectivityChannelType.privateUserWs,
                 EndpointGroup: $"{endpointGroupPrefix}-user-ws",
                 CredentialId: bot.CredentialId,
-                Profile: profile);
+                ConnectivityProfile: profile);
         }
 
         // Trading REST is checked for every non-offline bot with a credential, whether or not the
@@ -236,11 +236,11 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
                 Exchange: exchange,
                 Environment: environment,
                 MarketType: marketType,
-                ChannelKind: "rest",
+                Protocol: "rest",
                 ChannelType: ConnectivityChannelType.tradingRest,
                 EndpointGroup: $"{endpointGroupPrefix}-trading-rest",
                 CredentialId: bot.CredentialId,
-                Profile: profile);
+                ConnectivityProfile: profile);
         }
     }
 
@@ -1151,11 +1151,11 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
             return mt switch
             {
                 ExchangeMarketType.UsdmFutures =>
-                    BinanceWebSocketUrlBuilder.BuildUsdm(env, traffic, isPrivate: false, streamNames: new[] { stream }).ToString(),
+                    BinanceWebSocketUrlBuilder.BuildUsdm(env, traffic, combined: false, streams: new[] { stream }).ToString(),
                 ExchangeMarketType.CoinmFutures =>
-                    BinanceWebSocketUrlBuilder.BuildCoinm(env, isPrivate: false, streamNames: new[] { stream }).ToString(),
+                    BinanceWebSocketUrlBuilder.BuildCoinm(env, combined: false, streams: new[] { stream }).ToString(),
                 _ =>
-                    BinanceWebSocketUrlBuilder.BuildSpot(env, isPrivate: false, streamNames: new[] { stream }).ToString()
+                    BinanceWebSocketUrlBuilder.BuildSpot(env, combined: false, streams: new[] { stream }).ToString()
             };
         }
 

@@ -49,13 +49,14 @@ internal sealed class PaperLiveOrderExecutor : ILiveOrderExecutor
             ExecutionMode: ExecutionMode,
             Status: status,
             Fill: fill,
-            LocalOrderId: request.ClientOrderId,
+            ClientOrderId: request.ClientOrderId,
+            BrokerOrderId: request.ClientOrderId,
             Message: request.PaperRealismEnabled
                 ? "Executed by paper executor with order-book depth, fee and slippage settings."
                 : "Executed by paper executor",
             RequestedQuantity: request.Quantity,
             FilledQuantity: fillQuantity,
-            OriginalLocalOrderId: request.OriginalClientOrderId));
+            OriginalClientOrderId: request.OriginalClientOrderId));
     }
 
     public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default)
@@ -116,7 +117,7 @@ internal sealed class PaperLiveOrderExecutor : ILiveOrderExecutor
 
         return ValueTask.FromResult(new LiveExecutionReconciliation(
             ExecutionMode: ExecutionMode,
-            ObservedAt: DateTimeOffset.UtcNow,
+            ReconciledAt: DateTimeOffset.UtcNow,
             BaseAsset: baseAsset,
             QuoteAsset: quoteAsset,
             LocalCash: request.LocalCash,
@@ -124,7 +125,7 @@ internal sealed class PaperLiveOrderExecutor : ILiveOrderExecutor
             LocalPositionAveragePrice: request.LocalPositionAveragePrice,
             ExchangeCash: request.LocalCash,
             ExchangePositionQuantity: request.LocalPositionQuantity,
-            Summary: "Paper reconciliation mirrors the bot's in-memory cash and position state."));
+            Message: "Paper reconciliation mirrors the bot's in-memory cash and position state."));
     }
 
     /// <summary>
@@ -184,11 +185,12 @@ internal sealed class PaperLiveOrderExecutor : ILiveOrderExecutor
             ExecutionMode: "paper",
             Status: "rejected",
             Fill: fill,
-            LocalOrderId: request.ClientOrderId,
+            ClientOrderId: request.ClientOrderId,
+            BrokerOrderId: request.ClientOrderId,
             Message: message,
             RequestedQuantity: request.Quantity,
             FilledQuantity: 0m,
-            OriginalLocalOrderId: request.OriginalClientOrderId);
+            OriginalClientOrderId: request.OriginalClientOrderId);
     }
 
     /// <summary>

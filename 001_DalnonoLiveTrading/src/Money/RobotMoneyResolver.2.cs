@@ -116,9 +116,9 @@ public static class RobotMoneyResolver
                 mode: null,
                 fixedAmount: null,
                 percentage: null,
-                baseOrderSize: FallbackBaseOrderSize(definition)),
+                fallbackBaseOrderSize: FallbackBaseOrderSize(definition)),
             RobotMoneySource.ProductDefault,
-            fromFrozen: false);
+            FromFrozen: false);
     }
 
     /// <summary>
@@ -238,7 +238,7 @@ public static class RobotMoneyResolver
             RobotMoneyStatus.Valid,
             frozen,
             source,
-            fromFrozen: true);
+            FromFrozen: true);
     }
 
     private static RobotMoneySource ParseSource(string? sourceName)
@@ -306,7 +306,7 @@ public static class RobotMoneyResolver
             BaseOrderQuantity = mode == CapitalMode.BaseQuantity ? value : 0m,
         };
 
-        return new RobotMoneyResolution(RobotMoneyStatus.Valid, config, RobotMoneySource.RobotUnit, fromFrozen: false);
+        return new RobotMoneyResolution(RobotMoneyStatus.Valid, config, RobotMoneySource.RobotUnit, FromFrozen: false);
     }
 
     private static RobotMoneyResolution ResolveStrategyBaseline(Func<MoneyManagementConfig> parse)

@@ -13,13 +13,13 @@ public sealed record RobotMoneyResolution(
     MoneyManagementConfig? Config,
     RobotMoneySource Source,
     bool FromFrozen,
-    string? ErrorCode,
-    string? Error)
+    string? ErrorCode = null,
+    string? Error = null)
 {
     /// <summary>
-    /// Only inherited or configured setups can drive trading.
+    /// Only a valid setup can drive trading.
     /// </summary>
-    public bool IsExecutable => Status is RobotMoneyStatus.Inherited or RobotMoneyStatus.Configured;
+    public bool IsExecutable => Status is RobotMoneyStatus.Valid;
     public bool UsesMoneyManagementService => Source is RobotMoneySource.RobotExplicit or RobotMoneySource.StrategyInherited;
     /// <summary>
     /// Falls back to a generic code when the resolution carries none.

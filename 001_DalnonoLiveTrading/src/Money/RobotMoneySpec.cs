@@ -1,5 +1,3 @@
-using Dalnono.Domain.Entities;
-using Dalnono.Domain.Products;
 
 namespace Dalnono.LiveTrading.Money;
 

@@ -142,16 +142,16 @@ public sealed class LivePortfolioStrategyBot : ILiveStrategyRuntimeBot, IMarketH
         _portfolioPeakEquity = Math.Max(_portfolioPeakEquity, totalEquity);
 
         var portfolioCtx = new Domain.Risk.PortfolioRiskContext(
-            AsOf: update.CloseTime,
+            Timestamp: update.CloseTime,
             TotalEquity: totalEquity,
-            PeakEquity: _portfolioPeakEquity,
-            PortfolioDrawdownPercent: ComputePortfolioDrawdownPercent(totalEquity, _portfolioPeakEquity),
-            GrossExposure: _portfolioExecutor.ComputeGrossExposure(),
+            TotalPeakEquity: _portfolioPeakEquity,
+            CurrentDrawdownPercent: ComputePortfolioDrawdownPercent(totalEquity, _portfolioPeakEquity),
+            TotalPositionNotional: _portfolioExecutor.ComputeGrossExposure(),
             TotalReserved: _capitalReservation?.TotalReserved ?? 0m,
             TotalCash: _portfolioExecutor.Cash,
-            TotalFunding: _fundingCostTracker.TotalFundingCost,
+            TotalFundingCost: _fundingCostTracker.TotalFundingCost,
             OpenPositionCount: _portfolioExecutor.OpenPositionCount,
-            SubscriptionCount: _children.Count);
+            ChildCount: _children.Count);
         // The risk check runs before the gate is taken, so two candles arriving together can each
         // compute a decision from the same equity state; only handing the decision to the child
         // and the child's candle run are serialized.
@@ -373,7 +373,7 @@ public sealed class LivePortfolioStrategyBot : ILiveStrategyRuntimeBot, IMarketH
                 LastEvaluatedAt: item.LastEvaluatedAt,
                 LastTick: lastTick,
                 LastClose: lastClose,
-                LastTickAt: lastTickAt,
+                PriceUpdatedAt: lastTickAt,
                 FeedStatus: feedStatus);
         }).ToArray();
         var recentTrades = childSnapshots
@@ -423,9 +423,9 @@ public sealed class LivePortfolioStrategyBot : ILiveStrategyRuntimeBot, IMarketH
                 OpenedAt: null,
                 StopLossPrice: item.ActivePositionProtection?.StopLossPrice,
                 TakeProfitPrice: item.ActivePositionProtection?.TakeProfitPrice,
-                LastEvaluatedAt: item.LastEvaluatedAt,
-                ActiveTradeId: item.ActiveTradeId,
-                ActiveTradeEpoch: item.ActiveTradeId is null ? null : item.ActiveTradeEpoch))
+                UpdatedAt: item.LastEvaluatedAt,
+                TradeId: item.ActiveTradeId,
+                PositionEpoch: item.ActiveTradeId is null ? null : item.ActiveTradeEpoch))
             .ToArray();
 
         return firstSnapshot with

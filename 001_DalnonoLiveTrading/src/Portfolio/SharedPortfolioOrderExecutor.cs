@@ -233,8 +233,9 @@ internal sealed class SharedPortfolioOrderExecutor : ILiveOrderExecutor, IPortfo
                 Fee = 0m,
                 Timestamp = request.RequestedAt
             },
-            LocalOrderId: request.ClientOrderId,
-            ExternalOrderId: null,
-            ErrorMessage: message,
-            RequestedQuantity: request.Quantity);
+            ClientOrderId: request.ClientOrderId,
+            BrokerOrderId: string.Empty,
+            Message: message,
+            RequestedQuantity: request.Quantity,
+            FilledQuantity: 0m);
 }

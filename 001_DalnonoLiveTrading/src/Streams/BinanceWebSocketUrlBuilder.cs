@@ -15,6 +15,18 @@ public static class BinanceWebSocketUrlBuilder
         ExchangeMarketType marketType,
         BinanceWebSocketTraffic traffic,
         bool combined,
+        params string[] streams) =>
+        Build(null, environment, marketType, traffic, combined, streams);
+
+    /// <summary>
+    /// As above, on the hosts set in LiveTrading:Execution:Binance where they are set.
+    /// </summary>
+    public static Uri Build(
+        BinanceExecutionOptions? options,
+        ExchangeEnvironment environment,
+        ExchangeMarketType marketType,
+        BinanceWebSocketTraffic traffic,
+        bool combined,
         params string[] streams)
     {
         if (traffic == BinanceWebSocketTraffic.Private)
@@ -29,7 +41,7 @@ public static class BinanceWebSocketUrlBuilder
         if (streams is null || streams.Length == 0)
             throw new ArgumentException("At least one stream name must be provided.", nameof(streams));
 
-        var baseUrl = ResolveBaseUrl(environment, marketType, traffic);
+        var baseUrl = ResolveBaseUrl(options, environment, marketType, traffic);
         var path = BuildPath(marketType, traffic, combined, streams);
         // Plain concatenation: stream names are not escaped, so callers must pass names that are
         // already valid in a URL.
@@ -49,20 +61,20 @@ public static class BinanceWebSocketUrlBuilder
     public static Uri BuildCoinm(ExchangeEnvironment environment, bool combined, params string[] streams) =>
         Build(environment, ExchangeMarketType.CoinmFutures, BinanceWebSocketTraffic.Public, combined, streams);
 
-    private static string ResolveBaseUrl(ExchangeEnvironment environment, ExchangeMarketType marketType, BinanceWebSocketTraffic traffic) =>
+    private static string ResolveBaseUrl(BinanceExecutionOptions? options, ExchangeEnvironment environment, ExchangeMarketType marketType, BinanceWebSocketTraffic traffic) =>
         marketType switch
         {
-            ExchangeMarketType.Spot => BinanceEndpointResolver.ResolveSpotPublicWebSocketBaseUrl(environment),
+            ExchangeMarketType.Spot => BinanceEndpointResolver.ResolveSpotPublicWebSocketBaseUrl(environment, options),
             ExchangeMarketType.UsdmFutures => traffic switch
             {
-                BinanceWebSocketTraffic.Public => BinanceEndpointResolver.ResolveUsdmPublicWebSocketBaseUrl(environment),
-                BinanceWebSocketTraffic.Market => BinanceEndpointResolver.ResolveUsdmPublicWebSocketBaseUrl(environment),
+                BinanceWebSocketTraffic.Public => BinanceEndpointResolver.ResolveUsdmPublicWebSocketBaseUrl(environment, options),
+                BinanceWebSocketTraffic.Market => BinanceEndpointResolver.ResolveUsdmPublicWebSocketBaseUrl(environment, options),
                 BinanceWebSocketTraffic.Private => throw new InvalidOperationException(
                     "UM Private WebSocket streams (listenKey, user data) must not be routed through the public market-data URL builder. " +
                     "Use the dedicated user-data stream client instead."),
                 _ => throw new NotSupportedException($"Unsupported Binance UM WebSocket traffic '{traffic}'.")
             },
-            ExchangeMarketType.CoinmFutures => BinanceEndpointResolver.ResolveCoinmPublicWebSocketBaseUrl(environment),
+            ExchangeMarketType.CoinmFutures => BinanceEndpointResolver.ResolveCoinmPublicWebSocketBaseUrl(environment, options),
             _ => throw new NotSupportedException($"Unsupported Binance WebSocket market type '{marketType}'.")
         };
 

@@ -340,7 +340,7 @@ public sealed class CloudAuthorizationService : ICloudAuthorizationService
         bool isInGraceWindow,
         string message)
     {
-        // Every snapshot built here is authenticated. MaxDevices comes from the membership, not
+        // Every snapshot built here is authenticated. MaxDeviceCount comes from the membership, not
         // from the binding check.
         return new CloudAuthorizationSnapshot(
             IsAuthenticated: true,
@@ -356,7 +356,7 @@ public sealed class CloudAuthorizationService : ICloudAuthorizationService
             DeviceFingerprint: record.DeviceFingerprint,
             DeviceBindingStatus: record.DeviceBindingStatus,
             BoundDeviceCount: record.BoundDeviceCount,
-            MaxDevices: record.Membership.MaxDevices,
+            MaxDeviceCount: record.Membership.MaxDevices,
             DeviceBindingCheckedAtUtc: record.DeviceBindingCheckedAtUtc);
     }
 

@@ -204,8 +204,8 @@ public sealed class BacktestsController : ControllerBase
             req.StrategyConfig is null ? null : new Dictionary<string, object?>(req.StrategyConfig, StringComparer.OrdinalIgnoreCase),
             req.RiskProfile,
             req.PositionProtection,
-            buildTradingBrain: null,
-            market: new MarketContextAst { MarketType = marketType, Symbol = symbol, Timeframe = req.Timeframe });
+            name: null,
+            marketContext: new MarketContextAst { MarketType = marketType, Symbol = symbol, Timeframe = req.Timeframe });
 
         var strategyDefinition = req.StrategyDefinition ?? StrategyPipelineAdapter.FromAst(strategyAst, req.TradeFilter);
         // Unsupported risk rule types are rejected before merging, with their own error code.
@@ -404,8 +404,8 @@ public sealed class BacktestsController : ControllerBase
             req.StrategyConfig?.ToDictionary(item => item.Key, item => item.Value, StringComparer.OrdinalIgnoreCase),
             req.RiskProfile,
             req.PositionProtection,
-            buildTradingBrain: null,
-            market: new MarketContextAst { MarketType = marketType, Symbol = symbol, Timeframe = req.Timeframe });
+            name: null,
+            marketContext: new MarketContextAst { MarketType = marketType, Symbol = symbol, Timeframe = req.Timeframe });
 
         var strategyDefinition = req.StrategyDefinition ?? StrategyPipelineAdapter.FromAst(strategyAst, req.TradeFilter);
         var riskRuleValidationResult = ValidateRiskRulesForBacktest(req.StrategyOverrides?.RiskRules);
@@ -556,7 +556,7 @@ public sealed class BacktestsController : ControllerBase
         var executionMode = BacktestExecutionModeResolver.Resolve(symbols);
         var riskRuleCapabilities = StrategyPreflightChecker.ReportRiskRuleCapabilities(
             resolved.StrategyPipeline.Risk.Rules,
-            executionMode == BacktestExecutionMode.MultiSymbol
+            executionMode == BacktestExecutionMode.Portfolio
                 ? BacktestRiskRuleCapabilityScope.Portfolio
                 : BacktestRiskRuleCapabilityScope.Symbol);
 
@@ -870,12 +870,11 @@ public sealed class BacktestsController : ControllerBase
         // failed preflight.
         var report = new PreflightReport(new[]
         {
-            new PreflightIssue(
+            new Dalnono.Domain.Validation.PreflightIssue(
                 PreflightSeverity.Error,
                 code,
                 message,
-                Suggestion: "Update the money management configuration and try again.",
-                Field: field)
+                Suggestion: "Update the money management configuration and try again.")
         });
 
         return BadRequest(new

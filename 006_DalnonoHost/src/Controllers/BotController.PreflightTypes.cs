@@ -1,21 +1,9 @@
 using Dalnono.Backtest;
-using Dalnono.Host.Backtest;
-using Dalnono.Host.Engine;
 using Dalnono.Domain.Market;
 using Dalnono.Domain.Trading;
-using Dalnono.Infrastructure.Cache;
-using Dalnono.Infrastructure.Configuration;
 using Dalnono.LiveTrading.Abstractions;
 using LiveStrategyBotDefinition = Dalnono.LiveTrading.Abstractions.LiveStrategyBotDefinition;
 using Dalnono.LiveTrading.Money;
-using Dalnono.LiveTrading.Pnl;
-using Dalnono.LiveTrading.Protection;
-using Dalnono.LiveTrading.Runtime.Bootstrap;
-using Dalnono.LiveTrading.Runtime.Risk;
-using Dalnono.LiveTrading.Runtime.Sizing;
-using Dalnono.LiveTrading.StepExecution;
-using Dalnono.LiveTrading.Strategies.Generic;
-using Dalnono.Infrastructure.Trading;
 using Microsoft.AspNetCore.Mvc;
 using System.Text.Json;
 
@@ -102,11 +90,11 @@ public sealed record RobotMoneyResolutionPreview(
     }
 
     /// <summary>
-    /// True when the capital mode is anything other than FreezeAtStart, or the sizing unit read
-    /// from the capital config is not FixedCash. Only a frozen-at-start, fixed-cash bot counts as
+    /// True when the capital mode is anything other than the default FixedValue, or the sizing unit
+    /// read from the capital config is not a fixed quote amount. Only a default, fixed-cash bot counts as
     /// having no robot-level unit config.
     /// </summary>
     private static bool HasRobotUnitConfig(LiveStrategyBotDefinition definition)
-        => definition.CapitalMode != CapitalMode.FreezeAtStart
-            || OrderSizingUnit.FromCapitalConfig(definition.CapitalConfig) != OrderSizingUnit.FixedCash;
+        => definition.CapitalMode != CapitalMode.FixedValue
+            || OrderSizingUnit.FromCapitalConfig(definition.CapitalConfig) != CapitalMode.FixedAmount;
 }

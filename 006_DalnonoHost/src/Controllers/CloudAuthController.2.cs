@@ -1,6 +1,4 @@
 using System.Security.Claims;
-using Dalnono.Capabilities.Abstractions.Services;
-using Dalnono.Host.Security;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 

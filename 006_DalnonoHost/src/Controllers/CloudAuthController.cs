@@ -52,7 +52,7 @@ public sealed class CloudAuthController : ControllerBase
                 request.Email.Trim(),
                 request.Password,
                 request.TrustDevice,
-                request.DeviceFingerprint), cancellationToken);
+                DeviceFingerprint: request.DeviceFingerprint), cancellationToken);
 
             var response = await BuildStatusResponseAsync(snapshot, cancellationToken);
             return Ok(response);

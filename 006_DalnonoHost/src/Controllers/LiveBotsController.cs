@@ -378,7 +378,7 @@ public sealed class LiveBotsController : ControllerBase
 
         // CreatedAt is kept from the stored record. The route id is passed in and checked against
         // the resulting BotId below.
-        var definition = request.ToRecord(existing.CreatedAt, DateTimeOffset.UtcNow, routeBotId: botId);
+        var definition = request.ToRecord(existing.CreatedAt, DateTimeOffset.UtcNow, fallbackBotId: botId);
         var credential = await UpsertCredentialIfNeededAsync(existing, request, definition.BotId, cancellationToken);
         definition = definition with
         {
@@ -573,7 +573,7 @@ public sealed class LiveBotsController : ControllerBase
             forceRefresh: true,
             cancellationToken);
         // Only Failed results count. Other statuses never block a single launch.
-        var failed = preflight.Where(r => r.Status == ConnectivityCheckStatus.Failed).ToList();
+        var failed = preflight.Where(r => r.Status == ConnectivityCheckStatus.failed).ToList();
         if (failed.Count > 0)
         {
             var result = failed[0];
@@ -824,10 +824,10 @@ public sealed class LiveBotsController : ControllerBase
                     var first = blocking[0];
                     results.Add(new BatchBotLaunchItemResult(
                         def.BotId,
-                        IsSuccess: false,
-                        ErrorCode: MapFailedStageToErrorCode(first.FailedStage),
+                        Launched: false,
+                        Code: MapFailedStageToErrorCode(first.FailedStage),
                         Message: first.LocalizedMessageZh ?? first.Message,
-                        ExchangeConnectivityFailures: botFails));
+                        ConnectivityFailures: botFails));
                     preflightFailed++;
                     continue;
                 }
@@ -842,10 +842,10 @@ public sealed class LiveBotsController : ControllerBase
                     // per-item result carries the precise typed reason.
                     results.Add(new BatchBotLaunchItemResult(
                         def.BotId,
-                        IsSuccess: false,
-                        ErrorCode: moneyResolution.RequireErrorCode(),
+                        Launched: false,
+                        Code: moneyResolution.RequireErrorCode(),
                         Message: moneyResolution.Error ?? moneyResolution.RequireErrorCode(),
-                        ExchangeConnectivityFailures: null));
+                        ConnectivityFailures: null));
                     failed++;
                     continue;
                 }
@@ -882,10 +882,10 @@ public sealed class LiveBotsController : ControllerBase
             {
                 results.Add(new BatchBotLaunchItemResult(
                     def.BotId,
-                    IsSuccess: false,
-                    ErrorCode: "strategy_execution_incompatible",
+                    Launched: false,
+                    Code: "strategy_execution_incompatible",
                     Message: exception.Message,
-                    ExchangeConnectivityFailures: null));
+                    ConnectivityFailures: null));
                 failed++;
             }
             catch (Exception exception)
@@ -985,14 +985,13 @@ public sealed class LiveBotsController : ControllerBase
     }
 
     /// <summary>
-    /// Live channel failures always block. Paper and backtest channel failures block
-    /// only a real-money launch; paper bots may still start on them.
+    /// Public market channel failures always block, since every bot needs candles. Private
+    /// (account and trading) channel failures block only a real-money launch.
     /// </summary>
     private static bool ShouldBlockLaunch(ConnectivityChannelType channelType, bool isReal) => channelType switch
     {
-        ConnectivityChannelType.Live => true,
-        ConnectivityChannelType.Paper => isReal,
-        ConnectivityChannelType.Backtest => isReal,
+        ConnectivityChannelType.publicRest or ConnectivityChannelType.publicMarketWs => true,
+        ConnectivityChannelType.privateUserWs or ConnectivityChannelType.tradingRest => isReal,
         _ => true
     };
 
@@ -1003,15 +1002,15 @@ public sealed class LiveBotsController : ControllerBase
     /// </summary>
     private static string MapFailedStageToErrorCode(ConnectivityFailedStage? stage) => stage switch
     {
-        ConnectivityFailedStage.Dns => "exchange_dns_failed",
-        ConnectivityFailedStage.Network => "exchange_network_timeout",
-        ConnectivityFailedStage.Tls => "exchange_tls_failed",
-        ConnectivityFailedStage.PublicRest => "exchange_public_rest_unreachable",
-        ConnectivityFailedStage.WsHandshake => "exchange_ws_handshake_failed",
-        ConnectivityFailedStage.WsSubscribe => "exchange_ws_subscribe_failed",
-        ConnectivityFailedStage.PrivateWsAuth => "exchange_private_ws_auth_failed",
-        ConnectivityFailedStage.ReceiveFirstMessageTimeout => "exchange_receive_first_message_timeout",
-        ConnectivityFailedStage.Timeout => "exchange_network_timeout",
+        ConnectivityFailedStage.dns => "exchange_dns_failed",
+        ConnectivityFailedStage.tcp => "exchange_network_timeout",
+        ConnectivityFailedStage.tls => "exchange_tls_failed",
+        ConnectivityFailedStage.http => "exchange_public_rest_unreachable",
+        ConnectivityFailedStage.wsHandshake => "exchange_ws_handshake_failed",
+        ConnectivityFailedStage.wsSubscribe => "exchange_ws_subscribe_failed",
+        ConnectivityFailedStage.auth => "exchange_private_ws_auth_failed",
+        ConnectivityFailedStage.receiveFirstMessage => "exchange_receive_first_message_timeout",
+        ConnectivityFailedStage.timeout => "exchange_network_timeout",
         _ => "exchange_connectivity_failed"
     };
 
@@ -2142,65 +2141,65 @@ public sealed class LiveBotsController : ControllerBase
             CredentialLabel: credential?.Label,
             CredentialMaskedApiKey: credential?.MaskedApiKey,
             CredentialEnvironment: credential?.Environment,
-            HasCredential: credential?.CanRead ?? false,
-            HasTradePermission: credential is null ? null : ResolveTradePermission(credential, definition.MarketType),
-            HasAccountPermission: credential is not null && (credential.Capabilities is not null
+            CredentialCanRead: credential?.CanRead ?? false,
+            CredentialCanTrade: credential is null ? null : ResolveTradePermission(credential, definition.MarketType),
+            CredentialAccountReachable: credential is not null && (credential.Capabilities is not null
                 ? AccountReachable(credential, definition.MarketType)
                 : !string.IsNullOrEmpty(credential.Environment)),
             CredentialLastValidationError: credential?.LastValidationError,
-            RealTradingEnabled: safety.AllowRealTrading,
-            DerivativeTradingEnabled: safety.AllowDerivativeTrading,
-            RequireExplicitConfirmation: safety.RequireExplicitConfirmation,
+            SafetyAllowRealTrading: safety.AllowRealTrading,
+            SafetyAllowDerivativeTrading: safety.AllowDerivativeTrading,
+            SafetyRequireExplicitConfirmation: safety.RequireExplicitConfirmation,
             ExpectedConfirmationText: _safetySettingsStore.ResolveExpectedConfirmationText(languageCode),
-            SafetyConfirmationText: safety.ConfirmationText,
-            StopLossEnabled: protection?.EnableStopLoss ?? false,
+            ConfirmationText: safety.ConfirmationText,
+            HasStopLoss: protection?.EnableStopLoss ?? false,
             StopLossPercent: protection?.StopLossPercent,
-            AtrStopLossEnabled: protection?.EnableAtrStopLoss ?? false,
+            HasAtrStopLoss: protection?.EnableAtrStopLoss ?? false,
             AtrStopLossPeriod: protection?.AtrStopLossPeriod,
             AtrStopLossMultiplier: protection?.AtrStopLossMultiplier,
-            StructureStopLossEnabled: protection?.EnableStructureStopLoss ?? false,
-            TakeProfitEnabled: protection?.EnableTakeProfit ?? false,
+            HasStructureStopLoss: protection?.EnableStructureStopLoss ?? false,
+            HasTakeProfit: protection?.EnableTakeProfit ?? false,
             TakeProfitPercent: protection?.TakeProfitPercent,
-            TrailingTakeProfitEnabled: protection?.EnableTrailingTakeProfit ?? false,
+            HasTrailingTakeProfit: protection?.EnableTrailingTakeProfit ?? false,
             TrailingTakeProfitPercent: protection?.TrailingTakeProfitPercent,
-            TimeStopEnabled: protection?.EnableTimeStop ?? false,
+            HasTimeStop: protection?.EnableTimeStop ?? false,
             TimeStopMinutes: protection?.TimeStopMinutes,
             MaxPositionRatio: money.MaxPositionRatio > 0m ? money.MaxPositionRatio : null,
             MaxSequenceNotional: money.MaxSequenceNotional > 0m ? money.MaxSequenceNotional : null,
             BaseOrderPercent: money.BaseOrderPercent,
             BaseOrderSize: money.BaseOrderSize,
-            EnableRiskKillSwitch: ResolveRiskKillSwitch(capital),
-            MartingaleMode: money.Mode.ToString(),
+            HasRiskKillSwitch: ResolveRiskKillSwitch(capital),
+            MoneyManagementMode: money.Mode.ToString(),
             BaseSizingMode: money.BaseSizingMode.ToString(),
-            AddSizeMultiplier: money.Multiplier,
-            MaxAdds: money.Mode != PositionSizingMode.Fixed ? money.MaxSteps : null,
+            Multiplier: money.Multiplier,
+            MaxSteps: money.Mode != PositionSizingMode.Fixed ? money.MaxSteps : null,
             ContinueAtMaxStep: money.Mode != PositionSizingMode.Fixed ? money.ContinueAtMaxStep : null,
-            MaxSequenceMarginRatio: money.MaxTotalPositionRatio > 0m ? money.MaxTotalPositionRatio : null,
+            MaxTotalPositionRatio: money.MaxTotalPositionRatio > 0m ? money.MaxTotalPositionRatio : null,
             AfterMaxStepAction: money.Mode == PositionSizingMode.Fixed ? null : money.AfterMaxStepAction.ToString(),
             AfterMaxStepCooldownMinutes: money.Mode == PositionSizingMode.Fixed
                 ? null
                 : money.AfterMaxStepAction == AfterMaxStepAction.Cooldown ? money.AfterMaxStepCooldownMinutes : null,
-            OrderSizingMode: definition.CapitalModeName,
+            CapitalMode: definition.CapitalModeName,
             OrderSizingValue: definition.OrderSizingValue,
             NeedsQuantityUnitMigration: definition.NeedsQuantityUnitMigration,
-            ExpectedOrderNotionalUsdt: OrderSizingUnit.EstimateExpectedNotional(
+            ExpectedNotionalUsdt: OrderSizingUnit.EstimateExpectedNotional(
                 definition.ResolveCapitalMode(),
                 definition.OrderSizingValue ?? 0m,
                 definition.InitialCash,
                 0m,
                 null),
-            MaxPositionNotionalUsdt: OrderSizingUnit.ComputeNotionalCeiling(
+            PositionNotionalCeilingUsdt: OrderSizingUnit.ComputeNotionalCeiling(
                 definition.InitialCash,
                 0m,
-                contractLeverage: ResolveContractLeverage(capital),
+                umLeverage: ResolveContractLeverage(capital),
                 isDerivative: IsDerivativeMarketType(definition.MarketType)),
             ContractLeverage: ResolveContractLeverage(capital),
-            ReduceOnly: ResolveReduceOnly(capital),
-            IsDerivative: IsDerivativeMarketType(definition.MarketType),
-            RunningBotCount: runtimeSnapshots.Count,
-            MaxBotCount: quotaResult?.MaxBotCount ?? 0,
-            ExchangeCount: distinctExchanges,
-            MaxExchanges: quotaResult?.MaxExchanges ?? 0,
+            IsReduceOnly: ResolveReduceOnly(capital),
+            IsDerivativeMarket: IsDerivativeMarketType(definition.MarketType),
+            CurrentRunningBots: runtimeSnapshots.Count,
+            MaxRunningBots: quotaResult?.MaxBotCount ?? 0,
+            CurrentRunningExchanges: distinctExchanges,
+            MaxRunningExchanges: quotaResult?.MaxExchanges ?? 0,
             PlanTier: quotaResult?.PlanTier,
             PlanName: quotaResult?.PlanName,
             IsMember: quotaResult?.IsMember ?? false,
@@ -2821,9 +2820,9 @@ public sealed class LiveBotsController : ControllerBase
         }
 
         var entryLongCondition = pipeline.Signal.Rules
-            .FirstOrDefault(r => r.Actions.OfType<TradeActionAst>().Any(a => a.ActionType == TradeActionType.EnterLong))?.Condition;
+            .FirstOrDefault(r => r.Actions.OfType<TradeActionAst>().Any(a => a.ActionType == TradeActionType.Open && a.Side == PositionSide.Long))?.Condition;
         var entryShortCondition = pipeline.Signal.Rules
-            .FirstOrDefault(r => r.Actions.OfType<TradeActionAst>().Any(a => a.ActionType == TradeActionType.EnterShort))?.Condition;
+            .FirstOrDefault(r => r.Actions.OfType<TradeActionAst>().Any(a => a.ActionType == TradeActionType.Open && a.Side == PositionSide.Short))?.Condition;
         var filterCondition = pipeline.Filter.Condition;
 
         return StrategyParameterValidator.ValidateAll(

@@ -263,8 +263,9 @@ public sealed class LiveStrategyBotsController : ControllerBase
         // Binance requests are held to 10..500 bars.
         var safeLimit = Math.Clamp(limit, 10, 500);
         var client = _httpClientFactory.CreateClient();
-        // The public mainnet REST host is always used, whatever environment the bot trades in.
-        var baseUrl = BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(ExchangeEnvironment.Mainnet);
+        // The public live REST host (or its configured override) is always used, whatever
+        // environment the bot trades in.
+        var baseUrl = BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(ExchangeEnvironment.Live, _executionOptions.CurrentValue.Binance);
         var url = $"{baseUrl}/api/v3/klines?symbol={Uri.EscapeDataString(subscription.Symbol)}&interval={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}";
         if (beforeOpenTime.HasValue)
         {
@@ -321,7 +322,7 @@ public sealed class LiveStrategyBotsController : ControllerBase
         var safeLimit = Math.Clamp(limit, 10, 300);
         var client = _httpClientFactory.CreateClient();
         var instId = NormalizeOkxInstrumentId(subscription.Symbol, subscription.MarketType);
-        var url = $"https://www.okx.com/api/v5/market/candles?instId={Uri.EscapeDataString(instId)}&bar={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}";
+        var url = $"{_executionOptions.CurrentValue.Okx.BaseUrl.TrimEnd('/')}/api/v5/market/candles?instId={Uri.EscapeDataString(instId)}&bar={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}";
         if (beforeOpenTime.HasValue)
         {
             // The beforeOpenTime value is passed as the OKX "after" cursor in Unix milliseconds.

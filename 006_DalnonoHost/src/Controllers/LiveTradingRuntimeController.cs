@@ -164,6 +164,12 @@ public sealed record RegisterLiveStrategyBotRequest(
             subscription,
             StrategyTemplateId.Trim(),
             StrategyConfig: StrategyConfig,
+            // The legacy register path carries no AST, so it is built from the template as the
+            // saved-bot path does; paper bots need no credential.
+            StrategyAst: Dalnono.Domain.StrategyAst.LegacyStrategyToAstAdapter.Convert(StrategyTemplateId.Trim(), StrategyConfig, RiskProfile, PositionProtection,
+                marketContext: new Dalnono.Domain.StrategyAst.MarketContextAst { MarketType = MarketType.Trim(), Symbol = normalizedSymbols[0], Timeframe = Timeframe.Trim() }),
+            CredentialId: null,
+            CredentialLabel: null,
             RiskConfig: RiskConfig,
             RiskProfile: RiskProfile?.Normalize(),
             PositionProtection: PositionProtection?.Normalize(),

@@ -2,7 +2,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Dalnono.Host.LiveTrading;
+using Dalnono.LiveTrading.Configuration;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 
 namespace Dalnono.Host.Controllers;
 
@@ -11,10 +13,12 @@ namespace Dalnono.Host.Controllers;
 public sealed class OkxFlattenController : ControllerBase
 {
     private readonly ProtectedExchangeCredentialStore _credentialStore;
+    private readonly IOptions<LiveTradingExecutionOptions> _executionOptions;
 
-    public OkxFlattenController(ProtectedExchangeCredentialStore credentialStore)
+    public OkxFlattenController(ProtectedExchangeCredentialStore credentialStore, IOptions<LiveTradingExecutionOptions> executionOptions)
     {
         _credentialStore = credentialStore;
+        _executionOptions = executionOptions;
     }
 
     [HttpGet("positions")]
@@ -98,8 +102,8 @@ public sealed class OkxFlattenController : ControllerBase
         return true;
     }
 
-    private static HttpClient CreateOkxClient()
-        => new HttpClient { BaseAddress = new Uri("https://www.okx.com") };
+    private HttpClient CreateOkxClient()
+        => new HttpClient { BaseAddress = new Uri(_executionOptions.Value.Okx.BaseUrl) };
 
     private static string OkxSign(string timestamp, string method, string path, string body, string secret)
     {
@@ -148,7 +152,7 @@ public sealed class OkxFlattenController : ControllerBase
 
         try
         {
-            var result = await BinanceFlattenService.ExecuteAsync(apiKey, apiSecret, env, marketType);
+            var result = await BinanceFlattenService.ExecuteAsync(apiKey, apiSecret, env, marketType, _executionOptions.Value.Binance);
             return Ok(result);
         }
         catch (Exception ex)
@@ -161,7 +165,7 @@ public sealed class OkxFlattenController : ControllerBase
     {
         apiKey = apiSecret = "";
         environment = Dalnono.LiveTrading.Abstractions.ExchangeEnvironment.Demo;
-        marketType = Dalnono.LiveTrading.Abstractions.ExchangeMarketType.Futures;
+        marketType = Dalnono.LiveTrading.Abstractions.ExchangeMarketType.UsdmFutures;
 
         var summary = _credentialStore.GetAllSummaries().FirstOrDefault(x => string.Equals(x.Exchange, "binance", StringComparison.OrdinalIgnoreCase));
         if (summary is null) return false;

@@ -32,10 +32,10 @@ public sealed class StrategyValidationController : ControllerBase
         // and negative fee or slippage is raised to zero (for example -0.1 becomes 0).
         var script = exporter.Export(definition, new PineScriptExportOptions(
             StrategyName: string.IsNullOrWhiteSpace(request.StrategyName) ? "Dalnono TradingView Validation" : request.StrategyName,
-            InitialCash: request.InitialCash <= 0 ? 10_000m : request.InitialCash,
+            InitialCapital: request.InitialCash <= 0 ? 10_000m : request.InitialCash,
             FixedQuantity: request.FixedQuantity <= 0 ? 1m : request.FixedQuantity,
-            FeeRatePercent: Math.Max(0m, request.FeeRate),
-            SlippagePercent: Math.Max(0m, request.Slippage)));
+            FeeRate: Math.Max(0m, request.FeeRate),
+            Slippage: Math.Max(0m, request.Slippage)));
         return Ok(new PineScriptExportResponse(script));
     }
 

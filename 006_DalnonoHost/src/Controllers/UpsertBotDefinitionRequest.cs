@@ -1,13 +1,10 @@
 using System.Text.Json;
-using Dalnono.Application.Backtests;
 using Dalnono.Host.LiveTrading;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.StrategyAst;
 using Dalnono.Domain.Trading;
 using Dalnono.Domain.Trading.Filters;
-using Dalnono.Domain.Trading.Iterables;
-using Dalnono.Infrastructure.LiveTrading;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 
@@ -67,7 +64,7 @@ public sealed record UpsertBotDefinitionRequest(
 
         return MoneyManagementConfig.FromCapitalConfig(
             normalizedCapitalConfig,
-            initialCapital: Math.Max(1, Math.Round(resolvedInitialCash * 0.1m, 2)));
+            fallbackBaseOrderSize: Math.Max(1, Math.Round(resolvedInitialCash * 0.1m, 2)));
     }
 
     /// <summary>

@@ -17,7 +17,8 @@ public static class BinanceFlattenService
     /// </summary>
     public static async Task<object> ExecuteAsync(
         string apiKey, string apiSecret,
-        ExchangeEnvironment environment, ExchangeMarketType marketType)
+        ExchangeEnvironment environment, ExchangeMarketType marketType,
+        BinanceExecutionOptions? options = null)
     {
         if (marketType != ExchangeMarketType.Spot)
         {
@@ -25,7 +26,7 @@ public static class BinanceFlattenService
                 $"Binance flatten currently only supports Spot. Credential market type: {marketType}.");
         }
 
-        var baseUrl = BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment);
+        var baseUrl = BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment, options);
         var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
 
         try

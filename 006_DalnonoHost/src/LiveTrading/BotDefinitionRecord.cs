@@ -75,7 +75,7 @@ public sealed record BotDefinitionRecord(
             symbol,
             Timeframe)).ToArray();
         var resolvedCapitalMode = ResolveCapitalMode();
-        // A null EvaluatorMode is passed on as Control.
+        // A null EvaluatorMode is passed on as the legacy runtime evaluator, the definition's default.
         return new LiveStrategyBotDefinition(
             BotId,
             new LiveCandleSubscription(Exchange, MarketType, primarySymbol, Timeframe),
@@ -99,12 +99,11 @@ public sealed record BotDefinitionRecord(
             StrategyDefinition,
             RuntimeConfig,
             subscriptions,
-            enableLiveOrderLifecycleMonitoring: true,
-            dailyDrawdownTimeZone: null,
-            evaluatorMode: EvaluatorMode ?? Domain.StrategyAst.StrategyEvaluatorMode.Control,
-            enableAstShadowMode: EnableAstShadowMode,
-            effectiveMoneyManagement: EffectiveMoneyManagement,
-            moneyManagementSource: MoneyManagementSource);
+            TradingTimeZone: null,
+            EvaluatorMode: EvaluatorMode ?? Domain.StrategyAst.StrategyEvaluatorMode.LegacyStrategyRuntime,
+            EnableAstShadowMode: EnableAstShadowMode,
+            EffectiveMoneyManagement: EffectiveMoneyManagement,
+            MoneyManagementSource: MoneyManagementSource);
     }
 
     public CapitalMode ResolveCapitalMode()

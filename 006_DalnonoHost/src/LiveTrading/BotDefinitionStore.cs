@@ -21,9 +21,7 @@ public sealed class BotDefinitionStore
     {
         _logger = logger;
 
-        var baseDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Dalnono");
+        var baseDirectory = new Dalnono.Infrastructure.RuntimePaths.DalnonoRuntimePaths().AppDataRoot;
         _filePath = Path.Combine(baseDirectory, "bot_definitions.json");
 
         LoadFromDisk();
@@ -190,6 +188,6 @@ public sealed class BotDefinitionStore
             .ToList();
 
         await AtomicFileWriter.WriteJsonAsync(_filePath, items, JsonOptions,
-            createBackupIfExists: true, cancellationToken);
+            createBackup: true, cancellationToken);
     }
 }

@@ -46,9 +46,9 @@ public sealed class ExchangeCredentialValidationService
             _ => new ExchangeCredentialValidationOutcome(
                 false,
                 $"Unsupported exchange '{exchange}'.",
-                CapabilityStatus: null,
-                ValidationReasonCode: "unknown",
-                ValidationStage: "unknown")
+                DiscoveredCapabilities: null,
+                ReasonCode: "unknown",
+                Stage: "unknown")
         };
     }
 
@@ -73,7 +73,7 @@ public sealed class ExchangeCredentialValidationService
         try
         {
             var spotEndpoint = new BinanceValidationEndpoint(
-                BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment),
+                BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment, options),
                 "/api/v3/account",
                 "/api/v3/time",
                 $"Binance {BinanceEndpointResolver.FormatEnvironment(environment)} Spot");
@@ -94,12 +94,12 @@ public sealed class ExchangeCredentialValidationService
         }
 
         // Probe USD-M Futures everywhere except the Spot Testnet, which has no futures endpoint.
-        if (environment != ExchangeEnvironment.LiveTestnet)
+        if (environment != ExchangeEnvironment.Testnet)
         {
             try
             {
                 var umEndpoint = new BinanceValidationEndpoint(
-                    BinanceEndpointResolver.ResolveFuturesRestBaseUrl(environment, ExchangeMarketType.UsdmFutures),
+                    BinanceEndpointResolver.ResolveFuturesRestBaseUrl(environment, ExchangeMarketType.UsdmFutures, options),
                     "/fapi/v2/account",
                     "/fapi/v1/time",
                     $"Binance {BinanceEndpointResolver.FormatEnvironment(environment)} USD-M Futures");
@@ -137,11 +137,11 @@ public sealed class ExchangeCredentialValidationService
         BinanceApiRestrictions? apiRestrictions = null;
         // Restrictions are not queried on Testnet; trade permission there comes only from the
         // account endpoint's canTrade.
-        if (environment != ExchangeEnvironment.LiveTestnet)
+        if (environment != ExchangeEnvironment.Testnet)
         {
             try
             {
-                var restrictionsBaseUrl = BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment);
+                var restrictionsBaseUrl = BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment, options);
                 apiRestrictions = await ProbeBinanceApiRestrictionsAsync(
                     restrictionsBaseUrl, credential, cancellationToken);
                 if (apiRestrictions != null)
@@ -183,9 +183,9 @@ public sealed class ExchangeCredentialValidationService
             return new ExchangeCredentialValidationOutcome(
                 true,
                 message,
-                CapabilityStatus: capabilities,
-                ValidationReasonCode: null,
-                ValidationStage: null);
+                DiscoveredCapabilities: capabilities,
+                ReasonCode: null,
+                Stage: null);
         }
 
         // Spot's error takes precedence over USD-M's when both failed. The Testnet USD-M
@@ -195,10 +195,10 @@ public sealed class ExchangeCredentialValidationService
         return new ExchangeCredentialValidationOutcome(
             false,
             message,
-            CredentialError: legacyCode,
-            CapabilityStatus: capabilities,
-            ValidationReasonCode: firstError.ReasonCode,
-            ValidationStage: firstError.Stage);
+            Code: legacyCode,
+            DiscoveredCapabilities: capabilities,
+            ReasonCode: firstError.ReasonCode,
+            Stage: firstError.Stage);
     }
 
     /// <summary>
@@ -485,9 +485,9 @@ public sealed class ExchangeCredentialValidationService
                 : $"OKX validation failed: network failure ({classification.Stage}).";
             return new ExchangeCredentialValidationOutcome(
                 false, networkMessage,
-                CredentialError: CredentialValidationErrorClassifier.ToLegacyCode("okx", classification),
-                ValidationReasonCode: classification.ReasonCode,
-                ValidationStage: classification.Stage);
+                Code: CredentialValidationErrorClassifier.ToLegacyCode("okx", classification),
+                ReasonCode: classification.ReasonCode,
+                Stage: classification.Stage);
         }
 
         using (response)
@@ -507,9 +507,9 @@ public sealed class ExchangeCredentialValidationService
                         var canTrade = (tradeCheck.IsValid && tradeCheck.HasTradePermission == true) == true;
                         var capabilities = new CredentialCapabilities(
                             Spot: null, UsdmFutures: null, CoinmFutures: null,
-                            Swap: new MarketTypeCapability(true, canTrade, true, null));
+                            OkxSwap: new MarketTypeCapability(true, canTrade, true, null));
                         var message = credential.UseDemoTrading ? "OKX demo account verified." : "OKX account verified.";
-                        return new ExchangeCredentialValidationOutcome(true, message, CapabilityStatus: capabilities);
+                        return new ExchangeCredentialValidationOutcome(true, message, DiscoveredCapabilities: capabilities);
                     }
 
                     var rawMessage = SanitizeExchangeError(payload?.Message ?? "unknown error");
@@ -529,15 +529,15 @@ public sealed class ExchangeCredentialValidationService
 
                     var failureCapabilities = new CredentialCapabilities(
                         Spot: null, UsdmFutures: null, CoinmFutures: null,
-                        Swap: new MarketTypeCapability(false, false, false, rawMessage));
+                        OkxSwap: new MarketTypeCapability(false, false, false, rawMessage));
 
                     return new ExchangeCredentialValidationOutcome(
                         false,
                         $"OKX validation failed: {rawMessage}",
-                        CredentialError: CredentialValidationErrorClassifier.ToLegacyCode("okx", classification),
-                        CapabilityStatus: failureCapabilities,
-                        ValidationReasonCode: classification.ReasonCode,
-                        ValidationStage: classification.Stage);
+                        Code: CredentialValidationErrorClassifier.ToLegacyCode("okx", classification),
+                        DiscoveredCapabilities: failureCapabilities,
+                        ReasonCode: classification.ReasonCode,
+                        Stage: classification.Stage);
                 }
                 catch (JsonException ex)
                 {
@@ -546,9 +546,9 @@ public sealed class ExchangeCredentialValidationService
                     // the "http" stage rather than being classified.
                     return new ExchangeCredentialValidationOutcome(
                         false, "OKX validation failed: unexpected response format.",
-                        CredentialError: "credential_response_parse_error",
-                        ValidationReasonCode: "unknown",
-                        ValidationStage: "http");
+                        Code: "credential_response_parse_error",
+                        ReasonCode: "unknown",
+                        Stage: "http");
                 }
             }
 
@@ -574,9 +574,9 @@ public sealed class ExchangeCredentialValidationService
             return new ExchangeCredentialValidationOutcome(
                 false,
                 $"OKX validation failed: {sanitizedMessage}",
-                CredentialError: CredentialValidationErrorClassifier.ToLegacyCode("okx", responseClassification),
-                ValidationReasonCode: responseClassification.ReasonCode,
-                ValidationStage: responseClassification.Stage);
+                Code: CredentialValidationErrorClassifier.ToLegacyCode("okx", responseClassification),
+                ReasonCode: responseClassification.ReasonCode,
+                Stage: responseClassification.Stage);
         }
     }
 

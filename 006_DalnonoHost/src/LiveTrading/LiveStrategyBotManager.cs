@@ -16,22 +16,6 @@ using Dalnono.LiveTrading;
 namespace Dalnono.Host.LiveTrading;
 
 /// <summary>
-/// Raised by <see cref="LiveStrategyBotManager.RegisterAsync(Dalnono.LiveTrading.Abstractions.LiveStrategyBotDefinition,System.Threading.CancellationToken)"/>
-/// when a bot with the requested <c>botId</c> is already running. AC-001.
-/// </summary>
-public sealed class BotAlreadyRegisteredException : InvalidOperationException
-{
-    public BotAlreadyRegisteredException(string botId)
-        : base($"A bot with id '{botId}' is already running. Stop it first (or use a different botId) before registering again.")
-    {
-        BotId = botId;
-    }
-
-    public string BotId { get; }
-}
-
-
-/// <summary>
 /// Owns every running bot: registration with all-or-none rollback, shared account event streams,
 /// run history, and stop, unregister and shutdown.
 /// </summary>
@@ -644,16 +628,16 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
         string restBase;
         if (normalizedMarket == "spot")
         {
-            restBase = Dalnono.LiveTrading.Configuration.BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(environment);
+            restBase = Dalnono.LiveTrading.Configuration.BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(environment, executionOptions);
             restBase = restBase + "/api/v3/klines";
         }
         else
         {
             var marketType = normalizedMarket == "cm"
-                ? Dalnono.LiveTrading.Abstractions.ExchangeMarketType.CoinMargined
-                : Dalnono.LiveTrading.Abstractions.ExchangeMarketType.UsdMargined;
-            restBase = Dalnono.LiveTrading.Configuration.BinanceEndpointResolver.ResolveFuturesRestBaseUrl(environment, marketType);
-            restBase = restBase + (marketType == Dalnono.LiveTrading.Abstractions.ExchangeMarketType.CoinMargined ? "/dapi/v1/klines" : "/fapi/v1/klines");
+                ? Dalnono.LiveTrading.Abstractions.ExchangeMarketType.CoinmFutures
+                : Dalnono.LiveTrading.Abstractions.ExchangeMarketType.UsdmFutures;
+            restBase = Dalnono.LiveTrading.Configuration.BinanceEndpointResolver.ResolveFuturesRestBaseUrl(environment, marketType, executionOptions);
+            restBase = restBase + (marketType == Dalnono.LiveTrading.Abstractions.ExchangeMarketType.CoinmFutures ? "/dapi/v1/klines" : "/fapi/v1/klines");
         }
         var url = $"{restBase}?symbol={Uri.EscapeDataString(subscription.Symbol)}&interval={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}&endTime={endTimeMs}";
         using var response = await http.GetAsync(url, cancellationToken);
@@ -753,7 +737,7 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
 
         while (allCandles.Count < requiredCandles)
         {
-            var url = $"https://www.okx.com/api/v5/market/candles?instId={Uri.EscapeDataString(instrumentId)}&bar={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}&before={before}";
+            var url = $"{_executionOptions.CurrentValue.Okx.BaseUrl.TrimEnd('/')}/api/v5/market/candles?instId={Uri.EscapeDataString(instrumentId)}&bar={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}&before={before}";
             using var response = await http.GetAsync(url, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
@@ -1029,10 +1013,9 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
 
     private static int ResolveIndicatorWarmupPeriod(IndicatorValueAst indicator)
     {
-        // With default periods: MACD is max(12, 26, 9) + 1 = 27, and Stochastic is max(9, 3, 3) +
+        // With default periods: MACD is max(12, 26, 9) + 1 = 27, and KDJ is max(9, 3, 3) +
         // 1 = 10. ParabolicSar with period 5 needs 15. Ichimoku with period 9 needs max(9, 26, 52)
-        // + 1 = 53. DarvasBox with period 20 needs 20 + 14 + 1 = 35. DoubleEma with period 10
-        // needs 21. Any other kind with period 14 needs 15, and with period 0 needs 2.
+        // + 1 = 53. Any other kind with period 14 needs 15, and with period 0 needs 2.
         return indicator.Indicator switch
         {
             // MACD needs the longest of its fast, slow and signal periods.
@@ -1040,18 +1023,13 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
                 Math.Max(indicator.FastPeriod ?? 12,
                     indicator.SlowPeriod ?? 26),
                 indicator.SignalPeriod ?? 9) + 1,
-            IndicatorKind.Stochastic => Math.Max(indicator.KPeriod ?? 9,
+            IndicatorKind.Kdj => Math.Max(indicator.KPeriod ?? 9,
                 Math.Max(indicator.DPeriod ?? 3, indicator.Slowing ?? 3)) + 1,
             IndicatorKind.ParabolicSar => Math.Max(1, indicator.Period) * 3,
-            IndicatorKind.KeltnerChannel => 2,
             IndicatorKind.SuperTrend => 2,
             // Ichimoku only needs the longest single period.
             IndicatorKind.Ichimoku => Math.Max(indicator.Period,
                 Math.Max(indicator.FastPeriod ?? 26, indicator.SlowPeriod ?? 52)) + 1,
-            IndicatorKind.DarvasBox => Math.Max(1, indicator.Period)
-                + Math.Max(1, indicator.FastPeriod ?? 14)
-                + 1,
-            IndicatorKind.DoubleEma => Math.Max(2, indicator.Period) * 2 + 1,
             // Others use the resolved simple period requirement.
             _ => Math.Max(1, indicator.Period) + 1
         };
@@ -1282,7 +1260,7 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
                 var runtimeState = bot.CaptureRuntimeState();
                 // Save with flush-on-exit, then drain the bot's save queue before
                 // letting the host shutdown continue.
-                await _botStateStore.SaveAsync(botId, runtimeState, flushOnExit: true, cancellationToken: cancellationToken);
+                await _botStateStore.SaveAsync(botId, runtimeState, force: true, ct: cancellationToken);
                 await _botStateStore.FlushStateSaveChannelAsync(botId, cancellationToken);
                 _logger.LogInformation("Runtime state persisted during shutdown. BotId={BotId}", botId);
             }

@@ -41,9 +41,7 @@ public sealed class LiveTradeJournalStore
     public LiveTradeJournalStore(ILogger<LiveTradeJournalStore> logger)
     {
         _logger = logger;
-        var baseDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Dalnono");
+        var baseDirectory = new Dalnono.Infrastructure.RuntimePaths.DalnonoRuntimePaths().AppDataRoot;
         _filePath = Path.Combine(baseDirectory, "live_trade_journal.json");
 
         // Runs synchronously in the constructor, so entries already on disk are visible before the
@@ -196,7 +194,7 @@ public sealed class LiveTradeJournalStore
             StringComparer.OrdinalIgnoreCase);
         // Atomic write so that a host kill mid-write does not leave the
         // file truncated for the next launch's LoadFromDisk().
-        await AtomicFileWriter.WriteJsonAsync(_filePath, payload, JsonOptions, indented: false, cancellationToken: cancellationToken);
+        await AtomicFileWriter.WriteJsonAsync(_filePath, payload, JsonOptions, createBackup: false, ct: cancellationToken);
     }
 
     /// <summary>

@@ -74,7 +74,7 @@ public sealed record LiveTradingBotSnapshot(
 public sealed class LiveTradingProbeBot : ILiveTradingBot
 {
     private readonly LiveTradingBotSnapshotStore _snapshotStore;
-    private LiveBotState _state = LiveBotState.Ready;
+    private LiveBotState _state = LiveBotState.Stopped;
 
     public LiveTradingProbeBot(
         string botId,

@@ -26,7 +26,7 @@ public sealed class ProtectedExchangeCredentialStore : ILiveExecutionCredentialP
         IOptions<CredentialFingerprintOptions>? fingerprintOptions = null,
         string? filePath = null)
     {
-        var appDataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnono");
+        var appDataDirectory = new Dalnono.Infrastructure.RuntimePaths.DalnonoRuntimePaths().AppDataRoot;
         _filePath = string.IsNullOrWhiteSpace(filePath)
             ? Path.Combine(appDataDirectory, "live_credentials.protected.json")
             : filePath;
@@ -337,7 +337,7 @@ public sealed class ProtectedExchangeCredentialStore : ILiveExecutionCredentialP
             .ThenBy(item => item.CredentialId, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        await AtomicFileWriter.WriteJsonAsync(_filePath, records, JsonOptions, ensureDirectory: true, cancellationToken);
+        await AtomicFileWriter.WriteJsonAsync(_filePath, records, JsonOptions, createBackup: false, cancellationToken);
     }
 
     private string Protect(ProtectedExchangeCredentialSecret secret)

@@ -55,7 +55,7 @@ public sealed record RobotHistoricalMoneySnapshot
             ?? throw new InvalidOperationException("Executable Robot money resolution has no config.");
         // A unit optimization contract is recorded as mode plus one sizing value, with Canonical
         // left null; every other source takes the full canonical branch with Unit left null.
-        if (resolution.Source == RobotMoneySource.UnitOptimizationContract)
+        if (resolution.Source == RobotMoneySource.RobotUnit)
         {
             // An explicit capital mode on the definition wins; only when it is Unspecified is the
             // mode derived from the capital config.

@@ -13,7 +13,7 @@ public sealed class RobotRunHistoryStore:IRobotRunHistoryStore
     private readonly SemaphoreSlim _gate=new(1,1); private readonly List<RobotRunHistoryRecord> _records=[];
 
     public RobotRunHistoryStore(ILogger<RobotRunHistoryStore> logger)
-    { _logger=logger; string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Dalnono"); _filePath=Path.Combine(root,"robot_run_history.json"); LoadFromDisk(); }
+    { _logger=logger; string root=new Dalnono.Infrastructure.RuntimePaths.DalnonoRuntimePaths().AppDataRoot; _filePath=Path.Combine(root,"robot_run_history.json"); LoadFromDisk(); }
 
     internal RobotRunHistoryStore(ILogger<RobotRunHistoryStore> logger,string baseDirectory)
     {
@@ -142,6 +142,6 @@ public sealed class RobotRunHistoryStore:IRobotRunHistoryStore
         List<RobotRunHistoryRecord> snapshot;
         // Records are written oldest first, whatever order they sit in memory.
         lock(_records) snapshot=_records.OrderBy(item=>item.StartedAt).ToList();
-        await AtomicFileWriter.WriteJsonAsync(_filePath,snapshot,JsonOptions,cancellationToken:cancellationToken);
+        await AtomicFileWriter.WriteJsonAsync(_filePath,snapshot,JsonOptions,false,cancellationToken);
     }
 }

@@ -1,0 +1,263 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Net.WebSockets;
+using System.Text.Json;
+using Dalnono.LiveTrading.Abstractions;
+using Dalnono.LiveTrading.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace Dalnono.LiveTrading.Streams;
+
+/// <summary>
+/// Binance account events through listen keys, one socket per market kind (spot, USD-M, COIN-M),
+/// on the same URLs the connectivity check uses. The key is created with the API key header only,
+/// renewed every 30 minutes (it lapses after 60), and a lapsed key reopens the socket with a new
+/// one. Spot sends executionReport and outboundAccountPosition; futures send ORDER_TRADE_UPDATE
+/// and ACCOUNT_UPDATE, whose FUNDING_FEE reason carries funding.
+/// </summary>
+internal sealed class BinanceUserDataStream : UserDataStreamBase
+{
+    private readonly IHttpClientFactory _httpClientFactory;
+    private readonly ILiveExecutionCredentialProvider _credentialProvider;
+    private readonly IOptionsMonitor<LiveTradingExecutionOptions> _options;
+    private readonly ISymbolMapper _symbolMapper;
+    private readonly ConcurrentDictionary<string, string> _listenKeys = new(StringComparer.OrdinalIgnoreCase);
+
+    public BinanceUserDataStream(
+        IHttpClientFactory httpClientFactory,
+        ILiveExecutionCredentialProvider credentialProvider,
+        IOptionsMonitor<LiveTradingExecutionOptions> options,
+        IEnumerable<ISymbolMapper> symbolMappers,
+        ILogger<BinanceUserDataStream> logger)
+        : base(logger)
+    {
+        _httpClientFactory = httpClientFactory;
+        _credentialProvider = credentialProvider;
+        _options = options;
+        _symbolMapper = symbolMappers.First(m => string.Equals(m.Exchange, "binance", StringComparison.OrdinalIgnoreCase));
+    }
+
+    public override string Exchange => "binance";
+
+    protected override TimeSpan KeepAliveInterval => TimeSpan.FromMinutes(30);
+
+    protected override IEnumerable<string> GetChannels(IReadOnlyList<string> marketTypes)
+        => marketTypes.Select(Kind).DefaultIfEmpty("spot").Distinct();
+
+    protected override async Task<ClientWebSocket> OpenChannelAsync(string channel, CancellationToken ct)
+    {
+        var (credential, environment, options) = Resolve();
+        using var request = new HttpRequestMessage(HttpMethod.Post, RestBase(channel, environment, options) + ListenKeyPath(channel));
+        request.Headers.TryAddWithoutValidation("X-MBX-APIKEY", credential.ApiKey);
+        using var response = await _httpClientFactory.CreateClient().SendAsync(request, ct);
+        var body = await response.Content.ReadAsStringAsync(ct);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new ExchangeFatalException(null, body, $"Binance refused a {channel} listen key ({(int)response.StatusCode}): {body}");
+        }
+
+        var listenKey = JsonSerializer.Deserialize<BinanceListenKeyResponse>(body)?.ListenKey
+            ?? throw new ExchangeFatalException(null, body, "Binance sent no listen key.");
+        _listenKeys[channel] = listenKey;
+
+        var url = channel switch
+        {
+            "spot" => BinanceEndpointResolver.ResolveSpotPrivateWebSocketBaseUrl(environment, options) + $"/{listenKey}",
+            "cm" => BinanceEndpointResolver.ResolveCoinmPrivateWebSocketBaseUrl(environment, options) + $"/ws/{listenKey}",
+            _ => BinanceEndpointResolver.ResolveUsdmPrivateWebSocketBaseUrl(environment, options) + $"/private/ws/{listenKey}",
+        };
+        var socket = new ClientWebSocket();
+        try
+        {
+            await socket.ConnectAsync(new Uri(url), ct);
+            return socket;
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>A PUT with the key extends it by another 60 minutes.</summary>
+    protected override async Task KeepAliveAsync(string channel, ClientWebSocket socket, CancellationToken ct)
+    {
+        if (!_listenKeys.TryGetValue(channel, out var listenKey))
+        {
+            return;
+        }
+
+        var (credential, environment, options) = Resolve();
+        using var request = new HttpRequestMessage(HttpMethod.Put, RestBase(channel, environment, options) + ListenKeyPath(channel) + $"?listenKey={Uri.EscapeDataString(listenKey)}");
+        request.Headers.TryAddWithoutValidation("X-MBX-APIKEY", credential.ApiKey);
+        using var response = await _httpClientFactory.CreateClient().SendAsync(request, ct);
+        response.EnsureSuccessStatusCode();
+    }
+
+    protected override ValueTask HandleMessageAsync(string channel, string message, CancellationToken ct)
+    {
+        using var doc = JsonDocument.Parse(message);
+        var root = doc.RootElement;
+        if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("data", out var data))
+        {
+            root = data;
+        }
+
+        if (root.ValueKind != JsonValueKind.Object)
+        {
+            return ValueTask.CompletedTask;
+        }
+
+        var marketType = MarketTypeFor(channel, m => Kind(m) == channel);
+        var eventTime = Time(root, "E");
+        switch (Text(root, "e"))
+        {
+            case "executionReport":
+                RaiseOrderUpdate(root, marketType, eventTime, averagePrice: Number(root, "z") > 0 ? Number(root, "Z") / Number(root, "z") : 0m);
+                break;
+            case "ORDER_TRADE_UPDATE" when root.TryGetProperty("o", out var order):
+                RaiseOrderUpdate(order, marketType, eventTime, averagePrice: Number(order, "ap"));
+                break;
+            case "outboundAccountPosition" when root.TryGetProperty("B", out var balances):
+                foreach (var balance in balances.EnumerateArray())
+                {
+                    RaiseBalance(new LiveBalanceUpdate(Exchange, Text(balance, "a"), Number(balance, "f"), Number(balance, "l"), null, null, eventTime));
+                }
+
+                break;
+            case "ACCOUNT_UPDATE" when root.TryGetProperty("a", out var account):
+                HandleAccountUpdate(account, marketType, eventTime);
+                break;
+            case "listenKeyExpired":
+                // The socket is dead weight now; closing it makes the base reopen with a new key.
+                throw new WebSocketException("Binance listen key expired.");
+        }
+
+        return ValueTask.CompletedTask;
+    }
+
+    private void RaiseOrderUpdate(JsonElement order, string marketType, DateTimeOffset eventTime, decimal averagePrice)
+    {
+        var symbol = _symbolMapper.ToInternalSymbol(Text(order, "s"), marketType);
+        if (!IsWanted(symbol))
+        {
+            return;
+        }
+
+        RaiseOrder(new LiveOrderUpdate(
+            Exchange,
+            Text(order, "c"),
+            order.TryGetProperty("i", out var id) ? id.GetRawText().Trim('"') : string.Empty,
+            symbol,
+            Text(order, "S"),
+            Text(order, "o"),
+            Text(order, "X"),
+            Number(order, "p"),
+            Number(order, "q"),
+            Number(order, "z"),
+            averagePrice,
+            order.TryGetProperty("n", out _) ? Number(order, "n") : null,
+            Text(order, "N"),
+            eventTime,
+            marketType,
+            CredentialId));
+    }
+
+    private void HandleAccountUpdate(JsonElement account, string marketType, DateTimeOffset eventTime)
+    {
+        var isFunding = Text(account, "m") == "FUNDING_FEE";
+        var fundingSymbol = string.Empty;
+        if (account.TryGetProperty("P", out var positions))
+        {
+            foreach (var position in positions.EnumerateArray())
+            {
+                var symbol = _symbolMapper.ToInternalSymbol(Text(position, "s"), marketType);
+                fundingSymbol = symbol;
+                if (!IsWanted(symbol))
+                {
+                    continue;
+                }
+
+                RaisePosition(new LivePositionUpdate(
+                    Exchange,
+                    marketType,
+                    symbol,
+                    Number(position, "pa"),
+                    Number(position, "ep"),
+                    Number(position, "up"),
+                    position.TryGetProperty("iw", out _) ? Number(position, "iw") : null,
+                    Text(position, "ps"),
+                    eventTime,
+                    CredentialId));
+            }
+        }
+
+        if (!account.TryGetProperty("B", out var balances))
+        {
+            return;
+        }
+
+        foreach (var balance in balances.EnumerateArray())
+        {
+            var crossWallet = Number(balance, "cw");
+            RaiseBalance(new LiveBalanceUpdate(Exchange, Text(balance, "a"), crossWallet, 0m, Number(balance, "wb"), crossWallet, eventTime));
+            // A funding payment shows as the balance change "bc"; negative means this account paid.
+            if (isFunding && Number(balance, "bc") != 0m)
+            {
+                RaiseFunding(new LiveFundingUpdate(Exchange, marketType, fundingSymbol, -Number(balance, "bc"), eventTime));
+            }
+        }
+    }
+
+    private (LiveExecutionCredential Credential, ExchangeEnvironment Environment, BinanceExecutionOptions Options) Resolve()
+    {
+        var credential = _credentialProvider.GetCredential(CredentialId, "binance");
+        if (credential is null || string.IsNullOrWhiteSpace(credential.ApiKey))
+        {
+            throw new ExchangeFatalException(null, null, $"No Binance API key is stored for credential '{CredentialId}'.");
+        }
+
+        var options = _options.CurrentValue.Binance;
+        return (credential, BinanceEndpointResolver.ResolveEnvironment(options, credential), options);
+    }
+
+    private static string Kind(string marketType) => marketType.Trim().ToLowerInvariant() switch
+    {
+        "spot" or "" => "spot",
+        "cm" => "cm",
+        _ => "um",
+    };
+
+    private static string RestBase(string channel, ExchangeEnvironment environment, BinanceExecutionOptions options) => channel switch
+    {
+        "spot" => BinanceEndpointResolver.ResolveSpotPrivateRestBaseUrl(environment, options),
+        "cm" => BinanceEndpointResolver.ResolveCoinmPrivateRestBaseUrl(environment, options),
+        _ => BinanceEndpointResolver.ResolveUsdmPrivateRestBaseUrl(environment, options),
+    };
+
+    private static string ListenKeyPath(string channel) => channel switch
+    {
+        "spot" => "/api/v3/userDataStream",
+        "cm" => "/dapi/v1/listenKey",
+        _ => "/fapi/v1/listenKey",
+    };
+
+    private static string Text(JsonElement element, string name)
+        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
+
+    private static decimal Number(JsonElement element, string name)
+    {
+        if (!element.TryGetProperty(name, out var value))
+        {
+            return 0m;
+        }
+
+        return value.ValueKind == JsonValueKind.Number
+            ? value.GetDecimal()
+            : decimal.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0m;
+    }
+
+    private static DateTimeOffset Time(JsonElement element, string name)
+        => element.TryGetProperty(name, out var value) && value.TryGetInt64(out var ms) ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : DateTimeOffset.UtcNow;
+}

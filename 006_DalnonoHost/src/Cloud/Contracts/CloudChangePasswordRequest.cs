@@ -1,0 +1,3 @@
+namespace Dalnono.Host.Cloud.Contracts;
+
+public sealed record CloudChangePasswordRequest(string CurrentPassword, string NewPassword);

@@ -1,0 +1,129 @@
+using Dalnono.Domain.Risk;
+using Dalnono.Domain.Trading;
+using Dalnono.LiveTrading;
+using Dalnono.LiveTrading.Abstractions;
+using Dalnono.LiveTrading.Execution;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Dalnono.Tests;
+
+/// <summary>
+/// LiveStrategyBot built as LiveStrategyBotManager builds a one-symbol paper bot, fed made closed
+/// candles (binance spot BTCUSDT 1m, 100 USDT per entry, 1000 USDT cash).
+/// </summary>
+public sealed class LiveStrategyBotTests : IDisposable
+{
+    private static readonly DateTime Start = new(2026, 3, 2, 10, 0, 0, DateTimeKind.Utc);
+    private static readonly LiveCandleSubscription Subscription = new("binance", "spot", "BTCUSDT", "1m");
+    private readonly string _folder = Directory.CreateTempSubdirectory("dalnono-livebot-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    private static LiveStrategyBotDefinition Definition(string botId, RiskProfile? riskProfile = null) => new(
+        botId,
+        Subscription,
+        "alwaysbuyonce",
+        new Dictionary<string, object>(),
+        null!,
+        new Dictionary<string, object>(),
+        riskProfile!,
+        null!,
+        null!,
+        new Dictionary<string, object>(),
+        null!,
+        null!,
+        "paper",
+        InitialCash: 1000m,
+        OrderQuantity: 1m,
+        CapitalMode: CapitalMode.QuoteAmount,
+        OrderSizingValue: 100m,
+        EnableUserDataStream: false);
+
+    private static LiveCandleUpdate Closed(int minute, decimal close) => new(
+        "binance", "spot", "BTCUSDT", "1m",
+        Start.AddMinutes(minute), Start.AddMinutes(minute + 1).AddMilliseconds(-1),
+        close, close + 1m, close - 1m, close, 10m, true, Start.AddMinutes(minute + 1));
+
+    private PendingOrderStore Store() =>
+        new(NullLogger<PendingOrderStore>.Instance, Path.Combine(_folder, "pending_orders.json"));
+
+    private static LiveStrategyBot Bot(LiveStrategyBotDefinition definition, ILiveOrderExecutor executor, PendingOrderStore store, IEnumerable<LiveTradeJournalEntry>? history = null) =>
+        new(definition, executor, history ?? [], _ => { }, null, 0, store);
+
+    [Fact]
+    public async Task AlwaysBuyOnceOpensALongAndEmergencyStopClosesIt()
+    {
+        var bot = Bot(Definition("bot-long"), new PaperLiveOrderExecutor(), Store());
+
+        await bot.OnCandleAsync(Closed(0, 100m));
+        var open = bot.GetSnapshot();
+        Assert.Equal(1m, open.PositionQuantity);
+        Assert.Equal(100m, open.PositionAveragePrice);
+        Assert.Equal(900m, open.Cash);
+        var order = Assert.Single(open.RecentOrders);
+        Assert.Equal("filled", order.Status);
+        Assert.Equal(LiveOrderIntent.Open, order.Intent);
+        Assert.Contains(open.RecentEvents, e => e.Kind == "fill");
+
+        await bot.OnCandleAsync(Closed(1, 110m));
+        var result = await bot.EmergencyStopAsync();
+
+        Assert.True(result.PositionClosed);
+        Assert.True(result.FullyStopped);
+        var stopped = bot.GetSnapshot();
+        Assert.Equal(LiveBotState.Stopped, stopped.State);
+        Assert.Equal(0m, stopped.PositionQuantity);
+        Assert.Equal(1010m, stopped.Cash);
+        Assert.Equal(1, stopped.Statistics.TradeCount);
+    }
+
+    [Fact]
+    public async Task DailyLossLimitBlocksTheEntry()
+    {
+        var lossToday = new LiveTradeJournalEntry("t1", "long", 1m, 200m, new DateTimeOffset(Start.AddHours(-2)), new DateTimeOffset(Start.AddHours(-1)), 60m, 100m, -100m, -0.5m, 0m, "entry", "exit");
+        var risk = new RiskProfile("custom", null, 3, MaxDailyLossPercent: 5m, MaxDrawdownPercent: 90m, null, null);
+        var bot = Bot(Definition("bot-risk", risk), new PaperLiveOrderExecutor(), Store(), [lossToday]);
+
+        await bot.OnCandleAsync(Closed(0, 100m));
+
+        var snapshot = bot.GetSnapshot();
+        Assert.Equal(0m, snapshot.PositionQuantity);
+        Assert.Empty(snapshot.RecentOrders);
+        Assert.Contains(snapshot.RecentEvents, e => e.Kind == "risk_blocked");
+    }
+
+    [Fact]
+    public async Task PendingOrderSurvivesAStoreRestart()
+    {
+        var bot = Bot(Definition("bot-pending"), new LostAnswerExecutor(), Store());
+        await bot.OnCandleAsync(Closed(0, 100m));
+        Assert.Equal(0m, bot.GetSnapshot().PositionQuantity);
+
+        var record = Assert.Single(Store().GetPending("bot-pending"));
+        Assert.True(record.IsUncertain);
+        Assert.Equal("Buy", record.Side);
+        Assert.Equal(1m, record.Quantity);
+        Assert.Equal(LiveOrderIntent.Open, record.Intent);
+
+        // A bot started on the reopened store stays protected until the order's fate is known.
+        var restarted = Bot(Definition("bot-pending"), new PaperLiveOrderExecutor(), Store());
+        await restarted.TryReconcileOnStartupAsync();
+        var snapshot = restarted.GetSnapshot();
+        Assert.True(snapshot.IsTradeProtected);
+        Assert.Equal("order_uncertain", snapshot.ProtectionKind);
+    }
+
+    /// <summary>Paper execution whose submit answer is lost on the way back (a timeout).</summary>
+    private sealed class LostAnswerExecutor : ILiveOrderExecutor
+    {
+        private readonly PaperLiveOrderExecutor _paper = new();
+        public string ExecutionMode => _paper.ExecutionMode;
+        public bool SupportsExchangeBracketOrders => false;
+        public ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default) =>
+            throw new TimeoutException("No answer from the exchange.");
+        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => _paper.CancelAsync(request, cancellationToken);
+        public ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) => _paper.QueryOrderAsync(request, cancellationToken);
+        public ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) => _paper.ReconcileAsync(request, cancellationToken);
+    }
+}
