@@ -48,6 +48,7 @@ internal static class BinanceRoutes
         Route(app, "DELETE", "/api/v3/order", true, r => CancelOne(book, r, "spot"));
         Route(app, "GET", "/api/v3/openOrders", true, r => Json.Reply(OpenOf(book, r, "spot").Select(o => SpotOrderJson(o, null)).ToArray()));
         Route(app, "DELETE", "/api/v3/openOrders", true, r => CancelAll(book, r, "spot"));
+        Route(app, "GET", "/api/v3/myTrades", true, r => Json.Reply(TradesOf(book, r, "spot")));
 
         // USD-M account, positions and orders.
         foreach (var v in new[] { "v2", "v3" })
@@ -61,6 +62,7 @@ internal static class BinanceRoutes
         Route(app, "GET", "/fapi/v1/order", true, r => Lookup(book, r, "usdm") is { } o ? Json.Reply(FuturesOrderJson(o)) : UnknownOrder(false));
         Route(app, "DELETE", "/fapi/v1/order", true, r => CancelOne(book, r, "usdm"));
         Route(app, "GET", "/fapi/v1/openOrders", true, r => Json.Reply(OpenOf(book, r, "usdm").Select(FuturesOrderJson).ToArray()));
+        Route(app, "GET", "/fapi/v1/userTrades", true, r => Json.Reply(TradesOf(book, r, "usdm")));
         Route(app, "DELETE", "/fapi/v1/allOpenOrders", true, r =>
         {
             foreach (var o in OpenOf(book, r, "usdm")) book.Cancel(o);
@@ -251,6 +253,18 @@ internal static class BinanceRoutes
         var canceled = OpenOf(book, r, venue).Where(book.Cancel).ToList();
         if (canceled.Count == 0) return UnknownOrder(true);
         lock (book.Gate) return Json.Reply(canceled.Select(o => SpotOrderJson(o, "cancel")).ToArray());
+    }
+
+    /// <summary>The trades of one order (orders fill whole, so a filled order has exactly one).</summary>
+    private static object[] TradesOf(AccountBook book, BinanceRequest r, string venue)
+    {
+        if (Lookup(book, r, venue) is not { ExecutedBase: > 0 } o) return [];
+        return [new
+        {
+            symbol = o.Symbol, id = o.TradeId, orderId = o.Id, side = o.Side, price = Json.D8(o.AvgPrice), qty = Json.D8(o.ExecutedBase),
+            quoteQty = Json.D8(o.ExecutedQuote), commission = Json.D8(o.Fee), commissionAsset = o.FeeAsset, realizedPnl = Json.D8(o.RealizedPnl),
+            time = o.Updated, isBuyer = o.Side == "BUY", buyer = o.Side == "BUY", isMaker = o.Type != "MARKET", maker = o.Type != "MARKET"
+        }];
     }
 
     private static List<BookOrder> OpenOf(AccountBook book, BinanceRequest r, string venue) =>

@@ -12,6 +12,7 @@ using System.Text.Json;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.LiveTrading.Configuration;
 using Dalnono.Domain.Market.Repositories;
+using Microsoft.Extensions.Options;
 
 namespace Dalnono.Application.MarketData.Services;
 
@@ -21,7 +22,10 @@ public sealed class HistoricalDataPreparer : IHistoricalDataPreparer
 	private const int OkxRestPageSize = 300;
 	private const int OkxMaxAttempts = 5;
 
-	private static readonly string BinanceSpotPublicRestBaseUrl = BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(ExchangeEnvironment.Testnet);
+	// Both hosts come from LiveTrading:Execution, so the tail of a backtest range is read from the same
+	// exchange environment as the bots use.
+	private readonly string BinanceSpotPublicRestBaseUrl;
+	private readonly string _okxBaseUrl;
 
 	private static HttpClient TailCandleClient = new();
 	private static readonly ConcurrentDictionary<string, SemaphoreSlim> OkxDownloadLocks = new();
@@ -45,8 +49,12 @@ public sealed class HistoricalDataPreparer : IHistoricalDataPreparer
 		IDownloadedKlineSegmentRepository segmentRepository,
 		IDataCoverageRepository coverageRepository,
 		IClock clock,
-		ILogger<HistoricalDataPreparer> logger)
+		ILogger<HistoricalDataPreparer> logger,
+		IOptions<LiveTradingExecutionOptions> executionOptions)
 	{
+		var binance = executionOptions.Value.Binance;
+		BinanceSpotPublicRestBaseUrl = BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(BinanceEndpointResolver.ResolveEnvironment(binance), binance);
+		_okxBaseUrl = executionOptions.Value.Okx.BaseUrl.TrimEnd('/');
 		_planner = planner;
 		_downloader = downloader;
 		_parser = parser;
@@ -454,7 +462,7 @@ public sealed class HistoricalDataPreparer : IHistoricalDataPreparer
 		{
 			pageNumber++;
 			onProgress?.Invoke(pageNumber - 1, pageNumber, $"Downloading OKX K-line page {pageNumber}: {instrumentId} {bar}");
-			var url = $"https://www.okx.com/api/v5/market/history-candles?instId={Uri.EscapeDataString(instrumentId)}&bar={Uri.EscapeDataString(bar)}&after={cursor}&limit={OkxRestPageSize}";
+			var url = $"{_okxBaseUrl}/api/v5/market/history-candles?instId={Uri.EscapeDataString(instrumentId)}&bar={Uri.EscapeDataString(bar)}&after={cursor}&limit={OkxRestPageSize}";
 			using var response = await SendOkxRequestWithRetryAsync(url, instrumentId, bar, cancellationToken);
 			await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
 			using var document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
