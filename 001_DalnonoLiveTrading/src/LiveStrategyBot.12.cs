@@ -1,5 +1,4 @@
 using Dalnono.Domain.Market.Entities;
-using Dalnono.Domain.Risk;
 using Dalnono.Domain.Signals;
 using Dalnono.Domain.StrategyAst;
 using Dalnono.Domain.Trading;
