@@ -525,7 +525,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 var environment = BinanceEndpointResolver.ResolveEnvironment(options, null);
                 var baseUrl = useFutures
                     ? options.EffectiveFuturesBaseUrl
-                    : BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(environment);
+                    : BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(environment, options);
                 return useFutures
                     ? await _precisionCache.GetBinanceFuturesAsync(baseUrl, candle.Symbol, cancellationToken)
                     : await _precisionCache.GetBinanceAsync(baseUrl, candle.Symbol, cancellationToken);

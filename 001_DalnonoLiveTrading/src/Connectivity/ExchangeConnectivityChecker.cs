@@ -605,10 +605,10 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
         // Spot and COIN-M have their own base URLs. Every other market type, swap included, falls
         // back to the USD-M one.
         var baseUrl = marketType == ExchangeMarketType.Spot
-            ? BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment)
+            ? BinanceEndpointResolver.ResolveSpotRestBaseUrl(environment, _executionOptions.CurrentValue.Binance)
             : marketType == ExchangeMarketType.CoinmFutures
-                ? BinanceEndpointResolver.ResolveCoinmPublicRestBaseUrl(environment)
-                : BinanceEndpointResolver.ResolveUsdmPublicRestBaseUrl(environment);
+                ? BinanceEndpointResolver.ResolveCoinmPublicRestBaseUrl(environment, _executionOptions.CurrentValue.Binance)
+                : BinanceEndpointResolver.ResolveUsdmPublicRestBaseUrl(environment, _executionOptions.CurrentValue.Binance);
 
         var endpoint = marketType == ExchangeMarketType.Spot
             ? "/api/v3/userDataStream"
@@ -642,17 +642,17 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
     /// Each market type uses a different path shape before the listenKey: "/{key}" for spot,
     /// "/ws/{key}" for COIN-M and "/private/ws/{key}" otherwise.
     /// </summary>
-    private static string BuildBinanceUserWsUrl(ConnectivityCheckKey key, string listenKey, ExchangeMarketType marketType, ExchangeEnvironment environment)
+    private string BuildBinanceUserWsUrl(ConnectivityCheckKey key, string listenKey, ExchangeMarketType marketType, ExchangeEnvironment environment)
     {
         if (marketType == ExchangeMarketType.Spot)
         {
-            return BinanceEndpointResolver.ResolveSpotPrivateWebSocketBaseUrl(environment) + $"/{listenKey}";
+            return BinanceEndpointResolver.ResolveSpotPrivateWebSocketBaseUrl(environment, _executionOptions.CurrentValue.Binance) + $"/{listenKey}";
         }
         if (marketType == ExchangeMarketType.CoinmFutures)
         {
-            return BinanceEndpointResolver.ResolveCoinmPrivateWebSocketBaseUrl(environment) + $"/ws/{listenKey}";
+            return BinanceEndpointResolver.ResolveCoinmPrivateWebSocketBaseUrl(environment, _executionOptions.CurrentValue.Binance) + $"/ws/{listenKey}";
         }
-        return BinanceEndpointResolver.ResolveUsdmPrivateWebSocketBaseUrl(environment) + $"/private/ws/{listenKey}";
+        return BinanceEndpointResolver.ResolveUsdmPrivateWebSocketBaseUrl(environment, _executionOptions.CurrentValue.Binance) + $"/private/ws/{listenKey}";
     }
 
     /// <summary>
@@ -951,10 +951,10 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
 
             var baseUrl = marketType switch
             {
-                "spot" => BinanceEndpointResolver.ResolveSpotPrivateRestBaseUrl(env),
-                "um" => BinanceEndpointResolver.ResolveUsdmPrivateRestBaseUrl(env),
-                "cm" => BinanceEndpointResolver.ResolveCoinmPrivateRestBaseUrl(env),
-                _ => BinanceEndpointResolver.ResolveSpotPrivateRestBaseUrl(env)
+                "spot" => BinanceEndpointResolver.ResolveSpotPrivateRestBaseUrl(env, _executionOptions.CurrentValue.Binance),
+                "um" => BinanceEndpointResolver.ResolveUsdmPrivateRestBaseUrl(env, _executionOptions.CurrentValue.Binance),
+                "cm" => BinanceEndpointResolver.ResolveCoinmPrivateRestBaseUrl(env, _executionOptions.CurrentValue.Binance),
+                _ => BinanceEndpointResolver.ResolveSpotPrivateRestBaseUrl(env, _executionOptions.CurrentValue.Binance)
             };
 
             // Use the basic account info endpoint — no side effects.
@@ -1086,10 +1086,10 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
             };
             var baseUrl = marketType switch
             {
-                "spot" => BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(env),
-                "um" => BinanceEndpointResolver.ResolveUsdmPublicRestBaseUrl(env),
-                "cm" => BinanceEndpointResolver.ResolveCoinmPublicRestBaseUrl(env),
-                _ => BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(env)
+                "spot" => BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(env, _executionOptions.CurrentValue.Binance),
+                "um" => BinanceEndpointResolver.ResolveUsdmPublicRestBaseUrl(env, _executionOptions.CurrentValue.Binance),
+                "cm" => BinanceEndpointResolver.ResolveCoinmPublicRestBaseUrl(env, _executionOptions.CurrentValue.Binance),
+                _ => BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(env, _executionOptions.CurrentValue.Binance)
             };
             // Each Binance ping asks exchangeInfo for a single symbol, so the response body stays
             // small and its "symbols" array is non-empty when the market is up.
@@ -1151,11 +1151,11 @@ public sealed class ExchangeConnectivityChecker : IExchangeConnectivityChecker
             return mt switch
             {
                 ExchangeMarketType.UsdmFutures =>
-                    BinanceWebSocketUrlBuilder.BuildUsdm(env, traffic, combined: false, streams: new[] { stream }).ToString(),
+                    BinanceWebSocketUrlBuilder.Build(_executionOptions.CurrentValue.Binance, env, ExchangeMarketType.UsdmFutures, traffic, false, stream).ToString(),
                 ExchangeMarketType.CoinmFutures =>
-                    BinanceWebSocketUrlBuilder.BuildCoinm(env, combined: false, streams: new[] { stream }).ToString(),
+                    BinanceWebSocketUrlBuilder.Build(_executionOptions.CurrentValue.Binance, env, ExchangeMarketType.CoinmFutures, BinanceWebSocketTraffic.Public, false, stream).ToString(),
                 _ =>
-                    BinanceWebSocketUrlBuilder.BuildSpot(env, combined: false, streams: new[] { stream }).ToString()
+                    BinanceWebSocketUrlBuilder.Build(_executionOptions.CurrentValue.Binance, env, ExchangeMarketType.Spot, BinanceWebSocketTraffic.Public, false, stream).ToString()
             };
         }
 
