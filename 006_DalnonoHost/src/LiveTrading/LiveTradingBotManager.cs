@@ -122,7 +122,8 @@ public sealed class LiveTradingBotManager
                     snapshot.Subscriptions,
                     snapshot.UpdateCount,
                     snapshot.LastReceivedAt,
-                    snapshot.LastUpdate);
+                    snapshot.LastUpdate,
+                    _bots.TryGetValue(snapshot.BotId, out var bot) ? bot.MarketHealth : null);
             })
             .OrderBy(item => item.BotId, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -144,6 +145,7 @@ public sealed class LiveTradingBotManager
             snapshot.Subscriptions,
             snapshot.UpdateCount,
             snapshot.LastReceivedAt,
-            snapshot.LastUpdate);
+            snapshot.LastUpdate,
+            _bots.TryGetValue(snapshot.BotId, out var bot) ? bot.MarketHealth : null);
     }
 }

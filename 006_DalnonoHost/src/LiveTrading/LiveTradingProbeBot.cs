@@ -9,7 +9,8 @@ public sealed record LiveTradingManagedBotView(
     IReadOnlyList<LiveCandleSubscription> Subscriptions,
     long UpdateCount,
     DateTime? LastReceivedAt,
-    LiveCandleUpdate? LastUpdate);
+    LiveCandleUpdate? LastUpdate,
+    LiveMarketHealthSnapshot? MarketHealth = null);
 
 public sealed class LiveTradingBotSnapshotStore
 {
@@ -71,7 +72,11 @@ public sealed record LiveTradingBotSnapshot(
     LiveCandleUpdate? LastUpdate,
     DateTime? LastReceivedAt);
 
-public sealed class LiveTradingProbeBot : ILiveTradingBot
+/// <summary>
+/// Counts the candles it is given. It is health-aware so the market-health tracker's verdict (a
+/// stream that stops reads as "delayed") shows in its view.
+/// </summary>
+public sealed class LiveTradingProbeBot : ILiveTradingBot, IMarketHealthAwareBot
 {
     private readonly LiveTradingBotSnapshotStore _snapshotStore;
     private LiveBotState _state = LiveBotState.Stopped;
@@ -91,6 +96,9 @@ public sealed class LiveTradingProbeBot : ILiveTradingBot
     public string BotId { get; }
     public LiveBotState State => _state;
     public IReadOnlyCollection<LiveCandleSubscription> Subscriptions { get; }
+    public LiveMarketHealthSnapshot MarketHealth { get; private set; } = LiveMarketHealthSnapshot.HealthyDefault;
+
+    public void SetMarketHealth(LiveMarketHealthSnapshot snapshot) => MarketHealth = snapshot;
 
     public ValueTask OnCandleAsync(LiveCandleUpdate update, CancellationToken cancellationToken = default)
     {
