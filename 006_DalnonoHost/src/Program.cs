@@ -127,7 +127,7 @@ internal class Program
             builder.Services.AddEndpointsApiExplorer();
             builder.Services.AddSwaggerGen();
             builder.Services.AddSingleton<IBacktestQueue, BacktestQueue>();
-            builder.Services.AddSingleton<IBacktestJobStore, InMemoryBacktestJobStore>();
+            builder.Services.AddSingleton<IBacktestJobStore>(sp => new InMemoryBacktestJobStore(sp.GetRequiredService<ILogger<InMemoryBacktestJobStore>>(), Path.Combine(sp.GetRequiredService<DalnonoRuntimePaths>().AppDataRoot, "backtest_jobs.json")));
             builder.Services.AddHostedService<BacktestWorker>();
             builder.Services.AddSingleton<DataIntegrityReport>();
             builder.Services.AddHostedService<DataIntegrityCheckService>();
