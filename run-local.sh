@@ -11,6 +11,7 @@ trap 'kill $EXCHANGE $CLOUD 2>/dev/null' EXIT
 export LOCAL_API_TOKEN=${LOCAL_API_TOKEN:-dev-local-token}
 export DALNONO_APPDATA_DIR=${DALNONO_APPDATA_DIR:-$PWD/.local/appdata} DALNONO_MARKET_DATA_DIR=${DALNONO_MARKET_DATA_DIR:-$PWD/.local/marketdata}
 export DALNONO_LOG_DIR=${DALNONO_LOG_DIR:-$PWD/.local/logs} XDG_DATA_HOME=${XDG_DATA_HOME:-$PWD/.local/xdg}
+mkdir -p "$XDG_DATA_HOME"  # LocalApplicationData reads as empty until this folder exists
 export CloudServices__BaseUrl=http://127.0.0.1:5102 MarketData__Binance__ArchiveBaseUrl=$EX LiveTrading__Execution__Okx__BaseUrl=$EX
 for name in BaseUrl FuturesBaseUrl SpotPublicRestBaseUrl SpotPrivateRestBaseUrl UsdmPublicRestBaseUrl UsdmPrivateRestBaseUrl CoinmPublicRestBaseUrl CoinmPrivateRestBaseUrl; do
   export LiveTrading__Execution__Binance__$name=$EX

@@ -328,12 +328,12 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                 Definition.CredentialId);
             ApplyExternalPositionUpdateCore(positionUpdate, requireOwnedOrder: false);
 
-            // The correction passes exchange cash as the wallet balance, so for non-spot markets
-            // the asset, free and locked values are unused.
+            // The correction passes exchange cash as both the free funds (read for spot) and the
+            // wallet balance (read for other markets).
             var balanceUpdate = new LiveBalanceUpdate(
                 Definition.Subscription.Exchange,
                 string.Empty,
-                0m,
+                exchangeCash,
                 0m,
                 exchangeCash,
                 null,

@@ -55,6 +55,9 @@ public class HostFixture : IDisposable
             Environment.SetEnvironmentVariable(name, value);
         }
 
+        // LocalApplicationData reads as empty until the XDG_DATA_HOME folder exists.
+        Directory.CreateDirectory(settings["XDG_DATA_HOME"]);
+
         Factory = new HostFactory();
     }
 

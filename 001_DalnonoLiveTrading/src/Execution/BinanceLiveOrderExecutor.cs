@@ -17,7 +17,9 @@ namespace Dalnono.LiveTrading.Execution;
 /// non-spot market) and COIN-M ("cm") through the signed REST API, and reads the account for
 /// reconciliation. Hosts come from BinanceEndpointResolver with the configured options, so a
 /// credential's environment (Live, Testnet, Demo) or a configured host decides where orders go.
-/// Brackets are not placed on the exchange; the bot guards its position itself.
+/// On futures, stop-loss and take-profit legs rest on the exchange (STOP_MARKET and
+/// TAKE_PROFIT_MARKET, reduce-only); on spot they are refused, so the bot guards the position
+/// itself there.
 /// </summary>
 internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
 {
@@ -59,12 +61,19 @@ internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
 
     public string ExecutionMode => "binance";
 
-    public bool SupportsExchangeBracketOrders => false;
+    public bool SupportsExchangeBracketOrders => true;
 
     public async ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default)
     {
         var credential = GetCredential(request.CredentialId, requireTrade: true);
         var market = Market.From(request.MarketType);
+        if (market.Kind == "spot" && request.OrderType is not (OrderType.Market or OrderType.Limit))
+        {
+            // A resting spot stop would lock the coins a market exit sells, so spot keeps its
+            // stop-loss and take-profit local.
+            return Rejected(request, $"Binance spot {request.OrderType} legs are guarded locally, not placed on the exchange.");
+        }
+
         var symbol = _symbolMapper.ToExchangeSymbol(request.Symbol, request.MarketType);
         var precision = await GetPrecisionAsync(market, symbol, credential, cancellationToken);
         var quantity = precision.NormalizeQuantity(request.Quantity);
@@ -111,6 +120,12 @@ internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
         var response = await SendSignedAsync(HttpMethod.Post, credential, market, market.Prefix + "/order", parameters, symbol, outcomeUnknown: true, cancellationToken);
         var order = ReadOrThrow<BinanceOrder>(response, symbol, "place order");
         var (filled, averagePrice, fee) = order.Summarize(_symbolMapper.ResolveAssets(request.Symbol));
+        // A futures RESULT reply carries no fees, so a filled futures order reads them from its trades.
+        if (market.Kind != "spot" && filled > 0)
+        {
+            fee = await GetOrderFeeAsync(credential, market, symbol, order.OrderId, _symbolMapper.ResolveAssets(request.Symbol), cancellationToken);
+        }
+
         var status = MapStatus(order.Status);
         _logger.LogInformation(
             "Binance order placed. BotId={BotId} Symbol={Symbol} Side={Side} Qty={Qty} Status={Status} OrderId={OrderId}",
