@@ -388,6 +388,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             int intValue => intValue,
             long longValue => longValue,
             string stringValue when decimal.TryParse(stringValue, out var parsed) => parsed,
+            // A capital config bound straight from a request body (the runtime register path) holds JSON values.
+            System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.Number } element => element.GetDecimal(),
             _ => 0m
         };
     }

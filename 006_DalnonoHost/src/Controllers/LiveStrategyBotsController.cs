@@ -322,7 +322,9 @@ public sealed class LiveStrategyBotsController : ControllerBase
         var safeLimit = Math.Clamp(limit, 10, 300);
         var client = _httpClientFactory.CreateClient();
         var instId = NormalizeOkxInstrumentId(subscription.Symbol, subscription.MarketType);
-        var url = $"{_executionOptions.CurrentValue.Okx.BaseUrl.TrimEnd('/')}/api/v5/market/candles?instId={Uri.EscapeDataString(instId)}&bar={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}";
+        // OKX bar names are case-sensitive: minutes (and months) as given, hours, days and weeks in upper case (1h -> 1H).
+        var bar = subscription.Timeframe.EndsWith('m') || subscription.Timeframe.EndsWith('M') ? subscription.Timeframe : subscription.Timeframe.ToUpperInvariant();
+        var url = $"{_executionOptions.CurrentValue.Okx.BaseUrl.TrimEnd('/')}/api/v5/market/candles?instId={Uri.EscapeDataString(instId)}&bar={Uri.EscapeDataString(bar)}&limit={safeLimit}";
         if (beforeOpenTime.HasValue)
         {
             // The beforeOpenTime value is passed as the OKX "after" cursor in Unix milliseconds.

@@ -734,10 +734,13 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
         // The first page is bounded by the warmup boundary. Later pages are bounded by the oldest
         // open time from the previous page.
         var before = beforeOpenTime.ToUnixTimeMilliseconds();
+        // OKX bar names are case-sensitive: minutes (and months) as given, hours, days and weeks in upper case (1h -> 1H).
+        var bar = subscription.Timeframe.EndsWith('m') || subscription.Timeframe.EndsWith('M') ? subscription.Timeframe : subscription.Timeframe.ToUpperInvariant();
 
         while (allCandles.Count < requiredCandles)
         {
-            var url = $"{_executionOptions.CurrentValue.Okx.BaseUrl.TrimEnd('/')}/api/v5/market/candles?instId={Uri.EscapeDataString(instrumentId)}&bar={Uri.EscapeDataString(subscription.Timeframe)}&limit={safeLimit}&before={before}";
+            // OKX's "after" cursor asks for rows older than the given open time ("before" would ask for newer ones).
+            var url = $"{_executionOptions.CurrentValue.Okx.BaseUrl.TrimEnd('/')}/api/v5/market/candles?instId={Uri.EscapeDataString(instrumentId)}&bar={Uri.EscapeDataString(bar)}&limit={safeLimit}&after={before}";
             using var response = await http.GetAsync(url, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {

@@ -7,9 +7,10 @@ namespace Dalnono.Host.LiveTrading;
 
 /// <summary>
 /// Per-bot ring buffer of closed-trade snapshots, persisted to JSON in the
-/// per-user app-data directory.
+/// per-user app-data directory. The host disposes it at shutdown, which writes what the 5 s flush
+/// loop has not yet written.
 /// </summary>
-public sealed class LiveTradeJournalStore
+public sealed class LiveTradeJournalStore : IAsyncDisposable
 {
     /// <summary>
     /// Web defaults give camelCase property names and case-insensitive matching on load;
