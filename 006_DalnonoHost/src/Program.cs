@@ -304,7 +304,7 @@ internal class Program
                 return Results.Ok(report);
             });
 
-            app.MapGet("/error", [AllowAnonymous] () =>
+            app.Map("/error", [AllowAnonymous] () =>
                 Results.Problem(statusCode: 500, title: "An unexpected error occurred."));
 
             app.MapGet("/api/diagnostics/log-directory", (DalnonoRuntimePaths paths) =>

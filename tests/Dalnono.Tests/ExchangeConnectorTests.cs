@@ -35,7 +35,7 @@ public sealed class ExchangeConnectorTests : IClassFixture<ExchangeConnectorTest
             "bot", credentialId, exchange, marketType, "BTCUSDT", 10000m, execution.FilledQuantity, execution.Fill.Price));
 
         Assert.Equal(OrderLifecycleStatuses.Filled, execution.Status);
-        Assert.Equal(0.01m, execution.FilledQuantity);
+        Assert.Equal(marketType == "spot" ? 0.00999m : 0.01m, execution.FilledQuantity); // spot books 0.01 less the fee taken in BTC
         Assert.InRange(execution.Fill.Price, price * 0.9m, price * 1.1m);
         // Spot keeps the bought coin less the 0.1% fee; a swap position holds the whole size.
         Assert.InRange(reconciliation.ExchangePositionQuantity!.Value, 0.0099m, 0.01m);

@@ -134,6 +134,46 @@ public sealed class RealTradingTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Binance_spot_bot_books_the_bought_coins_less_the_fee_taken_in_them_and_emergency_stop_sells_them()
+    {
+        using var client = await SignedInClientAsync();
+        await Ok(await client.PostAsJsonAsync("/api/live/credentials", Credential("cred-bn-spot", "binance", "bnspot")));
+        await Ok(await client.PutAsJsonAsync("/api/live/settings/safety", Safety(allowReal: true)));
+        await Ok(await client.PostAsJsonAsync("/api/live/bots", Bot("bot-bn-spot", "binance", "spot", "BTCUSDT", "1s", "cred-bn-spot")));
+
+        await Ok(await client.PostAsJsonAsync("/api/live/bots/bot-bn-spot/launch", new { confirmationText = "CONFIRM REAL" }));
+
+        // Waits for the user-data stream's report of the entry (it stamps the order with the exchange's time); it must book nothing more than the order reply did.
+        var bot = await WaitForAsync(client, "bot-bn-spot", b => b.GetProperty("recentOrders").EnumerateArray()
+            .Any(o => o.GetProperty("status").GetString() == "filled" && o.GetProperty("updatedAt").GetString() != o.GetProperty("requestedAt").GetString()));
+        using var exchange = new HttpClient { BaseAddress = new Uri(_host.Exchange.BaseUrl) };
+        using var info = JsonDocument.Parse(await exchange.GetStringAsync("/api/v3/exchangeInfo?symbol=BTCUSDT"));
+        var step = decimal.Parse(info.RootElement.GetProperty("symbols")[0].GetProperty("filters").EnumerateArray()
+            .Single(f => f.GetProperty("filterType").GetString() == "LOT_SIZE").GetProperty("stepSize").GetString()!, System.Globalization.CultureInfo.InvariantCulture);
+        // The 0.1 % fee is taken in BTC; the bot holds what the account holds, bar the dust below one lot step it could not sell.
+        var held = await SpotBalanceAsync(exchange, "bnspot", "BTC");
+        Assert.Equal(Math.Floor(held / step) * step, bot.GetProperty("positionQuantity").GetDecimal());
+        Assert.True(held > bot.GetProperty("positionQuantity").GetDecimal());
+        using var reconciled = await Ok(await client.PostAsync("/api/live/runtime/strategy-bots/bot-bn-spot/reconcile", null));
+        Assert.Equal(reconciled.RootElement.GetProperty("localPositionQuantity").GetDecimal(), reconciled.RootElement.GetProperty("exchangePositionQuantity").GetDecimal());
+        Assert.Equal(reconciled.RootElement.GetProperty("localCash").GetDecimal(), reconciled.RootElement.GetProperty("exchangeCash").GetDecimal(), 6);
+
+        using var stopped = await Ok(await client.PostAsync("/api/live/runtime/strategy-bots/bot-bn-spot/emergency-stop", null));
+        Assert.True(stopped.RootElement.GetProperty("positionClosed").GetBoolean(), stopped.RootElement.GetRawText());
+        await Ok(await client.DeleteAsync("/api/live/runtime/strategy-bots/bot-bn-spot"));
+        Assert.InRange(await SpotBalanceAsync(exchange, "bnspot", "BTC"), 0m, step - 0.00000001m);
+    }
+
+    private static async Task<decimal> SpotBalanceAsync(HttpClient exchange, string apiKey, string asset)
+    {
+        using var response = await exchange.SendAsync(BinanceSigned(HttpMethod.Get, apiKey, "/api/v3/account", "omitZeroBalances=false"));
+        using var account = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        var balance = account.RootElement.GetProperty("balances").EnumerateArray().Single(b => b.GetProperty("asset").GetString() == asset);
+        return decimal.Parse(balance.GetProperty("free").GetString()!, System.Globalization.CultureInfo.InvariantCulture)
+            + decimal.Parse(balance.GetProperty("locked").GetString()!, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    [Fact]
     public async Task Okx_bot_trades_on_the_exchange_and_emergency_stop_closes_its_position()
     {
         using var client = await SignedInClientAsync();

@@ -119,11 +119,16 @@ internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
 
         var response = await SendSignedAsync(HttpMethod.Post, credential, market, market.Prefix + "/order", parameters, symbol, outcomeUnknown: true, cancellationToken);
         var order = ReadOrThrow<BinanceOrder>(response, symbol, "place order");
-        var (filled, averagePrice, fee) = order.Summarize(_symbolMapper.ResolveAssets(request.Symbol));
+        var assets = _symbolMapper.ResolveAssets(request.Symbol);
+        var (filled, averagePrice, fee) = order.Summarize(assets);
         // A futures RESULT reply carries no fees, so a filled futures order reads them from its trades.
         if (market.Kind != "spot" && filled > 0)
         {
-            fee = await GetOrderFeeAsync(credential, market, symbol, order.OrderId, _symbolMapper.ResolveAssets(request.Symbol), cancellationToken);
+            fee = (await GetOrderFillsAsync(credential, market, symbol, order.OrderId, cancellationToken)).Sum(t => t.FeeInQuote(assets));
+        }
+        else if (filled > 0)
+        {
+            (filled, fee) = HeldAfterFees(filled, averagePrice, order.Fills ?? [], assets, precision);
         }
 
         var status = MapStatus(order.Status);
@@ -204,10 +209,15 @@ internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
                 "Binance does not know this order.", 0m, 0m, 0m, DateTimeOffset.UtcNow, request.OriginalClientOrderId);
         }
 
-        var (filled, averagePrice, _) = order.Summarize(_symbolMapper.ResolveAssets(request.Symbol));
-        var fee = filled > 0
-            ? await GetOrderFeeAsync(credential, market, symbol, order.OrderId, _symbolMapper.ResolveAssets(request.Symbol), cancellationToken)
-            : 0m;
+        var assets = _symbolMapper.ResolveAssets(request.Symbol);
+        var (filled, averagePrice, _) = order.Summarize(assets);
+        var fills = filled > 0 ? await GetOrderFillsAsync(credential, market, symbol, order.OrderId, cancellationToken) : [];
+        var fee = fills.Sum(t => t.FeeInQuote(assets));
+        if (market.Kind == "spot" && filled > 0)
+        {
+            (filled, fee) = HeldAfterFees(filled, averagePrice, fills, assets, await GetPrecisionAsync(market, symbol, credential, cancellationToken));
+        }
+
         var updatedAt = order.UpdateTime > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(order.UpdateTime) : DateTimeOffset.UtcNow;
         return new LiveOrderStatusResult(
             ExecutionMode,
@@ -238,7 +248,9 @@ internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
             var quote = account.Balances?.FirstOrDefault(b => string.Equals(b.Asset, quoteAsset, StringComparison.OrdinalIgnoreCase));
             var holding = account.Balances?.FirstOrDefault(b => string.Equals(b.Asset, baseAsset, StringComparison.OrdinalIgnoreCase));
             cash = quote?.Free ?? 0m;
-            position = (holding?.Free ?? 0m) + (holding?.Locked ?? 0m);
+            // What lies below one lot step cannot be sold: it is dust, which fills leave out too.
+            var precision = await GetPrecisionAsync(market, symbol, credential, cancellationToken);
+            position = precision.NormalizeQuantity((holding?.Free ?? 0m) + (holding?.Locked ?? 0m));
             message = $"Binance spot: {quoteAsset} free {cash:0.########}, {baseAsset} {position:0.########}.";
         }
         else
@@ -325,16 +337,22 @@ internal sealed class BinanceLiveOrderExecutor : ILiveOrderExecutor
     }
 
     /// <summary>
-    /// An order reply carries no fees (except a spot FULL reply), so they are summed from the
-    /// account's trades of that order, in quote units.
+    /// An order reply carries no fees (except a spot FULL reply), so they are read from the
+    /// account's trades of that order.
     /// </summary>
-    private async ValueTask<decimal> GetOrderFeeAsync(LiveExecutionCredential credential, Market market, string symbol, long orderId, (string BaseAsset, string QuoteAsset) assets, CancellationToken cancellationToken)
+    private async ValueTask<List<BinanceFill>> GetOrderFillsAsync(LiveExecutionCredential credential, Market market, string symbol, long orderId, CancellationToken cancellationToken)
     {
         var path = market.Kind == "spot" ? "/api/v3/myTrades" : market.Prefix + "/userTrades";
         var response = await SendSignedAsync(HttpMethod.Get, credential, market, path,
             [("symbol", symbol), ("orderId", orderId.ToString(CultureInfo.InvariantCulture))], symbol, false, cancellationToken);
-        var trades = ReadOrThrow<List<BinanceFill>>(response, symbol, "read trades");
-        return trades.Sum(t => t.FeeInQuote(assets));
+        return ReadOrThrow<List<BinanceFill>>(response, symbol, "read trades");
+    }
+
+    /// <summary>The fills of a spot order as SymbolPrecision.HeldAfterBaseFee books them.</summary>
+    private static (decimal Held, decimal Fee) HeldAfterFees(decimal executed, decimal averagePrice, List<BinanceFill> fills, (string BaseAsset, string QuoteAsset) assets, SymbolPrecision precision)
+    {
+        var inBase = fills.Where(f => string.Equals(f.CommissionAsset, assets.BaseAsset, StringComparison.OrdinalIgnoreCase)).ToList();
+        return precision.HeldAfterBaseFee(executed, averagePrice, inBase.Sum(f => f.Commission), fills.Except(inBase).Sum(f => f.FeeInQuote(assets)));
     }
 
     private static List<(string, string)> OrderIdParameters(string symbol, string? brokerOrderId, string? clientOrderId)

@@ -88,6 +88,7 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
         };
 
         OkxSwapInstrumentSpec? spec = null;
+        SymbolPrecision? precision = null;
         if (isSwap)
         {
             spec = await _instrumentProvider.GetSwapSpecAsync(BaseUrl, instId, request.Symbol, request.ReferencePrice, cancellationToken);
@@ -121,7 +122,7 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
         }
         else
         {
-            var precision = await _precisionCache.GetOkxSpotAsync(BaseUrl, instId, cancellationToken);
+            precision = await _precisionCache.GetOkxSpotAsync(BaseUrl, instId, cancellationToken);
             if (!precision.IsKnown)
             {
                 throw new SymbolPrecisionUnknownException(instId);
@@ -157,7 +158,7 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
 
         // The placement reply carries only the id; the fill of a market order is read right after.
         var order = await FindOrderAsync(credential, instId, ack.OrderId, null, cancellationToken);
-        var (filled, averagePrice, fee) = order is null ? (0m, 0m, 0m) : Summarize(order, request.Symbol, isSwap, spec);
+        var (filled, averagePrice, fee) = order is null ? (0m, 0m, 0m) : Summarize(order, request.Symbol, isSwap, spec, precision);
         var status = order is null ? OrderLifecycleStatuses.Submitted : MapState(order.State);
         _logger.LogInformation(
             "OKX order placed. BotId={BotId} InstId={InstId} Side={Side} Sz={Size} Status={Status} OrdId={OrdId}",
@@ -241,7 +242,8 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
         }
 
         var spec = isSwap ? await _instrumentProvider.GetSwapSpecAsync(BaseUrl, instId, request.Symbol, request.ReferencePrice ?? 0m, cancellationToken) : null;
-        var (filled, averagePrice, fee) = Summarize(order, request.Symbol, isSwap, spec);
+        var precision = isSwap ? null : await _precisionCache.GetOkxSpotAsync(BaseUrl, instId, cancellationToken);
+        var (filled, averagePrice, fee) = Summarize(order, request.Symbol, isSwap, spec, precision);
         return new LiveOrderStatusResult(
             ExecutionMode,
             request.LocalOrderId,
@@ -289,7 +291,9 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
         }
         else
         {
-            position = details.FirstOrDefault(d => string.Equals(d.Currency, baseAsset, StringComparison.OrdinalIgnoreCase))?.CashBalance ?? 0m;
+            // What lies below one lot step cannot be sold: it is dust, which fills leave out too.
+            var precision = await _precisionCache.GetOkxSpotAsync(BaseUrl, instId, cancellationToken);
+            position = precision.NormalizeQuantity(details.FirstOrDefault(d => string.Equals(d.Currency, baseAsset, StringComparison.OrdinalIgnoreCase))?.CashBalance ?? 0m);
             message = $"OKX spot: {quoteAsset} cash {cash:0.########}, {baseAsset} {position:0.########}.";
         }
 
@@ -378,10 +382,11 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
 
     /// <summary>
     /// Filled size back in the bot's base units, and the fee as a positive cost in quote units
-    /// (OKX reports fees as negative amounts, in the base coin for spot buys).
+    /// (OKX reports fees as negative amounts, in the base coin for spot buys, which the spot
+    /// account receives less: SymbolPrecision.HeldAfterBaseFee books what it holds).
     /// </summary>
     private (decimal Filled, decimal AveragePrice, decimal Fee) Summarize(
-        OkxOrder order, string symbol, bool isSwap, OkxSwapInstrumentSpec? spec)
+        OkxOrder order, string symbol, bool isSwap, OkxSwapInstrumentSpec? spec, SymbolPrecision? spotPrecision)
     {
         var (baseAsset, _) = _symbolMapper.ResolveAssets(symbol);
         var averagePrice = order.AveragePrice;
@@ -389,6 +394,12 @@ internal sealed class OkxLiveOrderExecutor : ILiveOrderExecutor
             ? _instrumentProvider.ConvertContractsToBase(order.FilledSize, spec, symbol, averagePrice)
             : order.FilledSize;
         var fee = -order.Fee;
+        if (!isSwap && spotPrecision is not null && filled > 0m && string.Equals(order.FeeCurrency, baseAsset, StringComparison.OrdinalIgnoreCase))
+        {
+            var (held, heldFee) = spotPrecision.HeldAfterBaseFee(filled, averagePrice, fee, 0m);
+            return (held, averagePrice, heldFee);
+        }
+
         if (string.Equals(order.FeeCurrency, baseAsset, StringComparison.OrdinalIgnoreCase))
         {
             fee *= averagePrice;

@@ -87,6 +87,24 @@ public sealed record SymbolPrecision(
     }
 
     /// <summary>
+    /// Binance and OKX take a spot buy's fee in the base asset, so the account receives the executed
+    /// quantity less it. A bot books what the account holds and can sell again: that rest floored
+    /// to the lot step (the part below a step stays on the account as dust, which the spot
+    /// reconcile leaves out as well). The fee is all that was paid beyond the booked quantity,
+    /// valued in quote, so the bot's cash still drops by the quote amount spent.
+    /// </summary>
+    public (decimal Held, decimal Fee) HeldAfterBaseFee(decimal executed, decimal averagePrice, decimal baseFee, decimal otherFeeInQuote)
+    {
+        if (baseFee <= 0m)
+        {
+            return (executed, otherFeeInQuote);
+        }
+
+        var held = NormalizeQuantity(executed - baseFee);
+        return (held, otherFeeInQuote + (executed - held) * averagePrice);
+    }
+
+    /// <summary>
     /// Formats the quantity with <see cref="LotDecimals"/> decimal places.
     /// Throws when the formatted value deviates from the input by more than a tenth of the lot step.
     /// </summary>

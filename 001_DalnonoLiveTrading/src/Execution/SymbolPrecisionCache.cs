@@ -10,6 +10,7 @@ public sealed class SymbolPrecisionCache
     private static readonly TimeSpan CacheTtl = TimeSpan.FromHours(1);
     private const int MaxAttempts = 3;
     private const int SweepThreshold = 200;
+    private const string FuturesKeyPrefix = "um:";
 
     /// <summary>
     /// Keys ignore case, so "btcusdt" and "BTCUSDT" share one entry.
@@ -168,7 +169,8 @@ public sealed class SymbolPrecisionCache
 
     public async ValueTask<SymbolPrecision> GetBinanceFuturesAsync(string baseUrl, string symbol, CancellationToken ct)
     {
-        if (TryGetFresh(symbol, out var cached))
+        // USD-M lists the same symbols as spot with other lot steps, so its entries are keyed apart.
+        if (TryGetFresh(FuturesKeyPrefix + symbol, out var cached))
             return cached;
 
         return await QueryWithRetryAsync(
@@ -195,10 +197,10 @@ public sealed class SymbolPrecisionCache
                         ParseDecimal(priceFilter?.TickSize),
                         ParseDecimal(priceFilter?.MinPrice),
                         lotFilter?.StepSize);
-                    Store(info.Symbol!, precision);
+                    Store(FuturesKeyPrefix + info.Symbol!, precision);
                 }
 
-                return TryGetFresh(symbol, out var storedPrecision) ? storedPrecision : SymbolPrecision.Default;
+                return TryGetFresh(FuturesKeyPrefix + symbol, out var storedPrecision) ? storedPrecision : SymbolPrecision.Default;
             },
             ct) ?? SymbolPrecision.Default;
     }

@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.LiveTrading.Configuration;
+using Dalnono.LiveTrading.Execution;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -22,13 +23,20 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
     private readonly ILiveExecutionCredentialProvider _credentialProvider;
     private readonly IOptionsMonitor<LiveTradingExecutionOptions> _options;
     private readonly ISymbolMapper _symbolMapper;
+    private readonly SymbolPrecisionCache _precisionCache;
     private readonly ConcurrentDictionary<string, string> _listenKeys = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// Commission of each open spot order summed over its trades (a report carries only its last
+    /// trade's), with the last trade id counted so a repeated report adds nothing.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, (long TradeId, decimal InBase, decimal InQuote)> _spotCommissions = new();
 
     public BinanceUserDataStream(
         IHttpClientFactory httpClientFactory,
         ILiveExecutionCredentialProvider credentialProvider,
         IOptionsMonitor<LiveTradingExecutionOptions> options,
         IEnumerable<ISymbolMapper> symbolMappers,
+        SymbolPrecisionCache precisionCache,
         ILogger<BinanceUserDataStream> logger)
         : base(logger)
     {
@@ -36,6 +44,7 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
         _credentialProvider = credentialProvider;
         _options = options;
         _symbolMapper = symbolMappers.First(m => string.Equals(m.Exchange, "binance", StringComparison.OrdinalIgnoreCase));
+        _precisionCache = precisionCache;
     }
 
     public override string Exchange => "binance";
@@ -95,7 +104,7 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
         response.EnsureSuccessStatusCode();
     }
 
-    protected override ValueTask HandleMessageAsync(string channel, string message, CancellationToken ct)
+    protected override async ValueTask HandleMessageAsync(string channel, string message, CancellationToken ct)
     {
         using var doc = JsonDocument.Parse(message);
         var root = doc.RootElement;
@@ -106,18 +115,20 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
 
         if (root.ValueKind != JsonValueKind.Object)
         {
-            return ValueTask.CompletedTask;
+            return;
         }
 
         var marketType = MarketTypeFor(channel, m => Kind(m) == channel);
         var eventTime = Time(root, "E");
         switch (Text(root, "e"))
         {
-            case "executionReport":
-                RaiseOrderUpdate(root, marketType, eventTime, averagePrice: Number(root, "z") > 0 ? Number(root, "Z") / Number(root, "z") : 0m);
+            case "executionReport" when IsWanted(_symbolMapper.ToInternalSymbol(Text(root, "s"), marketType)):
+                var spotAverage = Number(root, "z") > 0 ? Number(root, "Z") / Number(root, "z") : 0m;
+                var (held, spotFee) = await HeldAfterCommissionAsync(root, marketType, spotAverage, ct);
+                RaiseOrderUpdate(root, marketType, eventTime, spotAverage, held, spotFee);
                 break;
             case "ORDER_TRADE_UPDATE" when root.TryGetProperty("o", out var order):
-                RaiseOrderUpdate(order, marketType, eventTime, averagePrice: Number(order, "ap"));
+                RaiseOrderUpdate(order, marketType, eventTime, Number(order, "ap"), Number(order, "z"), order.TryGetProperty("n", out _) ? Number(order, "n") : null);
                 break;
             case "outboundAccountPosition" when root.TryGetProperty("B", out var balances):
                 foreach (var balance in balances.EnumerateArray())
@@ -133,11 +144,45 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
                 // The socket is dead weight now; closing it makes the base reopen with a new key.
                 throw new WebSocketException("Binance listen key expired.");
         }
-
-        return ValueTask.CompletedTask;
     }
 
-    private void RaiseOrderUpdate(JsonElement order, string marketType, DateTimeOffset eventTime, decimal averagePrice)
+    /// <summary>
+    /// Reports a spot order as the executor does (SymbolPrecision.HeldAfterBaseFee),
+    /// so the same fill is never booked twice over: the cumulative quantity less the commission
+    /// taken in the base asset, floored to the lot step, and the cumulative fee valued in quote.
+    /// </summary>
+    private async ValueTask<(decimal Held, decimal Fee)> HeldAfterCommissionAsync(JsonElement order, string marketType, decimal averagePrice, CancellationToken ct)
+    {
+        var orderId = order.TryGetProperty("i", out var id) ? id.GetRawText().Trim('"') : Text(order, "c");
+        var tradeId = order.TryGetProperty("t", out var t) && t.TryGetInt64(out var tid) ? tid : -1;
+        var (baseAsset, quoteAsset) = _symbolMapper.ResolveAssets(_symbolMapper.ToInternalSymbol(Text(order, "s"), marketType));
+        var commission = Number(order, "n");
+        var sums = _spotCommissions.GetOrAdd(orderId, (-1, 0m, 0m));
+        if (Text(order, "x") == "TRADE" && tradeId > sums.TradeId)
+        {
+            // A commission in a third asset (BNB) has no price here and counts as zero, as in the executor.
+            sums = (tradeId,
+                sums.InBase + (string.Equals(Text(order, "N"), baseAsset, StringComparison.OrdinalIgnoreCase) ? commission : 0m),
+                sums.InQuote + (string.Equals(Text(order, "N"), quoteAsset, StringComparison.OrdinalIgnoreCase) ? commission : 0m));
+            _spotCommissions[orderId] = sums;
+        }
+
+        if (Text(order, "X") is "FILLED" or "CANCELED" or "REJECTED" or "EXPIRED" or "EXPIRED_IN_MATCH")
+        {
+            _spotCommissions.TryRemove(orderId, out _);
+        }
+
+        if (sums.InBase <= 0m)
+        {
+            return (Number(order, "z"), sums.InQuote);
+        }
+
+        var (_, environment, options) = Resolve();
+        var precision = await _precisionCache.GetBinanceAsync(BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(environment, options), Text(order, "s"), ct);
+        return precision.HeldAfterBaseFee(Number(order, "z"), averagePrice, sums.InBase, sums.InQuote);
+    }
+
+    private void RaiseOrderUpdate(JsonElement order, string marketType, DateTimeOffset eventTime, decimal averagePrice, decimal filled, decimal? fee)
     {
         var symbol = _symbolMapper.ToInternalSymbol(Text(order, "s"), marketType);
         if (!IsWanted(symbol))
@@ -155,9 +200,9 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
             Text(order, "X"),
             Number(order, "p"),
             Number(order, "q"),
-            Number(order, "z"),
+            filled,
             averagePrice,
-            order.TryGetProperty("n", out _) ? Number(order, "n") : null,
+            fee,
             Text(order, "N"),
             eventTime,
             marketType,

@@ -27,6 +27,7 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
     private readonly IOptionsMonitor<LiveTradingExecutionOptions> _options;
     private readonly ISymbolMapper _symbolMapper;
     private readonly IOkxInstrumentProvider _instrumentProvider;
+    private readonly SymbolPrecisionCache _precisionCache;
     /// <summary>Last cash balance per currency, to size funding payments.</summary>
     private readonly ConcurrentDictionary<string, decimal> _cashBalances = new(StringComparer.OrdinalIgnoreCase);
 
@@ -35,6 +36,7 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
         IOptionsMonitor<LiveTradingExecutionOptions> options,
         IEnumerable<ISymbolMapper> symbolMappers,
         IOkxInstrumentProvider instrumentProvider,
+        SymbolPrecisionCache precisionCache,
         ILogger<OkxUserDataStream> logger)
         : base(logger)
     {
@@ -42,6 +44,7 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
         _options = options;
         _symbolMapper = symbolMappers.First(m => string.Equals(m.Exchange, "okx", StringComparison.OrdinalIgnoreCase));
         _instrumentProvider = instrumentProvider;
+        _precisionCache = precisionCache;
     }
 
     public override string Exchange => "okx";
@@ -152,6 +155,16 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
         var size = await ToBaseAsync(instId, symbol, Number(order, "sz"), averagePrice > 0 ? averagePrice : price, ct);
         var filled = await ToBaseAsync(instId, symbol, Number(order, "accFillSz"), averagePrice, ct);
         var feeCurrency = Text(order, "feeCcy");
+        // OKX reports the fee as a negative amount; the update carries the cost.
+        var fee = -Number(order, "fee");
+        if (marketType.Equals("spot", StringComparison.OrdinalIgnoreCase) && filled > 0m
+            && string.Equals(feeCurrency, _symbolMapper.ResolveAssets(symbol).BaseAsset, StringComparison.OrdinalIgnoreCase))
+        {
+            // A spot buy's fee is taken in the base coin: booked as the executor books it.
+            var precision = await _precisionCache.GetOkxSpotAsync(OkxEndpointResolver.ResolveRestBaseUrl(_options.CurrentValue.Okx).TrimEnd('/'), instId, ct);
+            (filled, fee) = precision.HeldAfterBaseFee(filled, averagePrice, fee, 0m);
+        }
+
         RaiseOrder(new LiveOrderUpdate(
             Exchange,
             Text(order, "clOrdId"),
@@ -164,8 +177,7 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
             size,
             filled,
             averagePrice,
-            // OKX reports the fee as a negative amount; the update carries the cost.
-            -Number(order, "fee"),
+            fee,
             feeCurrency,
             Time(order, "uTime"),
             marketType,
