@@ -50,7 +50,7 @@ public class BinanceArchiveImportTests
 
             var candles = await repository.GetCandlesAsync("spot", "BTCUSDT", "1m", day, day.AddMinutes(10), CancellationToken.None);
             var metadata = await repository.GetCoverageMetadataAsync("spot", "BTCUSDT", "1m", CancellationToken.None);
-            var coverage = new DataCoverageRepository(factory);
+            var coverage = new DataCoverageRepository(factory, repository);
 
             Assert.Equal(10, candles.Count);
             Assert.Equal(109m, candles[^1].Close);

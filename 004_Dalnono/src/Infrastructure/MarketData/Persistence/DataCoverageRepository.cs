@@ -12,10 +12,12 @@ namespace Dalnono.Infrastructure.MarketData.Persistence;
 public sealed class DataCoverageRepository : IDataCoverageRepository
 {
     private readonly DuckDbConnectionFactory _connectionFactory;
+    private readonly ICandleRepository _candles;
 
-    public DataCoverageRepository(DuckDbConnectionFactory connectionFactory)
+    public DataCoverageRepository(DuckDbConnectionFactory connectionFactory, ICandleRepository candles)
     {
         _connectionFactory = connectionFactory;
+        _candles = candles;
     }
 
     /// <summary>
@@ -101,38 +103,17 @@ VALUES ($marketType, $symbol, $interval, $start, $end, $updatedAt);
         }
     }
 
+    /// <summary>The first stored open and last stored close, from the candle repository's metadata.</summary>
     private async Task<(DateTime FirstOpen, DateTime LastClose)?> GetStoredRangeAsync(
         string marketType,
         string symbol,
         string interval,
         CancellationToken cancellationToken)
     {
-        await using var connection = _connectionFactory.Create();
-        connection.Open();
-
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
-SELECT MIN(open_time), MAX(close_time)
-FROM candles
-WHERE market_type = $marketType
-  AND symbol = $symbol
-  AND interval = $interval;
-""";
-
-        command.Parameters.Add(new DuckDBParameter("marketType", marketType));
-        command.Parameters.Add(new DuckDBParameter("symbol", symbol));
-        command.Parameters.Add(new DuckDBParameter("interval", interval));
-
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        if (!await reader.ReadAsync(cancellationToken) || reader.IsDBNull(0) || reader.IsDBNull(1))
-        {
-            return null;
-        }
-
-        // Stored times carry no kind; they were written as UTC.
-        return (
-            DateTime.SpecifyKind(reader.GetDateTime(0), DateTimeKind.Utc),
-            DateTime.SpecifyKind(reader.GetDateTime(1), DateTimeKind.Utc));
+        var metadata = await _candles.GetCoverageMetadataAsync(marketType, symbol, interval, cancellationToken);
+        return metadata.FirstOpenTime is { } first && metadata.LastCloseTime is { } last
+            ? (first.UtcDateTime, last.UtcDateTime)
+            : null;
     }
 
     private static void AddRangeParameters(
