@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Dalnono.Tests;
@@ -71,7 +70,7 @@ public sealed class CloudAccountTests : IClassFixture<HostFixture>
         var email = await SignUpAsync(client);
 
         await Ok(await client.PostAsJsonAsync("/api/cloud-auth/password/send-reset-code", new { email }));
-        var code = await ReadCodeAsync("reset", email);
+        var code = await _host.ReadEmailedCodeAsync("reset", email);
         await Ok(await client.PostAsJsonAsync("/api/cloud-auth/password/reset", new { email, password = "second-pass-123", confirmPassword = "second-pass-123", verificationCode = code }));
         await Ok(await client.PostAsJsonAsync("/api/cloud-auth/login", new { email, password = "second-pass-123" }));
 
@@ -160,24 +159,11 @@ public sealed class CloudAccountTests : IClassFixture<HostFixture>
     {
         var email = $"u{Guid.NewGuid():N}@example.test";
         await Ok(await client.PostAsJsonAsync("/api/cloud-auth/register/send-email-code", new { email, displayName = "Trader" }));
-        var code = await ReadCodeAsync("register", email);
+        var code = await _host.ReadEmailedCodeAsync("register", email);
         using var registered = await Ok(await client.PostAsJsonAsync("/api/cloud-auth/register", new { email, password = Password, confirmPassword = Password, displayName = "Trader", verificationCode = code }));
         Assert.True(registered.RootElement.GetProperty("authenticated").GetBoolean());
         Assert.Equal("free", registered.RootElement.GetProperty("membership").GetProperty("planCode").GetString());
         return email;
-    }
-
-    private async Task<string> ReadCodeAsync(string purpose, string email)
-    {
-        var pattern = new Regex($"{purpose} verification code for {Regex.Escape(email)} is (\\d{{6}})");
-        for (var i = 0; i < 50; i++)
-        {
-            var match = pattern.Match(_host.Cloud.Output);
-            if (match.Success) return match.Groups[1].Value;
-            await Task.Delay(100);
-        }
-
-        throw new InvalidOperationException($"No {purpose} code for {email} in the stand-in's log.");
     }
 
     private static async Task<JsonDocument> Ok(HttpResponseMessage response)

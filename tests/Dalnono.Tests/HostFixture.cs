@@ -1,5 +1,7 @@
 extern alias host;
 
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
@@ -75,6 +77,39 @@ public class HostFixture : IDisposable
         var client = Factory.CreateClient();
         client.DefaultRequestHeaders.Add("X-Local-Token", Token);
         return client;
+    }
+
+    /// <summary>The code the cloud stand-in wrote to its log for this e-mail instead of mailing it.</summary>
+    public async Task<string> ReadEmailedCodeAsync(string purpose, string email)
+    {
+        var pattern = new Regex($"{purpose} verification code for {Regex.Escape(email)} is (\\d{{6}})");
+        for (var i = 0; i < 50; i++)
+        {
+            var match = pattern.Match(Cloud.Output);
+            if (match.Success) return match.Groups[1].Value;
+            await Task.Delay(100);
+        }
+
+        throw new InvalidOperationException($"No {purpose} code for {email} in the stand-in's log.");
+    }
+
+    /// <summary>Signs the host up to a new free cloud account through its own routes and binds the device.</summary>
+    public async Task SignUpAndBindAsync(HttpClient client, string device)
+    {
+        var email = $"u{Guid.NewGuid():N}@example.test";
+        const string password = "password-123";
+        await Expect(await client.PostAsJsonAsync("/api/cloud-auth/register/send-email-code", new { email }));
+        var code = await ReadEmailedCodeAsync("register", email);
+        await Expect(await client.PostAsJsonAsync("/api/cloud-auth/register", new { email, password, verificationCode = code, deviceFingerprint = device }));
+        await Expect(await client.PostAsJsonAsync("/api/devices/bind", new { deviceFingerprint = device, deviceName = "Desk", platform = "linux", appVersion = "1.0", metadataJson = "{}" }));
+    }
+
+    private static async Task Expect(HttpResponseMessage response)
+    {
+        using (response)
+        {
+            Assert.True(response.IsSuccessStatusCode, $"{response.RequestMessage?.Method} {response.RequestMessage?.RequestUri} gave {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
+        }
     }
 
     /// <summary>Stops the host and starts it again on the same folders, as a restart of the app does.</summary>

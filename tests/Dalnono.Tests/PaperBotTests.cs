@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Dalnono.Tests;
@@ -281,18 +280,7 @@ public sealed class PaperBotTests : IClassFixture<HostFixture>
 
         // Before sign-in and binding, an intervention is refused.
         await JsonAsync(await client.PostAsync($"{Runtime}/missing/reconcile", null), HttpStatusCode.Forbidden);
-        var email = $"p{Guid.NewGuid():N}@example.test";
-        const string password = "password-123";
-        await JsonAsync(await client.PostAsJsonAsync("/api/cloud-auth/register/send-email-code", new { email }), HttpStatusCode.OK);
-        var pattern = new Regex($"register verification code for {Regex.Escape(email)} is (\\d{{6}})");
-        var match = Match.Empty;
-        for (var i = 0; i < 50 && !(match = pattern.Match(_host.Cloud.Output)).Success; i++)
-        {
-            await Task.Delay(100);
-        }
-
-        await JsonAsync(await client.PostAsJsonAsync("/api/cloud-auth/register", new { email, password, verificationCode = match.Groups[1].Value, deviceFingerprint = Device }), HttpStatusCode.OK);
-        await JsonAsync(await client.PostAsJsonAsync("/api/devices/bind", new { deviceFingerprint = Device, deviceName = "Desk", platform = "linux", appVersion = "1.0", metadataJson = "{}" }), HttpStatusCode.OK);
+        await _host.SignUpAndBindAsync(client, Device);
         return client;
     }
 

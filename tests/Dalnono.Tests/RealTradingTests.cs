@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Dalnono.Tests;
@@ -319,14 +318,7 @@ public sealed class RealTradingTests : IClassFixture<HostFixture>
         using var status = await Ok(await client.GetAsync("/api/cloud-auth/status"));
         if (status.RootElement.GetProperty("authenticated").GetBoolean()) return client;
 
-        var email = $"r{Guid.NewGuid():N}@example.test";
-        const string password = "password-123";
-        await Ok(await client.PostAsJsonAsync("/api/cloud-auth/register/send-email-code", new { email }));
-        var pattern = new Regex($"register verification code for {Regex.Escape(email)} is (\\d{{6}})");
-        Match match = Match.Empty;
-        for (var i = 0; i < 50 && !(match = pattern.Match(_host.Cloud.Output)).Success; i++) await Task.Delay(100);
-        await Ok(await client.PostAsJsonAsync("/api/cloud-auth/register", new { email, password, verificationCode = match.Groups[1].Value, deviceFingerprint = Device }));
-        await Ok(await client.PostAsJsonAsync("/api/devices/bind", new { deviceFingerprint = Device, deviceName = "Desk", platform = "linux", appVersion = "1.0", metadataJson = "{}" }));
+        await _host.SignUpAndBindAsync(client, Device);
         return client;
     }
 
