@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Globalization;
 using System.Net.WebSockets;
 using System.Text.Json;
 using Dalnono.LiveTrading.Abstractions;
@@ -123,17 +122,17 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
         switch (Text(root, "e"))
         {
             case "executionReport" when IsWanted(_symbolMapper.ToInternalSymbol(Text(root, "s"), marketType)):
-                var spotAverage = Number(root, "z") > 0 ? Number(root, "Z") / Number(root, "z") : 0m;
+                var spotAverage = root.GetDecimalProp("z") > 0 ? root.GetDecimalProp("Z") / root.GetDecimalProp("z") : 0m;
                 var (held, spotFee) = await HeldAfterCommissionAsync(root, marketType, spotAverage, ct);
                 RaiseOrderUpdate(root, marketType, eventTime, spotAverage, held, spotFee);
                 break;
             case "ORDER_TRADE_UPDATE" when root.TryGetProperty("o", out var order):
-                RaiseOrderUpdate(order, marketType, eventTime, Number(order, "ap"), Number(order, "z"), order.TryGetProperty("n", out _) ? Number(order, "n") : null);
+                RaiseOrderUpdate(order, marketType, eventTime, order.GetDecimalProp("ap"), order.GetDecimalProp("z"), order.TryGetProperty("n", out _) ? order.GetDecimalProp("n") : null);
                 break;
             case "outboundAccountPosition" when root.TryGetProperty("B", out var balances):
                 foreach (var balance in balances.EnumerateArray())
                 {
-                    RaiseBalance(new LiveBalanceUpdate(Exchange, Text(balance, "a"), Number(balance, "f"), Number(balance, "l"), null, null, eventTime));
+                    RaiseBalance(new LiveBalanceUpdate(Exchange, Text(balance, "a"), balance.GetDecimalProp("f"), balance.GetDecimalProp("l"), null, null, eventTime));
                 }
 
                 break;
@@ -156,7 +155,7 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
         var orderId = order.TryGetProperty("i", out var id) ? id.GetRawText().Trim('"') : Text(order, "c");
         var tradeId = order.TryGetProperty("t", out var t) && t.TryGetInt64(out var tid) ? tid : -1;
         var (baseAsset, quoteAsset) = _symbolMapper.ResolveAssets(_symbolMapper.ToInternalSymbol(Text(order, "s"), marketType));
-        var commission = Number(order, "n");
+        var commission = order.GetDecimalProp("n");
         var sums = _spotCommissions.GetOrAdd(orderId, (-1, 0m, 0m));
         if (Text(order, "x") == "TRADE" && tradeId > sums.TradeId)
         {
@@ -174,12 +173,12 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
 
         if (sums.InBase <= 0m)
         {
-            return (Number(order, "z"), sums.InQuote);
+            return (order.GetDecimalProp("z"), sums.InQuote);
         }
 
         var (_, environment, options) = Resolve();
         var precision = await _precisionCache.GetBinanceAsync(BinanceEndpointResolver.ResolveSpotPublicRestBaseUrl(environment, options), Text(order, "s"), ct);
-        return precision.HeldAfterBaseFee(Number(order, "z"), averagePrice, sums.InBase, sums.InQuote);
+        return precision.HeldAfterBaseFee(order.GetDecimalProp("z"), averagePrice, sums.InBase, sums.InQuote);
     }
 
     private void RaiseOrderUpdate(JsonElement order, string marketType, DateTimeOffset eventTime, decimal averagePrice, decimal filled, decimal? fee)
@@ -198,8 +197,8 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
             Text(order, "S"),
             Text(order, "o"),
             Text(order, "X"),
-            Number(order, "p"),
-            Number(order, "q"),
+            order.GetDecimalProp("p"),
+            order.GetDecimalProp("q"),
             filled,
             averagePrice,
             fee,
@@ -228,10 +227,10 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
                     Exchange,
                     marketType,
                     symbol,
-                    Number(position, "pa"),
-                    Number(position, "ep"),
-                    Number(position, "up"),
-                    position.TryGetProperty("iw", out _) ? Number(position, "iw") : null,
+                    position.GetDecimalProp("pa"),
+                    position.GetDecimalProp("ep"),
+                    position.GetDecimalProp("up"),
+                    position.TryGetProperty("iw", out _) ? position.GetDecimalProp("iw") : null,
                     Text(position, "ps"),
                     eventTime,
                     CredentialId));
@@ -245,12 +244,12 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
 
         foreach (var balance in balances.EnumerateArray())
         {
-            var crossWallet = Number(balance, "cw");
-            RaiseBalance(new LiveBalanceUpdate(Exchange, Text(balance, "a"), crossWallet, 0m, Number(balance, "wb"), crossWallet, eventTime));
+            var crossWallet = balance.GetDecimalProp("cw");
+            RaiseBalance(new LiveBalanceUpdate(Exchange, Text(balance, "a"), crossWallet, 0m, balance.GetDecimalProp("wb"), crossWallet, eventTime));
             // A funding payment shows as the balance change "bc"; negative means this account paid.
-            if (isFunding && Number(balance, "bc") != 0m)
+            if (isFunding && balance.GetDecimalProp("bc") != 0m)
             {
-                RaiseFunding(new LiveFundingUpdate(Exchange, marketType, fundingSymbol, -Number(balance, "bc"), eventTime));
+                RaiseFunding(new LiveFundingUpdate(Exchange, marketType, fundingSymbol, -balance.GetDecimalProp("bc"), eventTime));
             }
         }
     }
@@ -290,18 +289,6 @@ internal sealed class BinanceUserDataStream : UserDataStreamBase
 
     private static string Text(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
-
-    private static decimal Number(JsonElement element, string name)
-    {
-        if (!element.TryGetProperty(name, out var value))
-        {
-            return 0m;
-        }
-
-        return value.ValueKind == JsonValueKind.Number
-            ? value.GetDecimal()
-            : decimal.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0m;
-    }
 
     private static DateTimeOffset Time(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.TryGetInt64(out var ms) ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : DateTimeOffset.UtcNow;

@@ -150,13 +150,13 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
             return;
         }
 
-        var averagePrice = Number(order, "avgPx");
-        var price = Number(order, "px");
-        var size = await ToBaseAsync(instId, symbol, Number(order, "sz"), averagePrice > 0 ? averagePrice : price, ct);
-        var filled = await ToBaseAsync(instId, symbol, Number(order, "accFillSz"), averagePrice, ct);
+        var averagePrice = order.GetDecimalProp("avgPx");
+        var price = order.GetDecimalProp("px");
+        var size = await ToBaseAsync(instId, symbol, order.GetDecimalProp("sz"), averagePrice > 0 ? averagePrice : price, ct);
+        var filled = await ToBaseAsync(instId, symbol, order.GetDecimalProp("accFillSz"), averagePrice, ct);
         var feeCurrency = Text(order, "feeCcy");
         // OKX reports the fee as a negative amount; the update carries the cost.
-        var fee = -Number(order, "fee");
+        var fee = -order.GetDecimalProp("fee");
         if (marketType.Equals("spot", StringComparison.OrdinalIgnoreCase) && filled > 0m
             && string.Equals(feeCurrency, _symbolMapper.ResolveAssets(symbol).BaseAsset, StringComparison.OrdinalIgnoreCase))
         {
@@ -194,21 +194,21 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
         }
 
         var posSide = Text(position, "posSide");
-        var contracts = Number(position, "pos");
+        var contracts = position.GetDecimalProp("pos");
         if (posSide == "short")
         {
             contracts = -Math.Abs(contracts);
         }
 
-        var averagePrice = Number(position, "avgPx");
+        var averagePrice = position.GetDecimalProp("avgPx");
         RaisePosition(new LivePositionUpdate(
             Exchange,
             marketType,
             symbol,
             await ToBaseAsync(instId, symbol, contracts, averagePrice, ct),
             averagePrice,
-            Number(position, "upl"),
-            position.TryGetProperty("margin", out _) ? Number(position, "margin") : null,
+            position.GetDecimalProp("upl"),
+            position.TryGetProperty("margin", out _) ? position.GetDecimalProp("margin") : null,
             posSide,
             Time(position, "uTime"),
             CredentialId));
@@ -224,15 +224,15 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
         foreach (var detail in details.EnumerateArray())
         {
             var currency = Text(detail, "ccy");
-            var cash = Number(detail, "cashBal");
+            var cash = detail.GetDecimalProp("cashBal");
             _cashBalances[currency] = cash;
             RaiseBalance(new LiveBalanceUpdate(
                 Exchange,
                 currency,
-                Number(detail, "availBal"),
-                Number(detail, "frozenBal"),
+                detail.GetDecimalProp("availBal"),
+                detail.GetDecimalProp("frozenBal"),
                 cash,
-                Number(detail, "availBal"),
+                detail.GetDecimalProp("availBal"),
                 Time(detail, "uTime")));
         }
     }
@@ -259,7 +259,7 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
         foreach (var balance in balances.EnumerateArray())
         {
             var currency = Text(balance, "ccy");
-            var cash = Number(balance, "cashBal");
+            var cash = balance.GetDecimalProp("cashBal");
             if (isFunding && _cashBalances.TryGetValue(currency, out var previous) && previous != cash && IsWanted(symbol))
             {
                 RaiseFunding(new LiveFundingUpdate(Exchange, marketType, symbol, previous - cash, Time(balance, "uTime")));
@@ -305,18 +305,6 @@ internal sealed class OkxUserDataStream : UserDataStreamBase
 
     private static string Text(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
-
-    private static decimal Number(JsonElement element, string name)
-    {
-        if (!element.TryGetProperty(name, out var value))
-        {
-            return 0m;
-        }
-
-        return value.ValueKind == JsonValueKind.Number
-            ? value.GetDecimal()
-            : decimal.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0m;
-    }
 
     private static DateTimeOffset Time(JsonElement element, string name)
         => long.TryParse(Text(element, name), out var ms) && ms > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : DateTimeOffset.UtcNow;
