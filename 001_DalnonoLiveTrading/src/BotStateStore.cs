@@ -186,17 +186,17 @@ public sealed class BotStateStore
     {
         var path = GetPath(botId);
         var backupPath = GetBackupPath(botId);
-        // Delete is best-effort. Failures removing either file are swallowed so the channel
-        // teardown below still runs.
-        try { File.Delete(path); } catch { }
-        try { File.Delete(backupPath); } catch { }
-        DeleteProtectionCheckpoint(botId);
+        // Channels are detached first so their consumers skip any still-queued writes.
         // Completing the writer lets the reader loop end once any already-queued messages are
         // consumed. A later Save or Flush for the same id creates a fresh channel and consumer.
         if (_protectionChannels.TryRemove(botId, out var protChannel))
             protChannel.Writer.TryComplete();
         if (_stateSaveChannels.TryRemove(botId, out var ssChannel))
             ssChannel.Writer.TryComplete();
+        // Delete is best-effort. Failures removing either file are swallowed.
+        try { File.Delete(path); } catch { }
+        try { File.Delete(backupPath); } catch { }
+        DeleteProtectionCheckpoint(botId);
     }
 
     private Channel<StateSaveMessage> GetOrCreateStateSaveChannel(string botId)
@@ -227,6 +227,9 @@ public sealed class BotStateStore
             {
                 if (message.SerializedState is not null)
                 {
+                    // A channel detached by Delete drops its remaining writes.
+                    if (!_stateSaveChannels.TryGetValue(botId, out var current) || !ReferenceEquals(current, channel))
+                        continue;
                     var now = DateTime.UtcNow;
                     var last = _lastFlush.GetOrAdd(botId, DateTime.MinValue);
                     // Throttled saves are dropped, not deferred. With a write at t=0, a non-forced
@@ -320,7 +323,9 @@ public sealed class BotStateStore
         {
             try
             {
-                if (message.Checkpoint is not null)
+                if (message.Checkpoint is not null
+                    && _protectionChannels.TryGetValue(botId, out var current)
+                    && ReferenceEquals(current, channel))
                 {
                     var now = DateTime.UtcNow;
                     var lastFlush = _lastProtectionFlush.GetOrAdd(botId, DateTime.MinValue);
