@@ -121,6 +121,8 @@ public sealed class EventLogWriter
             return state;
         }
 
+        CloseWriter(botId);
+
         // Invalid filename characters become underscores, so ids differing only in those
         // characters share one file.
         var safeBotId = string.Join("_", botId.Split(Path.GetInvalidFileNameChars()));
