@@ -39,7 +39,8 @@ public sealed record SymbolPrecision(
                 return 8;
             }
             // Fallback: compute from LotStepSize.
-            return Math.Max(0, (int)Math.Ceiling(-(decimal)Math.Log10((double)LotStepSize)));
+            var stepText = LotStepSize.ToString("0.############################", CultureInfo.InvariantCulture);
+            return TryParseDecimalPlaces(stepText, out var stepDecimals) ? stepDecimals : 8;
         }
     }
 
