@@ -131,11 +131,25 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
             return;
         }
 
-        var stream = ResolveStream(subscription.Exchange);
-        await stream.SubscribeAsync(
-            subscription,
-            PublishAsync,
-            cancellationToken);
+        ILiveExchangeKlineStream stream;
+        try
+        {
+            stream = ResolveStream(subscription.Exchange);
+            await stream.SubscribeAsync(
+                subscription,
+                PublishAsync,
+                cancellationToken);
+        }
+        catch
+        {
+            var remaining = _subscriptionRefCounts.AddOrUpdate(subscription.Key, 0, (_, current) => Math.Max(0, current - 1));
+            if (remaining == 0)
+            {
+                _subscriptionRefCounts.TryRemove(new KeyValuePair<string, int>(subscription.Key, 0));
+            }
+
+            throw;
+        }
 
         // Capture the stream's freshly-bumped generation so the recovery path
         // has a floor below which any stale in-flight message is dropped.
@@ -164,7 +178,11 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
 
         // The entry is removed before the exchange call, so a failing unsubscribe still leaves the
         // count cleared.
-        _subscriptionRefCounts.TryRemove(subscription.Key, out _);
+        if (!_subscriptionRefCounts.TryRemove(new KeyValuePair<string, int>(subscription.Key, 0)))
+        {
+            return;
+        }
+
         var stream = ResolveStream(subscription.Exchange);
         await stream.UnsubscribeAsync(subscription, cancellationToken);
 
@@ -220,7 +238,13 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
         {
             // With DropOldest on a bounded channel, this write completes without waiting for
             // space. It throws only if that listener's channel has already been completed.
-            await listener.Writer.WriteAsync(update);
+            try
+            {
+                await listener.Writer.WriteAsync(update);
+            }
+            catch (ChannelClosedException)
+            {
+            }
         }
     }
 
@@ -261,7 +285,7 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
             return stream;
         }
 
-        // Reached for any exchange with no registered stream; subscribe callers still hold their
+        // Reached for any exchange with no registered stream; subscribe callers release their
         // incremented count when this throws.
         throw new NotSupportedException($"Unsupported exchange '{exchange}'.");
     }
