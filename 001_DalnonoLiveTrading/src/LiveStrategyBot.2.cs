@@ -161,16 +161,17 @@ public sealed partial class LiveStrategyBot
             }
 
             _history.Add(candle);
+            var previousEvaluatedAt = _lastEvaluatedAt;
             _lastEvaluatedAt = candle.CloseTime;
             ApplyExternalUpdates();
             // The margin call check runs on every accepted closed candle, before the strategy is
             // evaluated.
             await EvaluateMarginCallAsync(candle, cancellationToken);
 
-            if (_lastEvaluatedAt.HasValue)
+            if (previousEvaluatedAt.HasValue)
             {
                 var maxClosedCandleAge = ResolveCandleInterval(candle.Interval) * 3d;
-                var closedCandleAge = candle.CloseTime - _lastEvaluatedAt.Value;
+                var closedCandleAge = candle.CloseTime - previousEvaluatedAt.Value;
                 if (closedCandleAge > maxClosedCandleAge)
                 {
                     AddEvent(
