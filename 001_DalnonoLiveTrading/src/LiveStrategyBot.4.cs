@@ -46,12 +46,20 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 order.OriginalClientOrderId);
 
             // The gate is released while the exchange call runs so other bot work is not blocked
-            // on network latency. The index captured above is reused after the gate is taken back,
-            // so this relies on _recentOrders not being reordered or trimmed in the meantime.
+            // on network latency. The index and order are looked up again after the gate is taken
+            // back, because _recentOrders may have changed in the meantime.
             var result = await ExecuteWithLockReleasedAsync(
                 () => _orderExecutor.CancelAsync(cancelRequest, cts.Token),
                 _gate,
                 cancellationToken);
+
+            index = _recentOrders.FindIndex(item => string.Equals(item.LocalOrderId, localOrderId, StringComparison.OrdinalIgnoreCase));
+            if (index < 0)
+            {
+                return null;
+            }
+
+            order = _recentOrders[index];
 
             // A race status means the order may have filled or closed before the cancel arrived.
             // The real state is queried instead of trusting the cancel result, so a fill is not
@@ -79,6 +87,13 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                     _gate,
                     cancellationToken);
 
+                index = _recentOrders.FindIndex(item => string.Equals(item.LocalOrderId, localOrderId, StringComparison.OrdinalIgnoreCase));
+                if (index < 0)
+                {
+                    return null;
+                }
+
+                order = _recentOrders[index];
                 ApplyOrderStatusUpdate(index, order, status);
             }
             else
@@ -324,11 +339,12 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 var ageSec = (int)age.TotalSeconds;
                 AddEvent("order_store_recovery_failed", LiveTradingMessages.OrderStoreRecoveryFailed(record.Key, ageSec), now, null, _lastClosedCandle?.Close, record.Key);
                 // After 60 seconds of unanswered queries the order's fate is treated as unknown
-                // and trading is paused. This is not marked resumable here.
+                // and trading is paused. This is marked not resumable here.
                 if (ageSec > 60)
                 {
                     _isTradeProtected = true;
                     _protectionKind = "order_uncertain";
+                    _protectionCanResume = false;
                     _protectionReason = LiveTradingMessages.OrderTimeoutUncertain(record.Key);
                     AddBehaviorEvent(
                         StrategyBehaviorActionType.Pause,
