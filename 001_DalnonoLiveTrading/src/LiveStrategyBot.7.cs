@@ -12,6 +12,11 @@ namespace Dalnono.LiveTrading;
 
 public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTradingBot, IMarketHealthAwareBot
 {
+    private readonly SemaphoreSlim _bracketSubmissionGate = new(1, 1);
+    // Bumped each time a fill clears or rebuilds protection; trailing and other in-place
+    // protection updates leave it unchanged, so they do not void a bracket submission.
+    private long _bracketGeneration;
+
     private bool TryBlockEntryByPositionProtection(Candle candle, bool isLong, Signal signal)
     {
         // With structure stops disabled, entries are never blocked by this check.
@@ -58,6 +63,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             _lastRejectedProtectionKind = null;
             _exchangeAveragePrice = 0m;
             _botStateStore?.DeleteProtectionCheckpoint(BotId);
+            Interlocked.Increment(ref _bracketGeneration);
             CancelAllBracketOrders(fill.Timestamp);
             return;
         }
@@ -74,6 +80,12 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         if (!wasFlat && !directionFlipped && !increasedSameDirection)
         {
             return;
+        }
+
+        Interlocked.Increment(ref _bracketGeneration);
+        if (!wasFlat)
+        {
+            CancelAllBracketOrders(fill.Timestamp);
         }
 
         var isLong = _position.Quantity > 0m;
@@ -124,6 +136,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
     /// </summary>
     private async Task TrySubmitExchangeBracketOrdersAsync(Fill entryFill, CancellationToken cancellationToken = default)
     {
+        var generation = Interlocked.Read(ref _bracketGeneration);
         var protection = _activeTradeProtection;
         if (protection == null)
         {
@@ -137,13 +150,15 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             return;
         }
 
-        // The map is checked under its lock, but the lock is released before the awaits below, so
-        // two submissions started close together can both pass this check.
+        // Submissions run one at a time, so this check sees legs recorded by an earlier
+        // submission; a submission whose protection a later fill replaced does nothing.
+        await _bracketSubmissionGate.WaitAsync(cancellationToken);
         lock (_activeBracketOrders)
         {
-            if (_activeBracketOrders.Count > 0)
+            if (generation != Interlocked.Read(ref _bracketGeneration) || _activeBracketOrders.Count > 0)
             {
                 // Already submitted or partially submitted; do not duplicate.
+                _bracketSubmissionGate.Release();
                 return;
             }
         }
@@ -185,6 +200,15 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
                 entryFill.Timestamp,
                 null,
                 _position.AveragePrice);
+        }
+        finally
+        {
+            if (generation != Interlocked.Read(ref _bracketGeneration))
+            {
+                CancelAllBracketOrders(entryFill.Timestamp);
+            }
+
+            _bracketSubmissionGate.Release();
         }
     }
 
