@@ -597,12 +597,14 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             return;
         }
 
-        // Fees are added before PnL so a closing fill's fee is included in the net result of
-        // CloseTrackedTrade.
-        _activeTradeAccumulatedFees += fill.Fee;
-
         var isClosingFill = (quantityBefore > 0m && fill.Side == OrderSide.Sell)
             || (quantityBefore < 0m && fill.Side == OrderSide.Buy);
+
+        // Fees are added before PnL so a closing fill's fee is included in the net result of
+        // CloseTrackedTrade. A reversal fill adds only the share of its fee for the closing part.
+        _activeTradeAccumulatedFees += isClosingFill && fill.Quantity > closingQty
+            ? fill.Fee * closingQty / fill.Quantity
+            : fill.Fee;
 
         if (isClosingFill)
         {
@@ -625,11 +627,11 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         }
 
         // Sign change means a reversal: the old trade is closed, then a new one opens at the
-        // position's new size and average price with only this fill's fee.
+        // position's new size and average price with the share of this fill's fee for the opening part.
         if (_position.Quantity != 0m && Math.Sign(_position.Quantity) != Math.Sign(quantityBefore))
         {
             CloseTrackedTrade(fill, reason);
-            _activeTradeAccumulatedFees = fill.Fee;
+            _activeTradeAccumulatedFees = fill.Fee - fill.Fee * closingQty / fill.Quantity;
             _activeTradeId = Guid.NewGuid().ToString("N");
             _activeTradeEpoch++;
             _activeTradeDirection = _position.Quantity > 0m ? "long" : "short";
