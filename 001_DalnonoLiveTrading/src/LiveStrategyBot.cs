@@ -339,7 +339,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         _positionProtectionSettings = legacyExecution.PositionProtection?.Normalize() ?? Definition.PositionProtection?.Normalize();
         // The pipeline's market filter takes precedence over the definition's trade filter; the
         // default applies when neither is set.
-        _tradeFilterOptions = _strategyPipeline.Filter.MarketFilter?.Normalize()
+        _tradeFilterOptions = _strategyPipeline?.Filter.MarketFilter?.Normalize()
             ?? Definition.TradeFilter?.Normalize()
             ?? TradeFilterOptions.Default;
         _runtimeConfig = Definition.RuntimeConfig ?? BotRuntimeConfig.FromDefinition(Definition);
