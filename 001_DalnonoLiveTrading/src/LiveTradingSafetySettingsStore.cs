@@ -98,10 +98,19 @@ public sealed class LiveTradingSafetySettingsStore
                 nextConfirmationText,
                 DateTimeOffset.UtcNow);
 
-            // The in-memory value is replaced before persisting, so if the write throws, callers
-            // of Get still see the new settings until restart.
+            // The in-memory value is replaced before persisting and restored if the write throws,
+            // so callers of Get never see settings that were not saved.
+            var previous = _settings;
             _settings = next;
-            await PersistAsync(cancellationToken);
+            try
+            {
+                await PersistAsync(cancellationToken);
+            }
+            catch
+            {
+                _settings = previous;
+                throw;
+            }
             return _settings;
         }
         finally
@@ -158,7 +167,8 @@ public sealed class LiveTradingSafetySettingsStore
             safety.AllowRealTrading,
             safety.AllowDerivativeTrading,
             safety.RequireExplicitConfirmation,
-            UseLocalizedConfirmationText: true,
+            UseLocalizedConfirmationText: string.IsNullOrWhiteSpace(safety.ConfirmationText)
+                || string.Equals(safety.ConfirmationText.Trim(), DefaultEnglishConfirmationText, StringComparison.Ordinal),
             string.IsNullOrWhiteSpace(safety.ConfirmationText) ? DefaultEnglishConfirmationText : safety.ConfirmationText.Trim(),
             null);
 

@@ -78,8 +78,19 @@ public sealed class LiveTradingSafetySettingsStore
                     : request.ConfirmationText.Trim(),
                 UpdatedAt: DateTimeOffset.UtcNow);
 
+            // The in-memory value is restored if the write throws, so callers of Get never see
+            // settings that were not saved.
+            var previous = _settings;
             _settings = updated;
-            await PersistAsync(cancellationToken);
+            try
+            {
+                await PersistAsync(cancellationToken);
+            }
+            catch
+            {
+                _settings = previous;
+                throw;
+            }
             return _settings;
         }
         finally
