@@ -66,7 +66,7 @@ public sealed class JsonTradingMessageProvider : ITradingMessageProvider
             return null;
         }
 
-        if (args.Length == 0)
+        if (args is null || args.Length == 0)
         {
             return template;
         }
