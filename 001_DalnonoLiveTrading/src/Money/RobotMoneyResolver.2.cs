@@ -456,13 +456,15 @@ public static class RobotMoneyResolver
                 continue;
             }
 
-            // A JSON string such as "12.5" is parsed with the invariant culture. Other convertible
-            // values, including plain strings, go through Convert.ToDecimal.
+            // A JSON string or plain string such as "12.5" is parsed with the invariant culture, and
+            // unparseable text yields null. Other convertible values go through Convert.ToDecimal.
             return pair.Value switch
             {
                 decimal decimalValue => decimalValue,
                 JsonElement element when element.ValueKind == JsonValueKind.Number && element.TryGetDecimal(out var decimalValue) => decimalValue,
                 JsonElement element when decimal.TryParse(element.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue) => decimalValue,
+                string text when decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue) => decimalValue,
+                string => null,
                 IConvertible convertible => Convert.ToDecimal(convertible),
                 _ => null,
             };
