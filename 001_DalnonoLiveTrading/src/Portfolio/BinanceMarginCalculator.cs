@@ -87,11 +87,12 @@ public sealed class BinanceMarginCalculator : IMarginCalculator
             var initial = notional / leverage;
             var maintenance = notional * mmr;
             // Example long: price 50,000, leverage 10, notional 20,000 gives MMR 0.4% and
-            // liquidation 1 / (11/500,000 − 0.004), which stays positive because the first term is
-            // tiny only for very high prices.
+            // liquidation 50,000 × 10 × 1.004 / 11 ≈ 45,636. A 1x short has no liquidation price.
             var liq = quantity > 0m
-                ? 1m / ((leverage + 1m) / (price * leverage) - mmr)
-                : 1m / (mmr + (leverage - 1m) / (price * leverage));
+                ? price * leverage * (1m + mmr) / (leverage + 1m)
+                : leverage > 1
+                    ? price * leverage * (1m - mmr) / (leverage - 1m)
+                    : (decimal?)null;
             return new MarginEstimate(initial, maintenance, liq, notional);
         }
     }
