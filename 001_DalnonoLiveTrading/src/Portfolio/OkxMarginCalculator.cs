@@ -72,8 +72,8 @@ public sealed class OkxMarginCalculator : IMarginCalculator
         var inverseMaintenance = exposure * inverseMmr;
         // Inverse liquidation is solved in reciprocal price terms.
         var inverseLiquidation = quantity > 0
-            ? 1m / ((leverage + 1m) / (price * leverage) - inverseMmr)
-            : 1m / (inverseMmr + (leverage - 1m) / (price * leverage));
+            ? 1m / ((leverage + 1m) / (price * leverage) - inverseMmr / price)
+            : 1m / (inverseMmr / price + (leverage - 1m) / (price * leverage));
         return new MarginEstimate(inverseInitial, inverseMaintenance, inverseLiquidation, exposure);
     }
 
