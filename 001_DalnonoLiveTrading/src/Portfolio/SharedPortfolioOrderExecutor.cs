@@ -12,6 +12,7 @@ internal sealed class SharedPortfolioOrderExecutor : ILiveOrderExecutor, IPortfo
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly Dictionary<string, PortfolioPosition> _positions = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, decimal> _marks = new(StringComparer.OrdinalIgnoreCase);
+    private decimal _pendingBuyNotional;
 
     public SharedPortfolioOrderExecutor(
         ILiveOrderExecutor inner,
@@ -101,6 +102,7 @@ internal sealed class SharedPortfolioOrderExecutor : ILiveOrderExecutor, IPortfo
     {
         await _gate.WaitAsync(cancellationToken);
         LiveOrderExecution execution;
+        var pendingNotional = 0m;
         try
         {
             // Notional is clamped at zero so a negative price or quantity cannot enlarge the cash
@@ -108,22 +110,30 @@ internal sealed class SharedPortfolioOrderExecutor : ILiveOrderExecutor, IPortfo
             var estimatedNotional = Math.Max(0m, request.ReferencePrice * request.Quantity);
             // Cash reserved elsewhere is not spendable by this order.
             var reservedCash = _reservationManager?.TotalReserved ?? 0m;
-            var availableCash = Cash - reservedCash;
+            var availableCash = Cash - reservedCash - _pendingBuyNotional;
             if (request.Side == OrderSide.Buy && availableCash < estimatedNotional)
                 return Reject(request, "InsufficientCash");
+            pendingNotional = request.Side == OrderSide.Buy ? estimatedNotional : 0m;
+            _pendingBuyNotional += pendingNotional;
 
             // Keep the lock released while the inner executor runs.
             execution = await ExecuteWithGateReleasedAsync(
                 () => _inner.ExecuteAsync(request, cancellationToken),
                 cancellationToken);
         }
+        catch
+        {
+            _pendingBuyNotional -= pendingNotional;
+            throw;
+        }
         finally { _gate.Release(); }
 
         // The gate is taken again to apply the fill, since other orders may have changed cash and
         // positions while the inner executor ran.
-        await _gate.WaitAsync(cancellationToken);
+        await _gate.WaitAsync(CancellationToken.None);
         try
         {
+            _pendingBuyNotional -= pendingNotional;
             // Both the reported filled quantity and the fill itself must be positive before the
             // portfolio changes.
             if (execution.FilledQuantity <= 0m || execution.Fill.Quantity <= 0m)
