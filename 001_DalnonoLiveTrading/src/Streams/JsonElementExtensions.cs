@@ -18,7 +18,7 @@ internal static class JsonElementExtensions
     {
         if (!el.TryGetProperty(name, out var prop))
             return null;
-        return prop.ValueKind == JsonValueKind.Null ? null : prop.GetString();
+        return prop.ValueKind == JsonValueKind.String ? prop.GetString() : null;
     }
 
     /// <summary>
