@@ -526,6 +526,10 @@ public static class BacktestIntervalHelper
         if (string.IsNullOrWhiteSpace(interval))
             return null;
 
+        // An uppercase 'M' unit denotes months, which have no fixed duration.
+        if (interval.Trim().EndsWith('M'))
+            return null;
+
         var normalized = interval.Trim().ToLowerInvariant();
         if (normalized.Length < 2)
             return null;
@@ -537,8 +541,8 @@ public static class BacktestIntervalHelper
         if (!int.TryParse(numberPart, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var count) || count <= 0)
             return null;
 
-        // Only the last character is the unit and the match is on the lowercased text, so "15M"
-        // means fifteen minutes; any other unit letter, such as 's' or 'y', returns null.
+        // Only the last character is the unit and the match is on the lowercased text; an uppercase
+        // month unit returned null above, and any other unit letter, such as 's' or 'y', returns null.
         return unit switch
         {
             'm' => TimeSpan.FromMinutes(count),
