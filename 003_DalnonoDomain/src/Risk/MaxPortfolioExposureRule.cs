@@ -21,11 +21,11 @@ public sealed class MaxPortfolioExposureRule : IPortfolioRiskRule
         // Keeps the MaxValue marker from overflowing when multiplied by 100.
         var exposurePercent = exposureRatio == decimal.MaxValue ? decimal.MaxValue : exposureRatio * 100m;
 
-        if (exposurePercent >= profile.MaxPortfolioExposureRatio.Value)
+        if (exposureRatio >= profile.MaxPortfolioExposureRatio.Value)
         {
             return new PortfolioRiskCheckResult(
                 false,
-                $"Portfolio exposure {exposurePercent:0.########}% >= limit {profile.MaxPortfolioExposureRatio.Value:0.########}%.",
+                $"Portfolio exposure {exposurePercent:0.########}% >= limit {profile.MaxPortfolioExposureRatio.Value * 100m:0.########}%.",
                 nameof(MaxPortfolioExposureRule));
         }
 
