@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Dalnono.Domain.Risk;
@@ -162,8 +163,8 @@ public sealed record RiskProfile(
             double d => (decimal)d,
             float f => (decimal)f,
             JsonElement je when je.ValueKind == JsonValueKind.Number => je.GetDecimal(),
-            JsonElement je when je.ValueKind == JsonValueKind.String && decimal.TryParse(je.GetString(), out var dm) => dm,
-            string s when decimal.TryParse(s, out var dm) => dm,
+            JsonElement je when je.ValueKind == JsonValueKind.String && decimal.TryParse(je.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var dm) => dm,
+            string s when decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var dm) => dm,
             _ => 0m
         };
     }
