@@ -7,19 +7,18 @@ namespace Dalnono.Domain.StrategyAst;
 public sealed record ComparisonConditionAst : ConditionNodeAst
 {
     /// <summary>
-    /// Defaults to a price field and a literal, so a comparison missing either side still
-    /// deserializes with non-null operands unless JSON sets them to null explicitly.
+    /// Has no default value, so a comparison missing either side deserializes with a null
+    /// operand for that side.
     /// </summary>
-    public ValueNodeAst? Left { get; init; } = new PriceFieldAst();
+    public ValueNodeAst? Left { get; init; }
 
     /// <summary>eq、ne、gt、gte、lt、lte、between 或 outside。</summary>
     public ComparisonOperator Operator { get; init; }
 
     /// <summary>
-    /// A literal created without arguments carries only its own default value, not any number the
-    /// strategy intended.
+    /// Has no default value, so a comparison missing it deserializes with a null right operand.
     /// </summary>
-    public ValueNodeAst? Right { get; init; } = new LiteralValueAst();
+    public ValueNodeAst? Right { get; init; }
 
     /// <summary>
     /// between 或 outside 运算符的较高边界。
