@@ -95,6 +95,15 @@ public sealed class PositionSizingAstJsonConverter : JsonConverter<PositionSizin
                 (extensionData ??= new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase))[property.Name] = property.Value.Clone();
         }
 
+        // A wire-shaped payload is replayed whole on write, so it keeps every property, typed ones
+        // included.
+        if (extensionData is not null && extensionData.Keys.Any(WireShapeKeys.Contains))
+        {
+            extensionData = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
+            foreach (var property in root.RootElement.EnumerateObject())
+                extensionData[property.Name] = property.Value.Clone();
+        }
+
         return new PositionSizingAst
         {
             Kind = kind,
