@@ -68,8 +68,8 @@ public static class LegacyStrategyExecutionMappingPlanner
         {
             // The template match runs before direction resolution, so FiveMinMomentum is accepted
             // even when the direction is blank or "both", and its plan carries "both" as the
-            // direction. Issues added by the template path are returned even on success.
-            return Success(fiveMinPlan!, issues);
+            // direction. Risk-rule issues added by the template path fail the mapping.
+            return issues.Count > 0 ? Failure(issues) : Success(fiveMinPlan!, issues);
         }
 
         var direction = ResolveDirection(ast, issues);
@@ -93,10 +93,11 @@ public static class LegacyStrategyExecutionMappingPlanner
         // -------------------------------------------------------------
         if (TryMatchAlwaysBuyOnce(ast, out var alwaysBuyPlan))
         {
-            // AlwaysBuyOnce builds its risk mapping with a throwaway issue list. Unknown risk rule
-            // kinds or a time stop without thresholds never block this template, and the plan's
-            // PositionProtection is then null.
-            return Success(alwaysBuyPlan!, issues);
+            // AlwaysBuyOnce builds its plan's risk mapping with a throwaway issue list, so the risk
+            // rules are checked again here. Unknown risk rule kinds or a time stop without
+            // thresholds fail the mapping.
+            BuildPositionProtection(ast.RiskRules, issues);
+            return issues.Count > 0 ? Failure(issues) : Success(alwaysBuyPlan!, issues);
         }
 
         // -------------------------------------------------------------
@@ -643,9 +644,18 @@ public static class LegacyStrategyExecutionMappingPlanner
                     return false;
                 }
 
-                // The walk checks Left only as a value, while MapComparison and MapCross require
-                // Left to be a price field or an indicator. A literal Left passes the walk but
-                // flattens to an empty condition list.
+                // MapComparison requires Left to be a price field or an indicator, so a literal
+                // Left is rejected here instead of flattening to an empty condition list.
+                if (comparison.Left is LiteralValueAst)
+                {
+                    issues.Add(new LegacyStrategyExecutionMappingIssue(
+                        "legacy_execution_unknown_condition_node",
+                        $"Comparison at {path} has a literal left operand; the legacy path needs a price field or an indicator on the left.",
+                        $"{path}.left",
+                        ruleId));
+                    return false;
+                }
+
                 if (!WalkValue(comparison.Left, $"{path}.left", ruleId, issues)) return false;
                 if (!WalkValue(comparison.Right, $"{path}.right", ruleId, issues)) return false;
                 if (comparison.Upper is not null && !WalkValue(comparison.Upper, $"{path}.upper", ruleId, issues)) return false;
@@ -1140,6 +1150,8 @@ public static class LegacyStrategyExecutionMappingPlanner
         // the legacy FiveMinMomentum strategy supports.
         if (fastInd.Indicator != IndicatorKind.ExponentialMovingAverage
             || fastInd2.Indicator != IndicatorKind.ExponentialMovingAverage
+            || slowInd.Indicator != IndicatorKind.ExponentialMovingAverage
+            || slowInd2.Indicator != IndicatorKind.ExponentialMovingAverage
             || fastInd.SourceField != PriceFieldKind.Close
             || fastInd2.SourceField != PriceFieldKind.Close
             || slowInd.SourceField != PriceFieldKind.Close
@@ -1227,7 +1239,7 @@ public static class LegacyStrategyExecutionMappingPlanner
             ExitRule = null,
             ExitRuleIndex = -1,
             RiskProfile = BuildRiskProfile(ast.RiskRules, new List<LegacyStrategyExecutionMappingIssue>()),
-            PositionProtection = BuildPositionProtection(ast.RiskRules, new List<LegacyStrategyExecutionMappingIssue>()),
+            PositionProtection = BuildPositionProtection(ast.RiskRules, issues),
             MappedEntryConditions = Array.Empty<IReadOnlyDictionary<string, object>>(),
             MappedExitConditions = Array.Empty<IReadOnlyDictionary<string, object>>(),
             FiveMinMomentumConfig = exitConfig,
