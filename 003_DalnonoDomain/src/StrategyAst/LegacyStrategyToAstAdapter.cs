@@ -497,7 +497,7 @@ public static class LegacyStrategyToAstAdapter
         {
             "CrossOver" or "CrossAbove" => new CrossConditionAst { Left = left, Right = right, Direction = CrossDirection.GoldenCross },
             "CrossUnder" or "CrossBelow" => new CrossConditionAst { Left = left, Right = right, Direction = CrossDirection.DeathCross },
-            "LessThan" => new ComparisonConditionAst { Left = left, Right = right, Operator = ComparisonOperator.LessThan },
+            "LessThan" or "<" => new ComparisonConditionAst { Left = left, Right = right, Operator = ComparisonOperator.LessThan },
             "GreaterThanOrEqual" or ">=" => new ComparisonConditionAst { Left = left, Right = right, Operator = ComparisonOperator.GreaterThanOrEqual },
             "<=" or "LessThanOrEqual" => new ComparisonConditionAst { Left = left, Right = right, Operator = ComparisonOperator.LessThanOrEqual },
             "==" or "Equal" => new ComparisonConditionAst { Left = left, Right = right, Operator = ComparisonOperator.Equal },
@@ -670,7 +670,7 @@ public static class LegacyStrategyToAstAdapter
                     long value when value > 0 => (int)value,
                     decimal value when value > 0 => (int)value,
                     double value when value > 0 => (int)value,
-                    JsonElement { ValueKind: JsonValueKind.Number } element => element.GetInt32(),
+                    JsonElement { ValueKind: JsonValueKind.Number } element when element.TryGetDecimal(out var number) && number > 0 => (int)number,
                     JsonElement { ValueKind: JsonValueKind.String } element when int.TryParse(element.GetString(), out var parsed) && parsed > 0 => parsed,
                     string text when int.TryParse(text, out var parsedText) && parsedText > 0 => parsedText,
                     _ => fallback
