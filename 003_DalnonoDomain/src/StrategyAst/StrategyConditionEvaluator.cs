@@ -947,49 +947,46 @@ public static class StrategyConditionEvaluator
             return null;
         }
 
-        var atr = ResolveAtr(history, period, targetIndex);
-        if (atr is null)
+        // Each bar builds on the previous one from index period up to targetIndex, walked in a
+        // loop so call depth stays constant.
+        decimal? result = null;
+        for (var index = period; index <= targetIndex; index++)
         {
-            return null;
-        }
-
-        var candle = history[targetIndex];
-        var median = (candle.High + candle.Low) / 2m;
-        var upperBand = median + multiplier * atr.Value;
-        var lowerBand = median - multiplier * atr.Value;
-
-        // The band direction starts at index period, the first index where ATR exists. Earlier
-        // targets already returned null through the ATR check.
-        if (targetIndex == period)
-        {
-            return candle.Close > upperBand ? lowerBand : upperBand;
-        }
-
-        // Each bar recurses to the previous one down to index period, so call depth grows linearly
-        // with targetIndex. Very long histories can exhaust the stack.
-        var previous = ResolveSupertrend(history, period, multiplier, targetIndex - 1);
-        if (previous is null)
-        {
-            return null;
-        }
-
-        // The trend is judged by the previous close against the previous Supertrend line. In an
-        // uptrend the line only ratchets up (max with lower band) until a close below the lower
-        // band flips it.
-        if (history[targetIndex - 1].Close > previous.Value)
-        {
-            if (candle.Close < lowerBand)
+            var atr = ResolveAtr(history, period, index);
+            if (atr is null)
             {
-                return upperBand;
+                return null;
             }
-            return Math.Max(previous.Value, lowerBand);
+
+            var candle = history[index];
+            var median = (candle.High + candle.Low) / 2m;
+            var upperBand = median + multiplier * atr.Value;
+            var lowerBand = median - multiplier * atr.Value;
+
+            // The band direction starts at index period, the first index where ATR exists. Earlier
+            // targets already returned null through the ATR check.
+            if (index == period)
+            {
+                result = candle.Close > upperBand ? lowerBand : upperBand;
+                continue;
+            }
+
+            var previous = result!.Value;
+
+            // The trend is judged by the previous close against the previous Supertrend line. In an
+            // uptrend the line only ratchets up (max with lower band) until a close below the lower
+            // band flips it.
+            if (history[index - 1].Close > previous)
+            {
+                result = candle.Close < lowerBand ? upperBand : Math.Max(previous, lowerBand);
+            }
+            else
+            {
+                result = candle.Close > upperBand ? lowerBand : Math.Min(previous, upperBand);
+            }
         }
 
-        if (candle.Close > upperBand)
-        {
-            return lowerBand;
-        }
-        return Math.Min(previous.Value, upperBand);
+        return result;
     }
 
     private static decimal? ResolveParabolicSar(
