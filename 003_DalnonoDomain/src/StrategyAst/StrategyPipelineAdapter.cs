@@ -220,7 +220,7 @@ public static class StrategyPipelineAdapter
                 1 => clauses[0],
                 _ => new ConditionGroupAst
                 {
-                    Operator = ConditionGroupOperator.And,
+                    Operator = ConditionGroupOperator.Or,
                     Conditions = clauses
                 }
             };
