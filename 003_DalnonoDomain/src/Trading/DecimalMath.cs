@@ -68,8 +68,9 @@ public static class DecimalMath
         {
             if ((exp & 1) == 1)
                 result *= factor;
-            factor *= factor;
             exp >>= 1;
+            if (exp > 0)
+                factor *= factor;
         }
 
         return result;
