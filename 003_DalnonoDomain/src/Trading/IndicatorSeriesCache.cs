@@ -14,11 +14,12 @@ public sealed class IndicatorSeriesCache
     private sealed class CachedSeries
     {
         public List<decimal?> Values { get; set; } = [];
+        public long OpenTimeTicks { get; set; }
     }
 
     /// <summary>
-    /// The history fingerprint, the first bar's open time and the count, is shared by all keys. A
-    /// call for one key updates it for the others as well.
+    /// Each series keeps the first bar's open time it was built on, so a shifted history rebuilds
+    /// every key, whichever key saw the shift first.
     /// </summary>
     private readonly Dictionary<string, CachedSeries> _series = new(StringComparer.Ordinal);
     private long _lastSeenOpenTimeTicks;
@@ -48,11 +49,11 @@ public sealed class IndicatorSeriesCache
         {
             needsRebuild = true;
         }
-        else if (historyCount != _lastHistoryCount && history.Count > 0 && cached.Values.Count > 0)
+        else if (history.Count > 0 && cached.Values.Count > 0)
         {
-            // When the count changed, a different first bar means the window shifted or was
+            // A different first bar means the window shifted or was
             // swapped, so indices moved and the values must be rebuilt.
-            if (history[0].OpenTime.Ticks != _lastSeenOpenTimeTicks)
+            if (history[0].OpenTime.Ticks != cached.OpenTimeTicks)
             {
                 needsRebuild = true;
             }
@@ -75,6 +76,7 @@ public sealed class IndicatorSeriesCache
 
         _lastSeenOpenTimeTicks = history.Count > 0 ? history[0].OpenTime.Ticks : 0L;
         _lastHistoryCount = historyCount;
+        cached.OpenTimeTicks = _lastSeenOpenTimeTicks;
 
         return cached.Values;
     }
@@ -100,7 +102,7 @@ public sealed class IndicatorSeriesCache
             return true;
         }
 
-        return history[0].OpenTime.Ticks != _lastSeenOpenTimeTicks;
+        return history[0].OpenTime.Ticks != cached.OpenTimeTicks;
     }
 
     /// <summary>
