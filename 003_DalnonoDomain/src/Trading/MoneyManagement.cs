@@ -111,7 +111,7 @@ public sealed class MoneyManagementConfig
     /// </summary>
     public void Validate()
     {
-        if (BaseSizingMode == MoneyManagementBaseSizingMode.Quote && BaseOrderSize <= 0m)
+        if (BaseSizingMode == MoneyManagementBaseSizingMode.FixedAmount && BaseOrderSize <= 0m)
         {
             throw new InvalidOperationException("BaseOrderSize must be greater than zero.");
         }
