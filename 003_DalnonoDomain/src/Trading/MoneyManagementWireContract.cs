@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Dalnono.Domain.Trading;
@@ -482,8 +483,8 @@ public static class MoneyManagementWireContract
             int i => i,
             long l => l,
             JsonElement el when el.ValueKind == JsonValueKind.Number && el.TryGetDecimal(out var parsed) => parsed,
-            JsonElement el when decimal.TryParse(el.ToString(), out var fromText) => fromText,
-            string s when decimal.TryParse(s, out var fromString) => fromString,
+            JsonElement el when decimal.TryParse(el.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var fromText) => fromText,
+            string s when decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var fromString) => fromString,
             _ => null,
         };
     }
