@@ -126,8 +126,10 @@ public sealed class InMemoryBacktestJobStore : IBacktestJobStore
 
         // Going through Publish keeps subscribers informed of the terminal state with the same
         // fields just stored.
-        Publish(new BacktestProgressEvent(jobId, state.Status, state.Percent,
-            state.ProcessedBars, state.TotalBars, state.Message, state.UpdatedAt));
+        var terminal = new BacktestProgressEvent(jobId, state.Status, state.Percent,
+            state.ProcessedBars, state.TotalBars, state.Message, state.UpdatedAt);
+        Publish(terminal);
+        CloseChannel(terminal);
 
         _ = PersistAsync(CancellationToken.None);
     }
@@ -140,10 +142,22 @@ public sealed class InMemoryBacktestJobStore : IBacktestJobStore
         state.Error = ex.ToString();
         state.UpdatedAt = DateTimeOffset.UtcNow;
 
-        Publish(new BacktestProgressEvent(jobId, state.Status, state.Percent,
-            state.ProcessedBars, state.TotalBars, "Failed: " + ex.Message, state.UpdatedAt));
+        var terminal = new BacktestProgressEvent(jobId, state.Status, state.Percent,
+            state.ProcessedBars, state.TotalBars, "Failed: " + ex.Message, state.UpdatedAt);
+        Publish(terminal);
+        CloseChannel(terminal);
 
         _ = PersistAsync(CancellationToken.None);
+    }
+
+    private void CloseChannel(BacktestProgressEvent last)
+    {
+        // Current readers drain and finish; later subscribers only see the terminal event.
+        _channels[last.JobId].Writer.TryComplete();
+        var closed = Channel.CreateUnbounded<BacktestProgressEvent>();
+        closed.Writer.TryWrite(last);
+        closed.Writer.TryComplete();
+        _channels[last.JobId] = closed;
     }
 
     private void LoadFromDisk()
