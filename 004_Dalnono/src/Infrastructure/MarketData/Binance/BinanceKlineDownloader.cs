@@ -70,17 +70,35 @@ public sealed class BinanceKlineDownloader : IKlineDownloader
             response.EnsureSuccessStatusCode();
 
             await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-            // FileMode.Create overwrites the file, and the file is created before copying, so a
-            // failed copy leaves a partial file that the existence checks return as cached.
-            await using var target = new FileStream(
-                localPath,
-                FileMode.Create,
-                FileAccess.Write,
-                FileShare.None,
-                16 * 1024,
-                true);
+            // The archive is written to a file of its own and moved into place only once complete,
+            // so the existence checks never return a partial file.
+            var tempPath = localPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
 
-            await source.CopyToAsync(target, cancellationToken);
+            try
+            {
+                await using (var target = new FileStream(
+                    tempPath,
+                    FileMode.Create,
+                    FileAccess.Write,
+                    FileShare.None,
+                    16 * 1024,
+                    true))
+                {
+                    await source.CopyToAsync(target, cancellationToken);
+                }
+
+                File.Move(tempPath, localPath);
+            }
+            catch (IOException) when (File.Exists(localPath))
+            {
+                // Another call for the same segment put its complete file in place first.
+                File.Delete(tempPath);
+            }
+            catch
+            {
+                File.Delete(tempPath);
+                throw;
+            }
 
             _logger.LogInformation("Downloaded kline zip: {File}", localPath);
 
