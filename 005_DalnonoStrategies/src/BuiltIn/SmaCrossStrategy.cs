@@ -73,7 +73,7 @@ public sealed class SmaCrossStrategy : IStrategy
         }
 
         // Only long trades are opened; a buy is suppressed while a long is held.
-        if (!context.CurrentPosition.IsLong &&
+        if (context.CurrentPosition?.IsLong != true &&
             fastPrev.Value <= slowPrev.Value &&
             fastNow.Value > slowNow.Value)
         {
@@ -86,7 +86,7 @@ public sealed class SmaCrossStrategy : IStrategy
 
         // A fast average that was equal to the slow one and then falls below counts as a cross
         // down.
-        if (context.CurrentPosition.IsLong &&
+        if (context.CurrentPosition?.IsLong == true &&
             fastPrev.Value >= slowPrev.Value &&
             fastNow.Value < slowNow.Value)
         {
