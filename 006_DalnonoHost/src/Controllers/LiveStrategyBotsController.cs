@@ -128,6 +128,7 @@ public sealed class LiveStrategyBotsController : ControllerBase
         // subscription's own. At least 500 are fetched so that enough remain after the
         // beforeOpenTime filter below. A null result counts as none.
         var botCandles = string.Equals(requestedTimeframe, requestedSubscription.Timeframe, StringComparison.OrdinalIgnoreCase)
+            && ResolveInterval(requestedTimeframe) == ResolveInterval(requestedSubscription.Timeframe)
             ? _botManager.GetRecentCandles(botId, Math.Max(limit, 500), requestedSymbol) ?? Array.Empty<Candle>()
             : Array.Empty<Candle>();
         var recentCandles = botCandles
