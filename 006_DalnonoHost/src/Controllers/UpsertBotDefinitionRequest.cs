@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Dalnono.Host.LiveTrading;
 using Dalnono.LiveTrading.Abstractions;
@@ -241,8 +242,8 @@ public sealed record UpsertBotDefinitionRequest(
             case double db when !double.IsNaN(db) && !double.IsInfinity(db):
                 value = (decimal)db;
                 return true;
-            // This TryParse overload uses the current culture's number format.
-            case string s when decimal.TryParse(s, out var parsed):
+            // Strings are parsed with the invariant culture's number format.
+            case string s when decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed):
                 value = parsed;
                 return true;
             default:
