@@ -1,3 +1,4 @@
+using System.Globalization;
 using Dalnono.Domain.StrategyAst;
 using Dalnono.Domain.Trading;
 using Microsoft.Extensions.Logging;
@@ -161,9 +162,9 @@ public static class BotDefinitionMigrator
             case double doubleValue when !double.IsNaN(doubleValue) && !double.IsInfinity(doubleValue):
                 value = (decimal)doubleValue;
                 return true;
-            // Parses using the current culture, so "1,5" and "1.5" can read differently depending
-            // on the server's locale.
-            case string stringValue when decimal.TryParse(stringValue, out var parsed):
+            // Parses using the invariant culture, so "1.5" reads the same regardless of the
+            // server's locale.
+            case string stringValue when decimal.TryParse(stringValue, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed):
                 value = parsed;
                 return true;
             default:
