@@ -79,7 +79,15 @@ public sealed class LiveTradeJournalStore : IAsyncDisposable
         // A limit of 0 or less falls back to 50, and larger limits are capped at 200; for example,
         // 1000 returns at most 200 entries.
         var take = limit <= 0 ? 50 : Math.Min(limit, 200);
-        return all.OrderByDescending(item => item.ClosedAt).Take(take).ToList();
+        _gate.Wait();
+        try
+        {
+            return all.OrderByDescending(item => item.ClosedAt).Take(take).ToList();
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     /// <summary>
