@@ -60,13 +60,18 @@ public sealed class LiveTradingBotManager
             .DistinctBy(item => item.Key, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
+        // Building the probe bot resets the snapshot kept under its id, so a live id is refused first.
+        if (_bots.ContainsKey(normalizedBotId))
+        {
+            throw new InvalidOperationException($"Bot '{normalizedBotId}' is already registered.");
+        }
+
         var bot = new LiveTradingProbeBot(normalizedBotId, normalizedSubscriptions, _snapshotStore);
 
         // The dictionary insert comes before runtime registration, so a second registration under
         // the same id fails here and never reaches the runtime.
         if (!_bots.TryAdd(normalizedBotId, bot))
         {
-            _snapshotStore.Remove(normalizedBotId);
             throw new InvalidOperationException($"Bot '{normalizedBotId}' is already registered.");
         }
 
@@ -95,12 +100,21 @@ public sealed class LiveTradingBotManager
     {
         // Removing from the dictionary first means that of two concurrent calls only one gets past
         // this point and unregisters from the runtime.
-        if (!_bots.TryRemove(botId, out _))
+        if (!_bots.TryRemove(botId, out var bot))
         {
             return false;
         }
 
-        await _runtime.UnregisterBotAsync(botId, cancellationToken);
+        try
+        {
+            await _runtime.UnregisterBotAsync(botId, cancellationToken);
+        }
+        catch
+        {
+            // Restores the entry so a failed runtime unregistration can be retried.
+            _bots.TryAdd(botId, bot);
+            throw;
+        }
         _snapshotStore.Remove(botId);
         return true;
     }
