@@ -157,7 +157,8 @@ public sealed class LiveTradingSafetySettingsStore
         new(
             AllowRealTrading: safety.AllowRealTrading,
             RequireExplicitConfirmation: safety.RequireExplicitConfirmation,
-            UseLocalizedConfirmationText: true,
+            UseLocalizedConfirmationText: string.IsNullOrWhiteSpace(safety.ConfirmationText)
+                                          || string.Equals(safety.ConfirmationText.Trim(), DefaultEnglishConfirmationText, StringComparison.Ordinal),
             ConfirmationText: string.IsNullOrWhiteSpace(safety.ConfirmationText)
                 ? DefaultEnglishConfirmationText
                 : safety.ConfirmationText.Trim(),
