@@ -145,9 +145,9 @@ public sealed class TradingViewPineScriptExporter
     {
         return indicator.Indicator switch
         {
-            IndicatorKind.Ma => context.GetOrAdd($"ma:{indicator.SourceField}:{indicator.Period}", $"ma_{indicator.Period}", name => $"{name} = ta.sma({RenderPrice(indicator.SourceField)}, {indicator.Period})"),
-            IndicatorKind.Ema => context.GetOrAdd($"ema:{indicator.SourceField}:{indicator.Period}", $"ema_{indicator.Period}", name => $"{name} = ta.ema({RenderPrice(indicator.SourceField)}, {indicator.Period})"),
-            IndicatorKind.Rsi => context.GetOrAdd($"rsi:{indicator.SourceField}:{indicator.Period}", $"rsi_{indicator.Period}", name => $"{name} = ta.rsi({RenderPrice(indicator.SourceField)}, {indicator.Period})"),
+            IndicatorKind.Ma => context.GetOrAdd($"ma:{indicator.SourceField}:{indicator.Period}", $"ma_{RenderPrice(indicator.SourceField)}_{indicator.Period}", name => $"{name} = ta.sma({RenderPrice(indicator.SourceField)}, {indicator.Period})"),
+            IndicatorKind.Ema => context.GetOrAdd($"ema:{indicator.SourceField}:{indicator.Period}", $"ema_{RenderPrice(indicator.SourceField)}_{indicator.Period}", name => $"{name} = ta.ema({RenderPrice(indicator.SourceField)}, {indicator.Period})"),
+            IndicatorKind.Rsi => context.GetOrAdd($"rsi:{indicator.SourceField}:{indicator.Period}", $"rsi_{RenderPrice(indicator.SourceField)}_{indicator.Period}", name => $"{name} = ta.rsi({RenderPrice(indicator.SourceField)}, {indicator.Period})"),
             IndicatorKind.Boll => RenderBollingerValue(indicator, context),
             _ => throw new NotSupportedException($"TradingView Pine export only supports MA, EMA, RSI and BOLL in v1. Unsupported indicator: {indicator.Indicator}.")
         };
@@ -157,16 +157,16 @@ public sealed class TradingViewPineScriptExporter
     {
         // When StdDev is null it defaults to 2, the same default as ta.bb.
         var stdDev = indicator.StdDev ?? 2m;
-        // The dot in the multiplier becomes an underscore so it can appear in a name, so 20 and
-        // 2.5 give the suffix "20_2_5".
-        var suffix = $"{indicator.Period}_{FormatName(stdDev)}";
+        // The dot in the multiplier becomes an underscore so it can appear in a name, so close, 20
+        // and 2.5 give the suffix "close_20_2_5".
+        var suffix = $"{RenderPrice(indicator.SourceField)}_{indicator.Period}_{FormatName(stdDev)}";
         var middle = $"boll_middle_{suffix}";
         var upper = $"boll_upper_{suffix}";
         var lower = $"boll_lower_{suffix}";
         // A single ta.bb tuple declares all three bands, and the dedup key covers any output.
         // Later upper, middle or lower uses of the same settings reuse that declaration.
         _ = context.GetOrAdd(
-            $"boll:{indicator.SourceField}:{indicator.Period}:{stdDev}",
+            $"boll:{indicator.SourceField}:{indicator.Period}:{Format(stdDev)}",
             middle,
             _ => $"[{middle}, {upper}, {lower}] = ta.bb({RenderPrice(indicator.SourceField)}, {indicator.Period}, {Format(stdDev)})");
 
