@@ -70,7 +70,7 @@ public sealed class PortfolioBacktestEngine
             var runSettings = config.StrategySettings ?? new BacktestStrategySettings
             {
                 CapitalManagementType = TradeAmountManagerType.FIXED,
-                FixedAmount = config.PositionSizing.FixedNotional ?? config.PositionSizing.FixedQuantity * candles[^1].Close,
+                FixedAmount = config.PositionSizing.FixedNotional ?? config.PositionSizing.FixedQuantity * candles[0].Open,
                 InitialCapital = config.InitialCash,
                 FeeRate = config.Execution.FeeRate,
                 SlippageRate = config.Execution.SlippageRate,
