@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.StrategyAst;
@@ -376,7 +377,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
 
     /// <summary>
     /// Unknown types and unparseable strings become 0, which sizing then treats as invalid or
-    /// blocked. String parsing uses the current culture.
+    /// blocked. String parsing uses the invariant culture.
     /// </summary>
     private static decimal AsDecimal(object value)
     {
@@ -387,7 +388,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
             float floatValue => (decimal)floatValue,
             int intValue => intValue,
             long longValue => longValue,
-            string stringValue when decimal.TryParse(stringValue, out var parsed) => parsed,
+            string stringValue when decimal.TryParse(stringValue, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
             // A capital config bound straight from a request body (the runtime register path) holds JSON values.
             System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.Number } element => element.GetDecimal(),
             _ => 0m

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Dalnono.LiveTrading.Abstractions;
 
 public sealed record BotRuntimeConfig(
@@ -59,7 +61,7 @@ public sealed record BotRuntimeConfig(
             float value => (decimal)value,
             int value => value,
             long value => value,
-            string value when decimal.TryParse(value, out var parsed) => parsed,
+            string value when decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
             _ => null
         };
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Trading;
@@ -702,8 +703,8 @@ public static class LegacyStrategyToAstAdapter
                     double value => (decimal)value,
                     float value => (decimal)value,
                     JsonElement { ValueKind: JsonValueKind.Number } element => element.GetDecimal(),
-                    JsonElement { ValueKind: JsonValueKind.String } element when decimal.TryParse(element.GetString(), out var parsed) => parsed,
-                    string text when decimal.TryParse(text, out var parsedText) => parsedText,
+                    JsonElement { ValueKind: JsonValueKind.String } element when decimal.TryParse(element.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
+                    string text when decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedText) => parsedText,
                     _ => fallback
                 };
             }
@@ -740,7 +741,7 @@ public static class LegacyStrategyToAstAdapter
         return property.ValueKind switch
         {
             JsonValueKind.Number => property.TryGetDecimal(out var value) ? value : fallback,
-            JsonValueKind.String => decimal.TryParse(property.GetString(), out var parsed) ? parsed : fallback,
+            JsonValueKind.String => decimal.TryParse(property.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback,
             _ => fallback
         };
     }
@@ -757,7 +758,7 @@ public static class LegacyStrategyToAstAdapter
         return property.ValueKind switch
         {
             JsonValueKind.Number when property.TryGetDecimal(out var value) => value,
-            JsonValueKind.String when decimal.TryParse(property.GetString(), out var parsed) => parsed,
+            JsonValueKind.String when decimal.TryParse(property.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
             _ => null
         };
     }

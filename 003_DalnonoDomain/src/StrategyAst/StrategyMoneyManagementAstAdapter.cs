@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Dalnono.Domain.Trading;
 
@@ -226,7 +227,7 @@ public static class StrategyMoneyManagementAstAdapter
         }
 
         // Doubles outside the decimal range, NaN and infinities become null and are rejected
-        // below. Strings parse with the current culture, so "1,5" may read differently by locale.
+        // below. Strings parse with the invariant culture, so "1.5" reads the same on every locale.
         // Other types such as float are rejected.
         decimal? number = raw switch
         {
@@ -235,7 +236,7 @@ public static class StrategyMoneyManagementAstAdapter
             int i => i,
             long l => l,
             JsonElement je when je.ValueKind == JsonValueKind.Number && je.TryGetDecimal(out var decimalValue) => decimalValue,
-            string s when decimal.TryParse(s, out var parsed) => parsed,
+            string s when decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
             _ => null,
         };
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -314,7 +315,7 @@ public static class StrategyPipelineAdapter
             var tolerance = nearMatch.Groups["tolerance"].Value.Trim();
             // The tolerance must be a bare number; an indicator or price there makes NEAR fall
             // through.
-            if (left is not null && target is not null && decimal.TryParse(tolerance, out var tolerancePercent))
+            if (left is not null && target is not null && decimal.TryParse(tolerance, NumberStyles.Number, CultureInfo.InvariantCulture, out var tolerancePercent))
             {
                 return new ComparisonConditionAst
                 {
@@ -367,9 +368,8 @@ public static class StrategyPipelineAdapter
 
     private static ValueNodeAst? ParseValue(string text)
     {
-        // Parsing uses the current culture, so the accepted decimal separator depends on the host
-        // settings.
-        if (decimal.TryParse(text, out var number))
+        // Parsing uses the invariant culture, so the decimal separator is a dot on every host.
+        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var number))
         {
             return new LiteralValueAst { Value = number };
         }

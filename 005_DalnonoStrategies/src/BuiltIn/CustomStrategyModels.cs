@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -270,7 +271,7 @@ internal sealed class CustomStrategyCondition
 
         return value.ValueKind switch
         {
-            JsonValueKind.String when decimal.TryParse(value.GetString(), out var parsed) => parsed,
+            JsonValueKind.String when decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
             JsonValueKind.Number => value.GetDecimal(),
             _ => fallback,
         };
@@ -487,7 +488,7 @@ internal sealed class CustomIndicator
         return value.ValueKind switch
         {
             JsonValueKind.String when int.TryParse(value.GetString(), out var parsed) => parsed,
-            JsonValueKind.String when double.TryParse(value.GetString(), out var parsedDouble) => (int)Math.Round(parsedDouble, MidpointRounding.AwayFromZero),
+            JsonValueKind.String when double.TryParse(value.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsedDouble) => (int)Math.Round(parsedDouble, MidpointRounding.AwayFromZero),
             JsonValueKind.Number when value.TryGetInt32(out var parsed) => parsed,
             JsonValueKind.Number when value.TryGetDouble(out var parsedDouble) => (int)Math.Round(parsedDouble, MidpointRounding.AwayFromZero),
             _ => fallback,
@@ -503,7 +504,7 @@ internal sealed class CustomIndicator
 
         return value.ValueKind switch
         {
-            JsonValueKind.String when decimal.TryParse(value.GetString(), out var parsed) => parsed,
+            JsonValueKind.String when decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) => parsed,
             JsonValueKind.Number when value.TryGetDecimal(out var parsed) => parsed,
             _ => fallback,
         };
@@ -563,7 +564,7 @@ internal sealed class CustomStrategyOperand
                 }
 
                 if (valueElement.ValueKind == JsonValueKind.String &&
-                    decimal.TryParse(valueElement.GetString(), out value))
+                    decimal.TryParse(valueElement.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value))
                 {
                     return FromValue(value);
                 }

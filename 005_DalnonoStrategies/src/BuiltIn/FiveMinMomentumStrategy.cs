@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Dalnono.Backtest.Backtest;
 using Dalnono.Domain.Signals;
 using Dalnono.Strategies.Abstractions;
@@ -301,7 +302,7 @@ public sealed class FiveMinMomentumStrategy : IStrategy
             int i => i,
             long l => l,
             double dbl => (decimal)dbl,
-            string s when decimal.TryParse(s, out decimal p) => p,
+            string s when decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal p) => p,
             _ => fallback
         };
     }

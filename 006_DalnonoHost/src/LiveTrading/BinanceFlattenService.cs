@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -53,7 +54,7 @@ public static class BinanceFlattenService
             // USDT is the quote asset so it is never sold.
             var balances = doc.RootElement.GetProperty("balances")
                 .EnumerateArray()
-                .Where(b => decimal.TryParse(b.GetProperty("free").GetString(), out var free) && free > 0)
+                .Where(b => decimal.TryParse(b.GetProperty("free").GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var free) && free > 0)
                 .Where(b => !string.Equals(b.GetProperty("asset").GetString(), "USDT", StringComparison.OrdinalIgnoreCase))
                 .Select(b => new
                 {
@@ -124,7 +125,7 @@ public static class BinanceFlattenService
             var vDocB = JsonDocument.Parse(vJsonB);
             var remaining = vDocB.RootElement.GetProperty("balances")
                 .EnumerateArray()
-                .Count(b => decimal.TryParse(b.GetProperty("free").GetString(), out var f) && f > 0
+                .Count(b => decimal.TryParse(b.GetProperty("free").GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var f) && f > 0
                     && !string.Equals(b.GetProperty("asset").GetString(), "USDT", StringComparison.OrdinalIgnoreCase));
             vDocB.Dispose();
 
