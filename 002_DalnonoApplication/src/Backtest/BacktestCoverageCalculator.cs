@@ -132,11 +132,11 @@ public static class BacktestCoverageCalculator
 
     /// <summary>
     /// For example, "15m" is 15 minutes and "2w" is 14 days. NumberStyles.None rejects signs, and a
-    /// bare unit with no digits returns null.
+    /// bare unit with no digits returns null, and so does an uppercase month unit ("1M").
     /// </summary>
     private static TimeSpan? TryParseIntervalDuration(string interval)
     {
-        if (string.IsNullOrWhiteSpace(interval))
+        if (string.IsNullOrWhiteSpace(interval) || interval.Trim().EndsWith('M'))
         {
             return null;
         }

@@ -169,9 +169,14 @@ public sealed class BacktestEngine : IBacktestEngine
             return null;
         }
 
-        // Format is an integer amount followed by one unit letter, case-insensitive. For example
-        // "15m" gives 15 minutes and "1W" gives 7 days. Months, seconds or an unknown unit return
-        // null, which turns off gap detection.
+        // Format is an integer amount followed by one unit letter. For example "15m" gives 15
+        // minutes and "1W" gives 7 days. Months (an uppercase 'M'), seconds or an unknown unit
+        // return null, which turns off gap detection.
+        if (interval.Trim().EndsWith('M'))
+        {
+            return null;
+        }
+
         var normalized = interval.Trim().ToLowerInvariant();
         if (normalized.Length < 2 ||
             !int.TryParse(normalized[..^1], out var amount) ||
