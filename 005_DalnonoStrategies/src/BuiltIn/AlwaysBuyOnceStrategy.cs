@@ -27,7 +27,7 @@ public sealed class AlwaysBuyOnceStrategy : IStrategy
             return Signal.None();
         }
 
-        if (!context.CurrentPosition!.IsFlat)
+        if (context.CurrentPosition is { IsFlat: false })
         {
             return Signal.None();
         }

@@ -43,7 +43,7 @@ public sealed class CustomDslStrategy : IStrategy
         {
             // With no short position open, only entry conditions are checked. Exit conditions are
             // checked only while a short position is held.
-            if (!context.CurrentPosition.IsShort)
+            if (context.CurrentPosition?.IsShort != true)
             {
                 var entryReason = BuildMatchedReason(_definition.EntryConditions, history, "Short entry");
                 return entryReason is null
@@ -59,7 +59,7 @@ public sealed class CustomDslStrategy : IStrategy
 
         // The long branch treats any non-long position as flat, so entry conditions are checked
         // and a Buy can be emitted.
-        if (!context.CurrentPosition.IsLong)
+        if (context.CurrentPosition?.IsLong != true)
         {
             var entryReason = BuildMatchedReason(_definition.EntryConditions, history, "Entry");
             return entryReason is null

@@ -146,7 +146,7 @@ public sealed class FiveMinMomentumStrategy : IStrategy
         }
 
         // --- Long exit: opposite cross under OR RSI oversold ---
-        if (context.CurrentPosition.IsLong && (crossUnder || rsi < _exitRsiOversold))
+        if (context.CurrentPosition?.IsLong == true && (crossUnder || rsi < _exitRsiOversold))
         {
             if (crossUnder) reasons.Add($"EMA{_fastPeriod}↓EMA{_slowPeriod} exit");
             if (rsi < _exitRsiOversold) reasons.Add($"RSI{_rsiPeriod}={rsi:F1}<{_exitRsiOversold}");
@@ -159,7 +159,7 @@ public sealed class FiveMinMomentumStrategy : IStrategy
         }
 
         // --- Short exit: opposite cross over OR RSI overbought ---
-        if (context.CurrentPosition.IsShort && (crossOver || rsi > _exitRsiOverbought))
+        if (context.CurrentPosition?.IsShort == true && (crossOver || rsi > _exitRsiOverbought))
         {
             if (crossOver) reasons.Add($"EMA{_fastPeriod}↑EMA{_slowPeriod} exit");
             if (rsi > _exitRsiOverbought) reasons.Add($"RSI{_rsiPeriod}={rsi:F1}>{_exitRsiOverbought}");
