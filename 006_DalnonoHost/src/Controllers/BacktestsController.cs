@@ -744,7 +744,12 @@ public sealed class BacktestsController : ControllerBase
                 // When no event is buffered, the loop waits for the next ten-second tick before
                 // checking again. An event that arrives during the wait is sent only after that
                 // tick. The ": ping" line is an SSE comment, which clients ignore, and it keeps an
-                // idle connection alive.
+                // idle connection alive. A completed channel has nothing more to send.
+                if (reader.Completion.IsCompleted)
+                {
+                    break;
+                }
+
                 await heartbeatTimer.WaitForNextTickAsync(ct);
                 await WriteRawAsync(": ping\n\n", ct);
             }
