@@ -101,17 +101,33 @@ public sealed class LiveTradeJournalStore : IAsyncDisposable
         {
             return Array.Empty<LiveTradeJournalEntry>();
         }
-        return all.OrderBy(item => item.ClosedAt).ToList();
+        _gate.Wait();
+        try
+        {
+            return all.OrderBy(item => item.ClosedAt).ToList();
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public IReadOnlyDictionary<string, IReadOnlyList<LiveTradeJournalEntry>> GetAll()
     {
-        return _tradesByBot.ToDictionary(
-            pair => pair.Key,
-            pair => (IReadOnlyList<LiveTradeJournalEntry>)pair.Value
-                .OrderByDescending(item => item.ClosedAt)
-                .ToList(),
-            StringComparer.OrdinalIgnoreCase);
+        _gate.Wait();
+        try
+        {
+            return _tradesByBot.ToDictionary(
+                pair => pair.Key,
+                pair => (IReadOnlyList<LiveTradeJournalEntry>)pair.Value
+                    .OrderByDescending(item => item.ClosedAt)
+                    .ToList(),
+                StringComparer.OrdinalIgnoreCase);
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public async ValueTask AppendAsync(string botId, LiveTradeJournalEntry entry, CancellationToken cancellationToken = default)
