@@ -13,12 +13,13 @@ public sealed class MaxPortfolioDrawdownRule : IPortfolioRiskRule
             return PortfolioRiskCheckResult.Allow();
         }
 
-        // Equality denies, so a 10 limit stops trading at a drawdown of exactly 10.
-        if (context.CurrentDrawdownPercent >= profile.MaxPortfolioDrawdownPercent.Value)
+        // The limit is kept as a ratio and the drawdown in percent. Equality denies, so a 10 limit
+        // stops trading at a drawdown of exactly 10%.
+        if (context.CurrentDrawdownPercent >= profile.MaxPortfolioDrawdownPercent.Value * 100m)
         {
             return new PortfolioRiskCheckResult(
                 false,
-                $"Portfolio drawdown {context.CurrentDrawdownPercent:0.########}% >= limit {profile.MaxPortfolioDrawdownPercent.Value:0.########}%.",
+                $"Portfolio drawdown {context.CurrentDrawdownPercent:0.########}% >= limit {profile.MaxPortfolioDrawdownPercent.Value * 100m:0.########}%.",
                 nameof(MaxPortfolioDrawdownRule));
         }
 
