@@ -8,11 +8,11 @@ namespace Dalnono.Domain.StrategyAst;
 public sealed record CrossConditionAst : ConditionNodeAst
 {
     /// <summary>交叉的快线。可以是价格字段、指标、或指标+历史引用。</summary>
-    public ValueNodeAst? Left { get; init; } = new PriceFieldAst();
+    public ValueNodeAst? Left { get; init; }
 
     /// <summary>up（上穿）或 down（下穿）。</summary>
     public CrossDirection Direction { get; init; }
 
     /// <summary>交叉的慢线。可以是价格字段、指标、或指标+历史引用。</summary>
-    public ValueNodeAst? Right { get; init; } = new PriceFieldAst();
+    public ValueNodeAst? Right { get; init; }
 }
