@@ -1,3 +1,4 @@
+using Dalnono.Application.Backtest;
 using Dalnono.Domain.Backtest;
 using Dalnono.Domain.Backtest.Enums;
 using Dalnono.Domain.Market.Entities;
@@ -63,5 +64,14 @@ public class BacktestEngineTests
         Assert.True(trade.CloseRate > trade.OpenRate);
         Assert.True(trade.Profit > 0m);
         Assert.True(result.FinalEquity > settings.InitialCapital);
+    }
+
+    [Fact]
+    public void A_monthly_interval_gives_no_minute_based_candle_estimate()
+    {
+        var start = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
+
+        Assert.Equal(0, BacktestIntervalHelper.EstimateExpectedCandles(start, start.AddDays(60), "1M"));
+        Assert.Equal(5, BacktestIntervalHelper.EstimateExpectedCandles(start, start.AddMinutes(60), "15m"));
     }
 }

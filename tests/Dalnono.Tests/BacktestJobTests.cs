@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dalnono.Application.Backtest.Abstractions;
+using Dalnono.Backtest.ExternalValidation;
+using Dalnono.Domain.StrategyAst;
 using Xunit;
 
 namespace Dalnono.Tests;
@@ -140,5 +142,34 @@ public sealed class BacktestJobTests : IClassFixture<HostFixture>
         var trade = JsonDocument.Parse(trades).RootElement[0];
         Assert.Equal("Long", trade.GetProperty("direction").GetString());
         Assert.Equal(1.5m, trade.GetProperty("profit").GetDecimal());
+    }
+
+    [Fact]
+    public void Pine_export_declares_an_average_on_two_price_fields_under_two_names()
+    {
+        var strategy = new StrategyPipelineDefinition
+        {
+            Signal = new SignalNodeConfig
+            {
+                Rules =
+                [
+                    new RuleAst
+                    {
+                        Name = "close over open",
+                        Condition = new CrossConditionAst
+                        {
+                            Left = new IndicatorValueAst { Indicator = IndicatorKind.Ma, Period = 5, SourceField = PriceFieldKind.Close },
+                            Right = new IndicatorValueAst { Indicator = IndicatorKind.Ma, Period = 5, SourceField = PriceFieldKind.Open },
+                        },
+                        Actions = [new TradeActionAst { ActionType = TradeActionType.OpenPosition, Side = PositionSide.Long }]
+                    }
+                ]
+            }
+        };
+
+        var script = new TradingViewPineScriptExporter().Export(strategy, new PineScriptExportOptions("check", 10000m, 1m, 0.001m));
+
+        var declared = script.Split('\n').Where(line => line.Contains(" = ta.")).Select(line => line.Split(" = ")[0]).ToList();
+        Assert.Equal(2, declared.Distinct().Count());
     }
 }

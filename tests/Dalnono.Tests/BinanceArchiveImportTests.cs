@@ -1,8 +1,13 @@
 using System.Globalization;
 using System.IO.Compression;
+using System.Net;
+using Dalnono.Application.MarketData.Contracts;
 using Dalnono.Infrastructure.Database;
+using Dalnono.Infrastructure.MarketData.Binance;
 using Dalnono.Infrastructure.MarketData.Parsing;
 using Dalnono.Infrastructure.MarketData.Persistence;
+using Dalnono.Infrastructure.RuntimePaths;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -65,5 +70,72 @@ public class BinanceArchiveImportTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    [Fact]
+    public async Task A_download_cut_off_midway_leaves_no_archive_to_be_taken_as_cached()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "dalnono-download-" + Guid.NewGuid().ToString("N"));
+        var paths = new DalnonoRuntimePaths(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Dalnono:Paths:MarketDataRoot"] = folder })
+            .Build());
+        var downloader = new BinanceKlineDownloader(
+            new HandlerFactory(new StreamHandler(() => new FailingStream(1000))),
+            NullLogger<BinanceKlineDownloader>.Instance,
+            paths);
+        var segment = new KlineDownloadSegment
+        {
+            MarketType = "spot",
+            Symbol = "BTCUSDT",
+            Interval = "1m",
+            SourceType = "daily",
+            FileName = "BTCUSDT-1m-2024-01-01.zip",
+            Url = "http://127.0.0.1/BTCUSDT-1m-2024-01-01.zip"
+        };
+        try
+        {
+            await Assert.ThrowsAnyAsync<IOException>(() => downloader.DownloadAsync(segment, CancellationToken.None));
+
+            Assert.False(File.Exists(Path.Combine(paths.BinanceDataRoot, "spot", "BTCUSDT", "1m", "daily", segment.FileName)));
+        }
+        finally
+        {
+            if (Directory.Exists(paths.MarketDataRoot) && paths.MarketDataRoot == Path.GetFullPath(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+
+    private sealed class FailingStream(int bytesBeforeFailure) : Stream
+    {
+        private int _left = bytesBeforeFailure;
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (_left <= 0) throw new IOException("connection reset");
+            var n = Math.Min(count, _left);
+            _left -= n;
+            return n;
+        }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
+
+    private sealed class StreamHandler(Func<Stream> body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(body()) });
+    }
+
+    private sealed class HandlerFactory(HttpMessageHandler handler) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(handler, disposeHandler: false);
     }
 }

@@ -100,6 +100,25 @@ public sealed class ExchangeConnectorTests : IClassFixture<ExchangeConnectorTest
         Assert.True(closed.CloseTime > closed.OpenTime);
     }
 
+    [Fact]
+    public void QuantityOnAQuarterLotStepFormatsWithoutAStepString()
+    {
+        var precision = new SymbolPrecision("XYZUSDT", 0.25m, 0.25m, 0.01m, 0.01m);
+
+        Assert.Equal("1.25", precision.FormatQuantity(1.25m));
+    }
+
+    [Fact]
+    public async Task SubscribeToAnExchangeWithNoStreamFailsEveryTime()
+    {
+        await using var services = _standIn.Compose(out _);
+        var feed = services.GetRequiredService<ILiveCandleFeed>();
+        var subscription = new LiveCandleSubscription("kraken", "spot", "BTCUSDT", "1m");
+
+        await Assert.ThrowsAsync<NotSupportedException>(async () => await feed.SubscribeAsync(subscription));
+        await Assert.ThrowsAsync<NotSupportedException>(async () => await feed.SubscribeAsync(subscription));
+    }
+
     private static ILiveOrderExecutor Executor(ServiceProvider services, string mode)
         => services.GetRequiredService<ILiveOrderExecutorResolver>().Resolve(mode);
 

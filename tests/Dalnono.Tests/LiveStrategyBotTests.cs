@@ -1,8 +1,11 @@
+using System.Globalization;
 using Dalnono.Domain.Risk;
 using Dalnono.Domain.Trading;
 using Dalnono.LiveTrading;
 using Dalnono.LiveTrading.Abstractions;
 using Dalnono.LiveTrading.Execution;
+using Dalnono.LiveTrading.Money;
+using Dalnono.LiveTrading.Portfolio;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -79,6 +82,16 @@ public sealed class LiveStrategyBotTests : IDisposable
     }
 
     [Fact]
+    public void PortfolioExposureUnderItsLimitAllowsTheTrade()
+    {
+        // A 200% limit is kept as the ratio 2; the portfolio holds 500 of notional on 1000 equity.
+        var profile = PortfolioRiskProfile.FromDictionary(new Dictionary<string, object?> { ["maxPortfolioExposureRatio"] = 200m });
+        var context = new PortfolioRiskContext(Start, 1000m, 1000m, 0m, 500m, 0m, 500m, 0m, 1, 1);
+
+        Assert.True(new PortfolioRiskManager().Check(context, profile).IsAllowed);
+    }
+
+    [Fact]
     public async Task DailyLossLimitBlocksTheEntry()
     {
         var lossToday = new LiveTradeJournalEntry("t1", "long", 1m, 200m, new DateTimeOffset(Start.AddHours(-2)), new DateTimeOffset(Start.AddHours(-1)), 60m, 100m, -100m, -0.5m, 0m, "entry", "exit");
@@ -112,6 +125,118 @@ public sealed class LiveStrategyBotTests : IDisposable
         var snapshot = restarted.GetSnapshot();
         Assert.True(snapshot.IsTradeProtected);
         Assert.Equal("order_uncertain", snapshot.ProtectionKind);
+    }
+
+    [Fact]
+    public async Task PortfolioBooksAFillWhoseCallerCancelledAfterTheFill()
+    {
+        using var cancel = new CancellationTokenSource();
+        var portfolio = new Dalnono.LiveTrading.Portfolio.SharedPortfolioOrderExecutor(new CancelAfterFillExecutor(cancel), 1000m);
+        var request = new LiveOrderRequest("bot-portfolio", "", "o-1", "binance", "spot", "BTCUSDT", "1m", OrderSide.Buy, 1m, 100m,
+            new DateTimeOffset(Start), false, 0m, 0m, 0, false, "entry");
+
+        var execution = await portfolio.ExecuteAsync(request, cancel.Token);
+
+        Assert.Equal(1m, execution.FilledQuantity);
+        Assert.Equal(1m, portfolio.GetPosition("BTCUSDT").Quantity);
+        Assert.Equal(900m, portfolio.Cash);
+    }
+
+    /// <summary>Paper execution whose caller gives up (its token is cancelled) just after the fill.</summary>
+    private sealed class CancelAfterFillExecutor(CancellationTokenSource caller) : ILiveOrderExecutor
+    {
+        private readonly PaperLiveOrderExecutor _paper = new();
+        public string ExecutionMode => _paper.ExecutionMode;
+        public bool SupportsExchangeBracketOrders => false;
+        public async ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default)
+        {
+            var execution = await _paper.ExecuteAsync(request, cancellationToken);
+            caller.Cancel();
+            return execution;
+        }
+        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => _paper.CancelAsync(request, cancellationToken);
+        public ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) => _paper.QueryOrderAsync(request, cancellationToken);
+        public ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) => _paper.ReconcileAsync(request, cancellationToken);
+    }
+
+    [Fact]
+    public async Task ACandleAfterAFeedGapIsSkippedAsStale()
+    {
+        var bot = Bot(Definition("bot-gap"), new PaperLiveOrderExecutor(), Store());
+        await bot.OnCandleAsync(Closed(0, 100m));
+
+        // Four 1m candles are missing: 10:05 closes 5 minutes after 10:00, over the 3-interval limit.
+        await bot.OnCandleAsync(Closed(5, 100m));
+
+        Assert.Contains(bot.GetSnapshot().RecentEvents, e => e.Kind == "stale_skip");
+    }
+
+    [Fact]
+    public async Task AnUnanswerablePendingOrderIsNotResumableAfterAFailedStartupReconcile()
+    {
+        var store = Store();
+        await store.TryInsertAsync("stray-1", "bot-unanswered", "BTCUSDT", OrderSide.Buy, 1m, LiveOrderIntent.Open);
+        // The bot's clock runs two minutes past the record's creation, so its queries have gone unanswered for over 60 seconds.
+        var bot = new LiveStrategyBot(Definition("bot-unanswered"), new UnreachableExecutor(), [], _ => { }, null, 0, store, timeProvider: new LaterClock(TimeSpan.FromMinutes(2)));
+
+        await bot.TryReconcileOnStartupAsync();
+        Assert.True(bot.GetSnapshot().ProtectionCanResume);
+        await bot.RefreshOrdersAsync();
+
+        Assert.Equal("order_uncertain", bot.GetSnapshot().ProtectionKind);
+        Assert.False(await bot.ResumeAfterProtectionAsync());
+    }
+
+    private sealed class LaterClock(TimeSpan ahead) : ITimeProvider
+    {
+        public DateTimeOffset UtcNow => DateTimeOffset.UtcNow + ahead;
+        public ValueTask DelayAsync(TimeSpan duration, CancellationToken ct = default) => new(Task.Delay(duration, ct));
+    }
+
+    /// <summary>Execution that cannot reach the exchange: reconcile and order queries fail.</summary>
+    private sealed class UnreachableExecutor : ILiveOrderExecutor
+    {
+        private readonly PaperLiveOrderExecutor _paper = new();
+        public string ExecutionMode => "live";
+        public bool SupportsExchangeBracketOrders => false;
+        public ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default) => _paper.ExecuteAsync(request, cancellationToken);
+        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => _paper.CancelAsync(request, cancellationToken);
+        public ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) =>
+            throw new HttpRequestException("Connection refused.");
+        public ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) =>
+            throw new HttpRequestException("Connection refused.");
+    }
+
+    [Fact]
+    public void BinanceCoinMarginedLongLiquidatesBelowEntry()
+    {
+        var liquidation = new BinanceMarginCalculator().CalculateLiquidationPrice("binance", "cm", "BTCUSD_PERP", 0.4m, 50_000m, 10);
+        Assert.Equal(45_636.36m, Math.Round(liquidation!.Value, 2));
+    }
+
+    [Fact]
+    public void OkxCoinMarginedLongLiquidatesBelowEntry()
+    {
+        var liquidation = new OkxMarginCalculator().CalculateLiquidationPrice("okx", "cm", "BTC-USD-SWAP", 0.4m, 50_000m, 10);
+        Assert.InRange(liquidation!.Value, 45_000m, 46_000m);
+    }
+
+    [Fact]
+    public void StoredSizingTextReadsTheSameUnderACommaDecimalCulture()
+    {
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var definition = Definition("bot-culture") with { OrderSizingValue = null, CapitalConfig = new() { ["orderSizingValue"] = "2.5" } };
+            Assert.Equal(2.5m, RobotMoneyResolver.Resolve(definition).Config!.BaseOrderSize);
+            var risk = RiskProfile.FromDictionary(new Dictionary<string, object?> { ["maxDailyLossPercent"] = "2.5" });
+            Assert.Equal(2.5m, risk!.MaxDailyLossPercent);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
     }
 
     /// <summary>Paper execution whose submit answer is lost on the way back (a timeout).</summary>

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Dalnono.Backtest.Backtest;
 using Dalnono.Domain.Market.Entities;
 using Dalnono.Domain.Signals;
+using Dalnono.Domain.StrategyAst;
 using Dalnono.Domain.Trading;
 using Dalnono.Strategies;
 using Xunit;
@@ -75,5 +76,28 @@ public class StrategyFactoryTests
         Assert.Equal(SignalType.None, Evaluate("customdsl", config, MakeCandles(101m, 99m)).Type);
         Assert.Equal(SignalType.Sell, Evaluate("customdsl", config, MakeCandles(95m, 89m), holding).Type);
         Assert.Equal(SignalType.None, Evaluate("customdsl", config, MakeCandles(95m, 91m), holding).Type);
+    }
+
+    [Fact]
+    public void CustomDsl_LessThanSymbolStaysLessThanInItsAst()
+    {
+        using var rules = JsonDocument.Parse("""
+            { "exitConditions": [ { "left": { "type": "PRICE" }, "op": "<", "right": { "kind": "Value", "value": 90 } } ] }
+            """);
+        var ast = LegacyStrategyToAstAdapter.Convert("customdsl", new Dictionary<string, object> { ["customStrategy"] = rules.RootElement.Clone() });
+
+        Assert.True(StrategyConditionEvaluator.Evaluate(ast.Rules.Single().Condition!, MakeCandles(95m, 89m)));
+    }
+
+    [Fact]
+    public void FilterGate_PassesWhenEitherAlternativeHolds()
+    {
+        using var graph = JsonDocument.Parse("""
+            { "nodes": [ { "type": "FilterGate", "parameters": [ { "key": "conditions", "value": "close > 100 || close < 50" } ] } ] }
+            """);
+        var ast = new StrategyAst { ExtensionData = new() { ["canvasGraph"] = graph.RootElement.Clone() } };
+        var filter = StrategyPipelineAdapter.FromAst(ast).Filter.Condition!;
+
+        Assert.True(StrategyConditionEvaluator.Evaluate(filter, MakeCandles(40m)));
     }
 }
