@@ -79,28 +79,28 @@ public static class BinanceFlattenService
                 var symbol = b.Asset + "USDT";
                 // Timestamp is taken per order because the loop plus delays can run past the 5000
                 // ms window of an earlier timestamp.
-                var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+                var orderTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
                 // The full free string is sold as given, so a quantity that breaks the symbol's
                 // step-size or minimum rules comes back as a rejected order rather than a partial
                 // sale.
-                var q = $"symbol={symbol}&side=SELL&type=MARKET&quantity={b.Free}&timestamp={ts}&recvWindow=5000";
+                var orderQuery = $"symbol={symbol}&side=SELL&type=MARKET&quantity={b.Free}&timestamp={orderTimestamp}&recvWindow=5000";
                 try
                 {
                     var orderMsg = new HttpRequestMessage(HttpMethod.Post,
-                        $"/api/v3/order?{q}&signature={Sign(q, apiSecret)}");
+                        $"/api/v3/order?{orderQuery}&signature={Sign(orderQuery, apiSecret)}");
                     orderMsg.Headers.Add("X-MBX-APIKEY", apiKey);
                     var orderResp = await http.SendAsync(orderMsg);
                     var body = await orderResp.Content.ReadAsStringAsync();
                     orderResp.Dispose();
                     orderMsg.Dispose();
-                    var d = JsonDocument.Parse(body);
+                    var orderDoc = JsonDocument.Parse(body);
                     results.Add(new
                     {
                         symbol,
                         quantity = b.Free,
-                        status = d.RootElement.TryGetProperty("status", out var s) ? s.GetString() : "?"
+                        status = orderDoc.RootElement.TryGetProperty("status", out var s) ? s.GetString() : "?"
                     });
-                    d.Dispose();
+                    orderDoc.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -113,21 +113,21 @@ public static class BinanceFlattenService
 
             // Re-reads the account with the same filter as above, so remainingAssets counts
             // non-USDT assets still holding a free balance after selling.
-            var vTsB = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-            var vQB = $"timestamp={vTsB}&recvWindow=5000";
-            var vMsg = new HttpRequestMessage(HttpMethod.Get,
-                $"/api/v3/account?{vQB}&signature={Sign(vQB, apiSecret)}");
-            vMsg.Headers.Add("X-MBX-APIKEY", apiKey);
-            var vResp = await http.SendAsync(vMsg);
-            var vJsonB = await vResp.Content.ReadAsStringAsync();
-            vResp.Dispose();
-            vMsg.Dispose();
-            var vDocB = JsonDocument.Parse(vJsonB);
-            var remaining = vDocB.RootElement.GetProperty("balances")
+            var recheckTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+            var recheckQuery = $"timestamp={recheckTimestamp}&recvWindow=5000";
+            var recheckRequest = new HttpRequestMessage(HttpMethod.Get,
+                $"/api/v3/account?{recheckQuery}&signature={Sign(recheckQuery, apiSecret)}");
+            recheckRequest.Headers.Add("X-MBX-APIKEY", apiKey);
+            var recheckResponse = await http.SendAsync(recheckRequest);
+            var recheckJson = await recheckResponse.Content.ReadAsStringAsync();
+            recheckResponse.Dispose();
+            recheckRequest.Dispose();
+            var recheckDoc = JsonDocument.Parse(recheckJson);
+            var remaining = recheckDoc.RootElement.GetProperty("balances")
                 .EnumerateArray()
                 .Count(b => decimal.TryParse(b.GetProperty("free").GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var f) && f > 0
                     && !string.Equals(b.GetProperty("asset").GetString(), "USDT", StringComparison.OrdinalIgnoreCase));
-            vDocB.Dispose();
+            recheckDoc.Dispose();
 
             http.Dispose();
             // sold counts attempted orders, including errors, not filled ones.
