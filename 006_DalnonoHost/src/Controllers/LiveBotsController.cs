@@ -942,12 +942,12 @@ public sealed class LiveBotsController : ControllerBase
             var botKeys = DeriveKeysForBot(ToBotLaunchRequest(def)).Select(k => k.ToCacheKey()).ToHashSet();
             // Uses !IsPassed, so any result that did not pass is listed here, not only Failed
             // ones.
-            var faildInThisBot = preflight
+            var failedInThisBot = preflight
                 .Where(r => !r.IsPassed && botKeys.Contains(r.Key.ToCacheKey()))
                 .ToList();
-            if (faildInThisBot.Count > 0)
+            if (failedInThisBot.Count > 0)
             {
-                failedByBot[botId] = faildInThisBot;
+                failedByBot[botId] = failedInThisBot;
             }
         }
 
@@ -2238,9 +2238,9 @@ public sealed class LiveBotsController : ControllerBase
             return flag;
         }
 
-        if (capitalConfig.TryGetValue("umReduceOnly", out raw) && raw is bool alt)
+        if (capitalConfig.TryGetValue("umReduceOnly", out raw) && raw is bool umReduceOnly)
         {
-            return alt;
+            return umReduceOnly;
         }
 
         return false;
