@@ -437,11 +437,11 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot
             .Where(o => !IsTerminalOrderStatus(o.Status))
             .Sum(o =>
             {
-                var remainingQty2 = Math.Max(0m, o.RequestedQuantity - o.FilledQuantity);
+                var remainingQty = Math.Max(0m, o.RequestedQuantity - o.FilledQuantity);
                 // Orders without a fill price yet are valued at the current mark; with no candle
                 // seen the mark is zero and such orders contribute nothing.
                 var orderPrice = o.AveragePrice > 0m ? o.AveragePrice : markPrice;
-                return remainingQty2 * orderPrice;
+                return remainingQty * orderPrice;
             });
         var reservedFill = _capitalReservation?.TotalReserved ?? 0m;
         // Pending notional and reservations are both subtracted, so the result can be negative.

@@ -155,7 +155,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
 
                     // Expand timeout window by 2x when clock sync was unavailable so a
                     // skewed local clock doesn't trigger false-positive "uncertain" states.
-                    if (_timeProvider is ISkewedTimeProvider unskewed && unskewed.ClockSkew is null)
+                    if (_timeProvider is ISkewedTimeProvider skewedTimeProvider && skewedTimeProvider.ClockSkew is null)
                         timeoutSec *= 2;
 
                     var timeout = TimeSpan.FromSeconds(timeoutSec);

@@ -260,8 +260,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         var filledNotional = fill.Quantity * fill.Price;
         var markPrice = GetCurrentMarkPrice();
         var notionalAfter = markPrice > 0m ? Math.Abs(_position.Quantity) * markPrice : 0m;
-        var configuredMode = _capitalConfig.TryGetValue("orderSizingMode", out var v) ? v?.ToString() ?? "Unknown" : "None";
-        var configuredAmount = _capitalConfig.TryGetValue("orderSizingValue", out var v2) ? AsDecimal(v2) : 0m;
+        var configuredMode = _capitalConfig.TryGetValue("orderSizingMode", out var modeValue) ? modeValue?.ToString() ?? "Unknown" : "None";
+        var configuredAmount = _capitalConfig.TryGetValue("orderSizingValue", out var amountValue) ? AsDecimal(amountValue) : 0m;
         var leverage = IsDerivativeMarket() ? GetUmLeverage() : 0;
 
         var diag =
@@ -418,12 +418,12 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 // is shared.
                 if (_activeBracketOrders.TryGetValue(localOrderId, out exitBracket))
                 {
-                    foreach (var kvp in _activeBracketOrders)
+                    foreach (var entry in _activeBracketOrders)
                     {
-                        var b = kvp.Value;
-                        if (!string.Equals(b.ClientOrderId, localOrderId, StringComparison.OrdinalIgnoreCase))
+                        var bracket = entry.Value;
+                        if (!string.Equals(bracket.ClientOrderId, localOrderId, StringComparison.OrdinalIgnoreCase))
                         {
-                            otherBracket = b;
+                            otherBracket = bracket;
                             break;
                         }
                     }
