@@ -595,7 +595,7 @@ public sealed class CustomDslStrategy : IStrategy
             return null;
         }
 
-        var truRange = new List<decimal>(targetIndex);
+        var trueRange = new List<decimal>(targetIndex);
         var plusDm = new List<decimal>(targetIndex);
         var minusDm = new List<decimal>(targetIndex);
 
@@ -606,19 +606,19 @@ public sealed class CustomDslStrategy : IStrategy
             var upMove = current.High - previous.High;
             var downMove = previous.Low - current.Low;
 
-            truRange.Add(Math.Max(current.High - current.Low, Math.Max(Math.Abs(current.High - previous.Close), Math.Abs(current.Low - previous.Close))));
+            trueRange.Add(Math.Max(current.High - current.Low, Math.Max(Math.Abs(current.High - previous.Close), Math.Abs(current.Low - previous.Close))));
             plusDm.Add(upMove > downMove && upMove > 0 ? upMove : 0m);
             minusDm.Add(downMove > upMove && downMove > 0 ? downMove : 0m);
         }
 
-        if (truRange.Count < period * 2)
+        if (trueRange.Count < period * 2)
         {
             return null;
         }
 
         // Wilder smoothing keeps running sums, not averages. DI is a ratio of two such sums, so
         // the scale cancels out.
-        var trSmoothed = truRange.Take(period).Sum();
+        var trSmoothed = trueRange.Take(period).Sum();
         var plusDmSmoothed = plusDm.Take(period).Sum();
         var minusDmSmoothed = minusDm.Take(period).Sum();
         var dxSeries = new List<decimal>();
@@ -626,9 +626,9 @@ public sealed class CustomDslStrategy : IStrategy
         decimal plusDi = 0m;
         decimal minusDi = 0m;
 
-        for (var index = period; index < truRange.Count; index++)
+        for (var index = period; index < trueRange.Count; index++)
         {
-            trSmoothed = trSmoothed - (trSmoothed / period) + truRange[index];
+            trSmoothed = trSmoothed - (trSmoothed / period) + trueRange[index];
             plusDmSmoothed = plusDmSmoothed - (plusDmSmoothed / period) + plusDm[index];
             minusDmSmoothed = minusDmSmoothed - (minusDmSmoothed / period) + minusDm[index];
 
