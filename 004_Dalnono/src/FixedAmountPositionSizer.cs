@@ -12,7 +12,7 @@ public class FixedAmountPositionSizer : IBacktestPositionSizer
     /// open: Balance drops by the stake at entry, CalculationBalance only moves when a trade ends.
     /// </summary>
     private readonly ILogger<FixedAmountPositionSizer> _logger;
-    private readonly Dictionary<Ulid, decimal> _tradeAmountDic = [];
+    private readonly Dictionary<Ulid, decimal> _tradeAmounts = [];
 
     public decimal Balance { get; private set; }
     public decimal CalculationBalance { get; private set; }
@@ -45,7 +45,7 @@ public class FixedAmountPositionSizer : IBacktestPositionSizer
 
         Balance -= currentStake;
         // Add throws on a duplicate tradeId, and in that case Balance has already been reduced.
-        _tradeAmountDic.Add(tradeId, currentStake);
+        _tradeAmounts.Add(tradeId, currentStake);
 
         _logger.LogInformation("Begin trade. TradeId={TradeId}, Amount={Amount}, Balance={Balance}",
             tradeId, currentStake, Balance);
@@ -55,7 +55,7 @@ public class FixedAmountPositionSizer : IBacktestPositionSizer
 
     public void EndTradeAndUpdateBalance(Ulid tradeId, decimal amount)
     {
-        if (!_tradeAmountDic.TryGetValue(tradeId, out var tradeAmount))
+        if (!_tradeAmounts.TryGetValue(tradeId, out var tradeAmount))
         {
             throw new InvalidOperationException($"Trade amount not found for tradeId: {tradeId}");
         }
@@ -66,7 +66,7 @@ public class FixedAmountPositionSizer : IBacktestPositionSizer
         Balance += amount;
         // Removing the entry means a second end call for the same trade throws instead of
         // crediting twice.
-        _tradeAmountDic.Remove(tradeId);
+        _tradeAmounts.Remove(tradeId);
 
         _logger.LogInformation(
             "End trade. TradeId={TradeId}, ReturnedAmount={ReturnedAmount}, Balance={Balance}, CalculationBalance={CalculationBalance}",

@@ -10,7 +10,7 @@ public class PercentagePositionSizer : IBacktestPositionSizer {
     public decimal CalculationBalance { get; private set; }
     public decimal Percentage { get; }
 
-    private readonly Dictionary<Ulid, decimal> _tradeAmountDic = new();
+    private readonly Dictionary<Ulid, decimal> _tradeAmounts = new();
     public PercentagePositionSizer(decimal initialCapital, decimal percentage) {
         Balance = initialCapital;
         CalculationBalance = initialCapital;
@@ -29,19 +29,19 @@ public class PercentagePositionSizer : IBacktestPositionSizer {
         }
 
         Balance -= amount;
-        _tradeAmountDic.Add(tradeId, amount);
+        _tradeAmounts.Add(tradeId, amount);
         return amount;
     }
     public void EndTradeAndUpdateBalance(Ulid tradeId, decimal amount) {
-        var succeeded = _tradeAmountDic.TryGetValue(tradeId, out var amount1);
+        var succeeded = _tradeAmounts.TryGetValue(tradeId, out var storedAmount);
         if (!succeeded) {
             throw new InvalidOperationException($"Trade amount not found for tradeId: {tradeId}");
         }
 
         // Sizing uses equity, so open stakes still count toward the base of later trades.
-        CalculationBalance = CalculationBalance - amount1 + amount;
+        CalculationBalance = CalculationBalance - storedAmount + amount;
         Balance += amount;
-        _tradeAmountDic.Remove(tradeId);
+        _tradeAmounts.Remove(tradeId);
     }
 
     public decimal GetBalance() => CalculationBalance;
