@@ -245,8 +245,8 @@ public static class MoneyManagementWireContract
         // A JsonElement of kind Undefined (a default struct) is treated like null, so callers
         // never call accessors on it.
         if (!TryGet(values, key, out value) || value is null ||
-            (value is JsonElement jq && (jq.ValueKind == JsonValueKind.Undefined ||
-                                         jq.ValueKind == JsonValueKind.Null)))
+            (value is JsonElement element && (element.ValueKind == JsonValueKind.Undefined ||
+                                              element.ValueKind == JsonValueKind.Null)))
         {
             value = null;
             return false;
