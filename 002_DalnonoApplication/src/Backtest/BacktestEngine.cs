@@ -85,9 +85,9 @@ public static class BacktestExecutionConfigMerger
                 continue;
             }
 
-            var typeName = element.TryGetProperty("riskRuleType", out var discrimRaw)
-                && discrimRaw.ValueKind == JsonValueKind.String
-                    ? discrimRaw.GetString()
+            var typeName = element.TryGetProperty("riskRuleType", out var riskRuleTypeElement)
+                && riskRuleTypeElement.ValueKind == JsonValueKind.String
+                    ? riskRuleTypeElement.GetString()
                     : null;
 
             if (string.IsNullOrWhiteSpace(typeName))
