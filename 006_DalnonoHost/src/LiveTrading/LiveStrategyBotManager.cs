@@ -279,13 +279,13 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
             // constructor so order update frames can be routed back to this bot even
             // when multiple bots share a credential.
             _logger.LogInformation("[register:{BotId}] step GetOrCreateUserDataStream start", definition.BotId);
-            var sw1 = System.Diagnostics.Stopwatch.StartNew();
+            var userDataStreamStopwatch = System.Diagnostics.Stopwatch.StartNew();
             // Returns null when there is no stream factory or the stream is disabled, which
             // includes every paper or replay bot.
             var userDataStream = await GetOrCreateUserDataStreamAsync(definition, cancellationToken);
-            sw1.Stop();
+            userDataStreamStopwatch.Stop();
             _logger.LogInformation("[register:{BotId}] step GetOrCreateUserDataStream done {ElapsedMs}ms Null={IsNull}",
-                definition.BotId, sw1.ElapsedMilliseconds, userDataStream is null);
+                definition.BotId, userDataStreamStopwatch.ElapsedMilliseconds, userDataStream is null);
 
             // B-MARGIN-CALC: pick the right margin calculator. Exchange routes to the
             // Binance maintenance-margin tier table or the conservative default.
@@ -390,21 +390,21 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
 
             LiveStrategyBotSnapshot snapshot;
             _logger.LogInformation("[register:{BotId}] step TryReconcileOnStartupAsync start", bot.BotId);
-            var sw2 = System.Diagnostics.Stopwatch.StartNew();
+            var reconcileStopwatch = System.Diagnostics.Stopwatch.StartNew();
             // Reconciliation runs before the runtime registration. A reconcile failure therefore
             // rolls back without any runtime unregister.
             await bot.TryReconcileOnStartupAsync(cancellationToken);
-            sw2.Stop();
-            _logger.LogInformation("[register:{BotId}] step TryReconcileOnStartupAsync done {ElapsedMs}ms", bot.BotId, sw2.ElapsedMilliseconds);
+            reconcileStopwatch.Stop();
+            _logger.LogInformation("[register:{BotId}] step TryReconcileOnStartupAsync done {ElapsedMs}ms", bot.BotId, reconcileStopwatch.ElapsedMilliseconds);
 
             _logger.LogInformation("[register:{BotId}] step RegisterBotAsync start", bot.BotId);
-            var sw3 = System.Diagnostics.Stopwatch.StartNew();
+            var registerStopwatch = System.Diagnostics.Stopwatch.StartNew();
             await _runtime.RegisterBotAsync(bot, cancellationToken);
             // The flag is set only after RegisterBotAsync returns. If that call throws, the
             // rollback does not attempt an unregister on the runtime.
             runtimeRegistrationStarted = true;
-            sw3.Stop();
-            _logger.LogInformation("[register:{BotId}] step RegisterBotAsync done {ElapsedMs}ms", bot.BotId, sw3.ElapsedMilliseconds);
+            registerStopwatch.Stop();
+            _logger.LogInformation("[register:{BotId}] step RegisterBotAsync done {ElapsedMs}ms", bot.BotId, registerStopwatch.ElapsedMilliseconds);
 
             snapshot = bot.GetSnapshot();
             return snapshot;
