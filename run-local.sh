@@ -23,4 +23,4 @@ for channel in Public Private Business; do
   lower=$(echo $channel | tr '[:upper:]' '[:lower:]')
   export LiveTrading__Execution__Okx__${channel}WebSocketUrl=$WS/ws/v5/$lower LiveTrading__Execution__Okx__Demo${channel}WebSocketUrl=$WS/ws/v5/$lower
 done
-dotnet run --no-build --project 006_DalnonoHost --urls http://127.0.0.1:5100
+dotnet run --no-build --project Dalnono.Host --urls http://127.0.0.1:5100
