@@ -664,10 +664,10 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         // A fill more than 20% from the reference is rejected. Example: reference 100 accepts
         // prices from 80 to 120, and 121 fails. An average of zero skips this check.
         if (update.AveragePrice > 0m
-            && Math.Abs(update.AveragePrice - referencePrice) / referencePrice > 0.20m)
+            && Math.Abs(update.AveragePrice - referencePrice) / referencePrice > FillPriceDeviationThreshold)
         {
             AddEvent("fill_price_deviation_rejected",
-                $"External fill for {localOrderId} rejected: reported avgPx {update.AveragePrice} deviates more than {0.20m:P0} from reference {referencePrice}.",
+                $"External fill for {localOrderId} rejected: reported avgPx {update.AveragePrice} deviates more than {FillPriceDeviationThreshold:P0} from reference {referencePrice}.",
                 update.Timestamp,
                 price: update.AveragePrice,
                 localOrderId: localOrderId,

@@ -478,7 +478,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
 
         // Leverage below 1 is raised to 1 so the ceiling never shrinks below the capital itself.
         var leverageFactor = IsDerivativeMarket() ? Math.Max(1, GetUmLeverage()) : 1m;
-        return capitalBasis * leverageFactor * 5m;
+        return capitalBasis * leverageFactor * PositionNotionalSafetyMultiplier;
     }
 
     /// <summary>
@@ -490,12 +490,12 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         decimal? allocatedCapital,
         int umLeverage,
         bool isDerivative,
-        decimal safetyMultiplier = 5m)
+        decimal safetyMultiplier = PositionNotionalSafetyMultiplier)
     {
         var capitalBasis = Math.Max(initialCash, allocatedCapital ?? 0m);
         if (capitalBasis <= 0m) return null;
 
-        // Must stay in step with GetPositionNotionalCeiling, which hard-codes the multiplier of 5.
+        // Must stay in step with GetPositionNotionalCeiling, which uses PositionNotionalSafetyMultiplier.
         var leverageFactor = isDerivative ? Math.Max(1, umLeverage) : 1m;
         return capitalBasis * leverageFactor * safetyMultiplier;
     }
@@ -519,7 +519,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         var capitalBasis = Math.Max(Definition.InitialCash, Definition.AllocatedCapital ?? 0m);
         var diagnostic =
             $"position notional {notional:0.########} USDT exceeds business ceiling {ceiling.Value:0.########} USDT " +
-            $"(capital={capitalBasis:0.##} USDT, leverage={leverage}, multiplier={5m}); " +
+            $"(capital={capitalBasis:0.##} USDT, leverage={leverage}, multiplier={PositionNotionalSafetyMultiplier}); " +
             $"qty={_position.Quantity:0.########}, entry={_position.AveragePrice:0.########}, mark={markPrice:0.########}. " +
             "Likely a quantity unit mismatch (USDT amount treated as base quantity, or 10000% typed as 100%).";
 

@@ -202,7 +202,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
     /// </summary>
     private const int MaxProcessedExternalFillKeys = 50000;
     private readonly Dictionary<string, int> _pendingOrderNotFoundCounts = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<TradeAuditTrail> _recentAuditTrails = new(24);
+    private readonly List<TradeAuditTrail> _recentAuditTrails = new(MaxRecentAuditTrails);
     private TradeAuditTrail? _currentTrail;
 
     // Exchange error tracking

@@ -169,7 +169,7 @@ public static class OrderSizingUnit
         decimal? allocatedCapital,
         int umLeverage,
         bool isDerivative,
-        decimal safetyMultiplier = 5m)
+        decimal safetyMultiplier = PositionNotionalSafetyMultiplier)
     {
         // The larger of the two figures is used, so a missing or smaller allocation does not
         // shrink the ceiling.

@@ -160,7 +160,7 @@ public sealed record UpsertBotDefinitionRequest(
             updatedAt,
             requestedSymbols)
         {
-            SchemaVersion = 2,
+            SchemaVersion = BotDefinitionRecord.CurrentSchemaVersion,
             CapitalModeName = resolvedCapitalMode == Dalnono.Domain.Trading.CapitalMode.FixedQuantity ? null : resolvedCapitalMode.ToString(),
             OrderSizingValue = resolvedOrderSizingValue,
             NeedsQuantityUnitMigration = false

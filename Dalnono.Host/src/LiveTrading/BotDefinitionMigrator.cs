@@ -17,7 +17,7 @@ namespace Dalnono.Host.LiveTrading;
 /// </summary>
 public static class BotDefinitionMigrator
 {
-    private const int TargetSchemaVersion = 2;
+    private const int TargetSchemaVersion = BotDefinitionRecord.CurrentSchemaVersion;
 
     public static BotDefinitionRecord Migrate(BotDefinitionRecord record, ILogger? logger = null)
     {

@@ -34,7 +34,7 @@ public sealed class RobotRunHistoryStore:IRobotRunHistoryStore
         string normalizedRunId=string.IsNullOrWhiteSpace(runId)?Guid.NewGuid().ToString("N"):runId.Trim();
         RobotRunHistoryRecord record=new()
         {
-            RecordVersion=1,
+            RecordVersion=RobotRunHistoryRecord.CurrentRecordVersion,
             RunId=normalizedRunId,
             BotId=frozenDefinition.BotId,
             StartedAt=startedAt,

@@ -186,7 +186,7 @@ public static class StrategyExecutionCapabilitySnapshotBuilder
         // snapshot is produced.
         var snapshot = new StrategyExecutionCapabilitySnapshot
         {
-            ContractVersion = 1,
+            ContractVersion = StrategyExecutionCapabilitySnapshot.CurrentContractVersion,
             StrategyAstSchemaVersions = new[] { 1, 2 },
             // Evaluator modes (AST layer is supported; Custom DSL is the default).
             EvaluatorModes = new List<EvaluatorModeCapability>
