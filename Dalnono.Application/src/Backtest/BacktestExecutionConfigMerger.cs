@@ -446,7 +446,7 @@ public static class BacktestExecutionConfigMerger
             14,
             2m,
             false,
-            (StructureStopLossConfig?)null,
+            null,
             false,
             0m,
             false,
@@ -463,7 +463,7 @@ public static class BacktestExecutionConfigMerger
             0.5m,
             false,
             2m,
-            (int?)null);
+            null);
         sources[BacktestExecutionParameter.PositionProtection] = overrides == null
             ? BacktestParameterSource.Inherited
             : BacktestParameterSource.Overridden;

@@ -44,5 +44,5 @@ public sealed record UpsertLiveCredentialApiRequest(
             this.CanRead,
             this.CanTrade,
             this.IsEnabled,
-            (CredentialCapabilities?)null);
+            null);
 }

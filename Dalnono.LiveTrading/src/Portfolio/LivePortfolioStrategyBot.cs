@@ -26,7 +26,7 @@ public sealed class LivePortfolioStrategyBot : ILiveStrategyRuntimeBot, IMarketH
     private readonly FundingCostTracker _fundingCostTracker;
     private readonly EventLogWriter? _eventLog;
     private readonly Domain.Risk.PortfolioRiskProfile? _portfolioRiskProfile;
-    private readonly Domain.Risk.PortfolioRiskManager _portfolioRiskManager = new((IEnumerable<Domain.Risk.IPortfolioRiskRule>?)null);
+    private readonly Domain.Risk.PortfolioRiskManager _portfolioRiskManager = new();
     private readonly SemaphoreSlim _portfolioGate = new(1, 1);
     private decimal _portfolioPeakEquity;
     private volatile Abstractions.LiveMarketHealthSnapshot _marketHealth = Abstractions.LiveMarketHealthSnapshot.HealthyDefault;

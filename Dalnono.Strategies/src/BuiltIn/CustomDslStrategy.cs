@@ -906,7 +906,7 @@ public sealed class CustomDslStrategy : IStrategy
         // if the window had no price change.
         if (negativeFlow == 0)
         {
-            return (decimal)(positiveFlow > 0 ? 100m : 50m);
+            return positiveFlow > 0 ? 100m : 50m;
         }
 
         var moneyFlowRatio = (decimal)(positiveFlow / negativeFlow);
