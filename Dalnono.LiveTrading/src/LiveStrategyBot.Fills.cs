@@ -384,9 +384,8 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                         localOrderId: localOrderId,
                         brokerOrderId: brokerOrderId,
                         triggerReason: "reduce_only_remaining_cap");
-                    // costDelta is reset for the capped size, but incrementalAvgPrice was already
-                    // computed from the uncapped delta and is not recomputed here.
-                    costDelta = remainingAbs * exchangeAveragePrice;
+                    // incrementalAvgPrice was already computed from the uncapped delta and is not
+                    // recomputed for the capped size.
                     filledQtyDelta = remainingAbs;
                 }
             }

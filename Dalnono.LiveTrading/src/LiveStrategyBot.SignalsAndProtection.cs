@@ -343,9 +343,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
             return false;
         }
 
-        // 实盘盘中行情快照的 candle.CloseTime = 上次闭合K线时间，index 必须指向含 in-flight K线的 _history，
-        // 否则 TimeStop 永远不触发。已闭合K线时 _history[^1] == candle，效果等同原实现。
-        var evalIndex = isIntraday && _history.Count > 0 ? _history.Count - 1 : _history.Count - 1;
+        var evalIndex = _history.Count - 1;
         // PositionManager.Evaluate is handed the most recent history index, so a time stop can
         // fire on an intraday snapshot whose CloseTime still belongs to the last closed candle.
         var evaluation = _positionManager.Evaluate(

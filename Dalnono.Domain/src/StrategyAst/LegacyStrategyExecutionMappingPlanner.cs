@@ -128,9 +128,7 @@ public static class LegacyStrategyExecutionMappingPlanner
         // management v1 AST keys so the caller can decide whether to
         // continue or fail.
         // -------------------------------------------------------------
-        var hasMm1Keys = moneyManagementResolvedExternally
-            ? false
-            : HasMoneyManagementV1Keys(ast, issues);
+        if (!moneyManagementResolvedExternally) HasMoneyManagementV1Keys(ast, issues);
 
         // -------------------------------------------------------------
         // Decision: any issue recorded during the walk above makes
