@@ -23,9 +23,8 @@ public sealed class MoneyManagementService : IMoneyManagementService
     }
 
     /// <summary>
-    /// v0.4.22 Seat 3A — <paramref name="currentPositionNotional"/> (already on the
-    /// state seat since v0.1.26) participates in the new total-position cap below.
-    /// Defaults to 0 so caller-side changes can land independently.
+    /// <paramref name="currentPositionNotional"/> takes part in the total-position cap below.
+    /// It defaults to 0, in which case the cap counts only the new order.
     /// </summary>
     public (MoneyManagementCalculation Calculation, MoneyManagementSummary? UpdatedSummary) CalculateNextOrderSize(
         MoneyManagementConfig config,
@@ -39,13 +38,13 @@ public sealed class MoneyManagementService : IMoneyManagementService
 
         var normalized = config.Normalize(config.BaseOrderSize);
         var equity = Math.Max(0m, accountEquity);
-        // Resilience: a corrupted state blob (e.g., pre-v0.4.15 migration debris) may carry a
+        // Resilience: a corrupted state blob (e.g., migration debris) may carry a
         // negative current step. Clamp to >= 0 before any exponent math runs — otherwise DecimalMath.Pow
         // throws ArgumentException on negative n and the sequencer-driven path falls through with no
-        // sizing leg attached, degenerating the order to relative-notional sizing (Bug 4, v0.4.15).
+        // sizing leg attached, degenerating the order to relative-notional sizing.
         var currentStep = Math.Clamp(state.CurrentMoneyStep, 0, normalized.MaxSteps);
 
-        // Bug D fix (v0.4.19): the AfterMaxStepAction.CooldownThenReset mode stamps a
+        // The AfterMaxStepAction.CooldownThenReset mode stamps a
         // UTC cooldown window. Until <see cref="MoneyManagementState.AfterMaxStepCooldownUntilUtc"/>
         // elapses, refuse new entries with `HitMaxSteps=true` and a clear block reason
         // that the route/UI can surface as "cooling down — try again in <T>s".
@@ -110,7 +109,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
         }
 
         // Base size resolution: absolute (default ON, back-compat preserving) or as a
-        // percentage of current account equity (v0.4.24). Both add the cumulative
+        // percentage of current account equity. Both add the cumulative
         // rounding shortfall on top after the multiplier expansion.
         var rawOrderSizeBeforeExposureCap = (normalized.BaseSizingMode == MoneyManagementBaseSizingMode.EquityPercent
             ? equity * normalized.BaseOrderPercent
@@ -126,9 +125,9 @@ public sealed class MoneyManagementService : IMoneyManagementService
             ? Math.Min(rawOrderSizeBeforeExposureCap, maxAllowed)
             : rawOrderSizeBeforeExposureCap;
 
-        // v0.4.22 Seat 1 — MaxSequenceNotional cap. Reject when the running cumulative
-        // sequence cost (state field, already maintained on every Sizing-sourced entry
-        // since v0.1.26) plus this order would breach the configured ceiling.
+        // MaxSequenceNotional cap. Reject when the running cumulative
+        // sequence cost (state field, maintained on every Sizing-sourced entry)
+        // plus this order would breach the configured ceiling.
         if (normalized.MaxSequenceNotional > 0m && state.CumulativeSequenceCost + orderSizeAfterMaxPositionRatio > normalized.MaxSequenceNotional)
         {
             state.LastCalculatedOrderSize = 0m;
@@ -137,10 +136,9 @@ public sealed class MoneyManagementService : IMoneyManagementService
             return (new MoneyManagementCalculation(0m, HitMaxPositionRatioLimit: hitLimit, IsBlocked: true, BlockReason: blockReason, HitMaxSequenceNotional: true), sequenceSummary);
         }
 
-        // v0.4.22 Seat 3A — MaxTotalPositionRatio cap. The aggregate of all currently-open
-        // legs' notional plus this new order must not exceed equity * ratio. Uses the new
-        // <paramref name="currentPositionNotional"/> state read (the field existed but no call
-        // site was passing it through).
+        // MaxTotalPositionRatio cap. The aggregate of all currently-open
+        // legs' notional plus this new order must not exceed equity * ratio. The open legs'
+        // notional comes from <paramref name="currentPositionNotional"/>.
         if (normalized.MaxTotalPositionRatio > 0m && currentPositionNotional + orderSizeAfterMaxPositionRatio > equity * normalized.MaxTotalPositionRatio)
         {
             state.LastCalculatedOrderSize = 0m;
@@ -285,8 +283,8 @@ public sealed class MoneyManagementService : IMoneyManagementService
         // MaxSteps.
         var hitMaxStepsAfterClose = (normalized.Mode == PositionSizingMode.Martingale && result == MoneyManagementTradeResult.Loss)
             || (normalized.Mode == PositionSizingMode.AntiMartingale && result == MoneyManagementTradeResult.Win);
-        // Resilience (Bug 4/9, v0.4.15): robust check — fire on currentStep >= MaxSteps, not strict ==.
-        // The strict-equality form missed the "stale step count above MaxSteps" case and left the loop
+        // Resilience: robust check — fire on currentStep >= MaxSteps, not strict ==.
+        // A strict-equality check would miss the "stale step count above MaxSteps" case and leave the loop
         // unguarded against further growth. With the clamp from CalculateNextOrderSize already preventing
         // step > MaxSteps from reaching the lot-sizing math, this tightens the gate to also catch any
         // residual over-cap state.
@@ -297,22 +295,22 @@ public sealed class MoneyManagementService : IMoneyManagementService
 
         if (atMaxStepsAfterClose && normalized.AfterMaxStepAction == AfterMaxStepAction.ResetToBase)
         {
-            // Bug G (v0.4.17): scope reset_to_base to the looping mode only. If the trade that fired this
+            // reset_to_base is scoped to the looping mode only. If the trade that fired this
             // path does not advance the step (martingale-win or anti-martingale-loss) then
             // hitMaxStepsAfterClose is false and we never enter this branch. The reset logic below fires
             // only on the step-increment path (martingale-loss or anti-martingale-win) — i.e. exactly
             // when the looping mode is exhausting.
             currentStep = 0;
-            // Outcome of v0.4.22 Fix 3 (BUG-RESET-CLEANUP, shipped v0.4.23): clear the rounding-shortfall
+            // Clear the rounding-shortfall
             // bucket alongside the step reset. Carrying it across a reset leaks rounding residual into
             // the first trade of the next sequence. Stale non-zero values must not survive a sequence reset.
             state.CumulativeRoundingShortfall = 0m;
-            // v0.4.22 Seat 3B: ALSO clear CumulativeSequenceCost alongside the rounding-shortfall reset.
+            // Also clear CumulativeSequenceCost alongside the rounding-shortfall reset.
             state.CumulativeSequenceCost = 0m;
             state.LastAfterMaxStepAction = AfterMaxStepAction.ResetToBase;
             state.LastAfterMaxStepTriggeredAtUtc = _utcNow();
             state.LastAfterMaxStepReason = $"{normalized.Mode} reached MaxSteps ({normalized.MaxSteps}); step reset to base.";
-            // Bug D fix (v0.4.19): clear any pre-existing cooldown stamp; a fresh trip can re-stamp.
+            // Clear any pre-existing cooldown stamp; a fresh trip can re-stamp.
             state.AfterMaxStepCooldownUntilUtc = null;
             if (summary is not null)
             {
@@ -332,7 +330,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
         }
         else if (atMaxStepsAfterClose && normalized.AfterMaxStepAction == AfterMaxStepAction.CooldownThenReset)
         {
-            // Bug G + Bug D combined semantics (v0.4.19):
+            // Cooldown-then-reset semantics:
             //   - Reset the step (so the resumed sequence starts fresh).
             //   - Stamp AfterMaxStepCooldownUntilUtc = UtcNow + AfterMaxStepCooldownMinutes minutes.
             //   - The next CalculateNextOrderSize call will refuse new entries until that window closes
@@ -340,7 +338,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
             //     dashboard can surface). Once the clock passes, the stamp clears and normal sizing
             //     resumes — without IClock injection into the sizer (it stays pure), the natural
             //     re-check point is the next CalculateNextOrderSize call.
-            //   - Bug G scope (loop mode only) is preserved by the same hitMaxStepsAfterClose gate
+            //   - The loop-mode-only scope is preserved by the same hitMaxStepsAfterClose gate
             //     upstream.
             currentStep = 0;
             state.CumulativeRoundingShortfall = 0m;
@@ -365,7 +363,7 @@ public sealed class MoneyManagementService : IMoneyManagementService
                 {
                     HitMaxSteps = true,
                     BlockReason = null,
-                    // Bug D UI hook: dashboard reads the UTC instant + remaining seconds.
+                    // The dashboard reads the UTC instant + remaining seconds.
                     AfterMaxStepCooldownUntilUtc = cooldownUntilUtc,
                     AfterMaxStepCooldownRemainingSeconds = (int)Math.Max(1, Math.Ceiling((cooldownUntilUtc - now).TotalSeconds)),
                     LastAfterMaxStepAction = state.LastAfterMaxStepAction,
@@ -386,10 +384,10 @@ public sealed class MoneyManagementService : IMoneyManagementService
         // cost or shortfall from an earlier one.
         if (state.CurrentMoneyStep == 0)
         {
-            // Outcome of v0.4.22 Fix 3 (BUG-RESET-CLEANUP, shipped v0.4.23): clear rounding-shortfall
+            // Clear rounding-shortfall
             // whenever CurrentMoneyStep returns to 0 — Win path with ResetAfterWin=true lands here.
             state.CumulativeRoundingShortfall = 0m;
-            // v0.4.22 Seat 3B: ALSO reset CumulativeSequenceCost so the next sequence's
+            // Also reset CumulativeSequenceCost so the next sequence's
             // effective order-budget math starts from a clean slate.
             state.CumulativeSequenceCost = 0m;
         }

@@ -20,7 +20,7 @@ namespace Dalnono.Domain.Trading;
 /// <see cref="MoneyManagementConfig.Multiplier"/> defaults to 1.0 when a
 /// current-version blob omits the field — the library's honest
 /// <c>Martingale(1m)</c> arithmetic falls out naturally for a Fixed-mode
-/// config; missing this default caused every Money Management bot to fail to
+/// config; without this default, a blob that omits the field would fail to
 /// save with <c>money-management.multiplier must be greater than zero.</c>
 /// </summary>
 public static class MoneyManagementWireContract
