@@ -274,7 +274,7 @@ public sealed class LiveBotsController : ControllerBase
             return BadRequest(new { message = "Invalid indicator parameters.", errors = indicatorErrors });
         }
 
-        // P0.3: re-validate at the write endpoint against the same rule the
+        // Re-validate at the write endpoint against the same rule the
         // launcher uses, so a problem bot cannot be saved in the first place.
         var writeResolution = Dalnono.LiveTrading.Money.RobotMoneyResolver.Resolve(definition.ToLiveDefinition());
         // The write path uses the same bypass flag as launch, so a definition saved here passes
@@ -397,7 +397,7 @@ public sealed class LiveBotsController : ControllerBase
             return BadRequest(new { message = "Invalid indicator parameters.", errors = indicatorErrors });
         }
 
-        // P0.3 explicit quantity unit: refuse the write if the unit is still
+        // Explicit quantity unit: refuse the write if the unit is still
         // ambiguous or the value is out of range.
         var updateResolution = Dalnono.LiveTrading.Money.RobotMoneyResolver.Resolve(definition.ToLiveDefinition());
         var quantityValidation = ValidateQuantityUnitAtWrite(
@@ -716,7 +716,7 @@ public sealed class LiveBotsController : ControllerBase
         }
     }
 
-    // P0.3: freeze the resolved money config on the definition at Start time.
+    // Freeze the resolved money config on the definition at Start time.
     // Definitions whose config is already frozen are left untouched.
     private async Task<BotDefinitionRecord> FreezeMoneyForStartAsync(
         BotDefinitionRecord definition,
@@ -2289,7 +2289,7 @@ public sealed class LiveBotsController : ControllerBase
     }
 
     /// <summary>
-    /// P0.3: preflight-level issue for a bot still on legacy strict semantics.
+    /// Preflight-level issue for a bot still on legacy strict semantics.
     /// Block severity: the launcher will BLOCK Start until the bot is re-saved
     /// with an explicit unit, so the operator sees the block before clicking
     /// Start. Value out of range is also surfaced as a block.
@@ -2476,7 +2476,7 @@ public sealed class LiveBotsController : ControllerBase
     }
 
     /// <summary>
-    /// P0.3: write-time twin of <see cref="ValidateQuantityUnitForLaunch"/>.
+    /// Write-time twin of <see cref="ValidateQuantityUnitForLaunch"/>.
     /// Bots saved here must already declare an explicit, positive, in-range
     /// unit and an expected order notional that fits the business ceiling.
     /// An undeclared unit is accepted when <paramref name="bypassWhenUnitUnknown"/> is set.
