@@ -246,7 +246,7 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
         // TryAdd below remains the check that guards the dictionary itself.
         if (_bots.ContainsKey(definition.BotId))
         {
-            throw new BotAlreadyRegisteredException(definition.BotId); // AC-001
+            throw new BotAlreadyRegisteredException(definition.BotId);
         }
 
         RobotRunHistoryRecord? runRecord;
@@ -287,7 +287,7 @@ public sealed class LiveStrategyBotManager : IAsyncDisposable
             _logger.LogInformation("[register:{BotId}] step GetOrCreateUserDataStream done {ElapsedMs}ms Null={IsNull}",
                 definition.BotId, userDataStreamStopwatch.ElapsedMilliseconds, userDataStream is null);
 
-            // B-MARGIN-CALC: pick the right margin calculator. Exchange routes to the
+            // Pick the right margin calculator. Exchange routes to the
             // Binance maintenance-margin tier table or the conservative default.
             var marginCalculator = CreateMarginCalculator(definition.Subscription.Exchange);
             var fundingTracker = new FundingCostTracker();
