@@ -16,20 +16,13 @@ namespace Dalnono.Domain.StrategyAst;
 /// surfaced through <see cref="LegacyStrategyExecutionCapabilities"/>.
 ///
 /// <para>
-/// Replaces the previous behaviour where <c>BacktestAppService</c> looked
-/// the AST up by hand, ignored the issue list and let
-/// <c>CustomStrategy</c> degrade silently. From the design discussion
-/// (<c>08_回测策略逻辑</c>, section 6.6):
+/// Reading only the CustomDsl JSON fields would lose many risk and
+/// position-protection parameters, and money-management fields such as
+/// stopLossPercent / fixedStakePercent would never reach the legacy plan.
+/// The AST is not only for display: it must be shown to be executable by
+/// the backtest, be turned into expressions, or be explicitly declared
+/// unsupported, so <c>CustomStrategy</c> never degrades silently.
 /// </para>
-///
-/// <blockquote>
-///   "如果只扫 CustomDsl JSON 字段，risk/positionProtection 会少很多参数，
-///   甚至 stopLossPercent / fixedStakePercent 这种 money management
-///   字段根本没有进入 legacy。"
-///
-///   "AST 不只是给前端看的。它必须能被证明能被回测执行、能生成表达式、
-///   或者明确声明不支持。"
-/// </blockquote>
 /// </summary>
 public static class LegacyStrategyExecutionMappingPlanner
 {
@@ -134,7 +127,8 @@ public static class LegacyStrategyExecutionMappingPlanner
         // Decision: any issue recorded during the walk above makes
         // the AST unfit for the legacy path. We collect ALL issues
         // before failing so the UI can offer the user a complete list
-        // of fixes (per discussion 08 section 6.7 "仍未支持时拒绝回测").
+        // of fixes; a strategy that is still unsupported is refused,
+        // not backtested.
         // -------------------------------------------------------------
         if (issues.Count > 0 || !entrySelected)
         {
@@ -173,8 +167,8 @@ public static class LegacyStrategyExecutionMappingPlanner
         var inputDirection = ast.Direction;
         if (string.IsNullOrWhiteSpace(inputDirection))
         {
-            // Legacy AST may omit direction (discussion 08 section 6.3:
-            // "如果 Direction 是 both 或未设置，按 CustomDsl 语义默认 longOnly").
+            // Legacy AST may omit direction (CustomDsl semantics treat a
+            // direction of both or unset as longOnly).
             // We do NOT silently default — the caller decides whether
             // an absent direction is acceptable for the particular
             // template / execution path.
@@ -388,8 +382,8 @@ public static class LegacyStrategyExecutionMappingPlanner
             }
         }
 
-        // From the discussion: "仍未支持时拒绝回测" — every legacy-only
-        // gap is a plan-level rejection.
+        // Whatever is still unsupported is refused, not backtested: every
+        // legacy-only gap is a plan-level rejection.
         if (entryCandidates.Count == 0 && exitCandidates.Count == 0)
         {
             issues.Add(new LegacyStrategyExecutionMappingIssue(
@@ -608,8 +602,8 @@ public static class LegacyStrategyExecutionMappingPlanner
 
                 // Between requires Right as lower bound + Upper as upper bound.
                 // Upper may be null on Between-without-Upper which the runtime
-                // silently treats as a single-value check (discussion 08
-                // section 6.7 "只接受条件表达式").
+                // silently treats as a single-value check; only complete
+                // condition expressions are accepted.
                 if (comparison.Operator == ComparisonOperator.Between && comparison.Upper is null)
                 {
                     issues.Add(new LegacyStrategyExecutionMappingIssue(
@@ -1325,8 +1319,7 @@ public static class LegacyStrategyExecutionMappingPlanner
 
         // Time-stop without any thresholds is a no-op rule; surface
         // it as a mapping issue early so the caller sees the gap
-        // (discussion 08 section 6.7 "条件表达式 vs 行为规则" — the
-        // DSL accepts the shape but the legacy path needs at least
+        // (the DSL accepts the shape but the legacy path needs at least
         // one threshold to honour the request).
         if (timeStop is not null && !(timeStop.MaxHoldingMinutes > 0) && !(timeStop.MaxHoldingBars > 0))
         {
