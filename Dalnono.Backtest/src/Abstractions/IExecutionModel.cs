@@ -5,8 +5,7 @@ namespace Dalnono.Backtest.Abstractions;
 
 /// <summary>
 /// Simulates how an order fills against future bar data. In v1 this is next-bar execution:
-/// a signal generated on bar T is filled on bar T + 1. See
-/// design_docs/BACKTEST_CONTRACT.md for the full no-lookahead rules.
+/// a signal generated on bar T is filled on bar T + 1.
 /// </summary>
 public interface IExecutionModel
 {

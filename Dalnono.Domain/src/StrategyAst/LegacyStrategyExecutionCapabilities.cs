@@ -55,8 +55,7 @@ public static class LegacyStrategyExecutionCapabilities
         };
 
     /// <summary>
-    /// Indicator kinds the legacy <c>IndicatorService</c> can compute
-    /// as of <c>feature/2026-06-05-all-indicators-to-backtest-dsl-v14</c>.
+    /// Indicator kinds the legacy <c>IndicatorService</c> can compute.
     /// Every identifier the ND System and the DSL carry is in this list;
     /// indicators that the DSL does not carry (e.g. Donchian channel, VWAP
     /// adapter) remain out of the legacy path and round-trip through the

@@ -12,7 +12,7 @@ namespace Dalnono.Infrastructure.MarketData.Binance;
 /// Lists the Binance archive files a request still lacks: one monthly file for each past month,
 /// daily files within the current month, and nothing for today, whose archive cannot exist yet
 /// (the preparer fetches today over REST). The archive host comes from the setting
-/// MarketData:Binance:ArchiveBaseUrl, so a local stand-in can serve it.
+/// MarketData:Binance:ArchiveBaseUrl, so another host can serve it.
 /// </summary>
 public sealed class BinanceKlineDownloadPlanner : IKlineDownloadPlanner
 {
