@@ -36,8 +36,7 @@ public static class LegacyStrategyExecutionMappingPlanner
     /// (<see cref="StrategyAstStructuralValidator"/>) and the support catalog
     /// (<see cref="StrategyAstSupportCatalog"/>) before this call is sensible.</param>
     /// <param name="moneyManagementResolvedExternally">When <see langword="true"/> the
-    /// caller (typically <c>BacktestAppService.EnsureLegacyMoneyManagement</c>)
-    /// has already filled the flat <c>stopLossPercent</c> /
+    /// caller has already filled the flat <c>stopLossPercent</c> /
     /// <c>accountCurrencyRiskPercent</c> / <c>reverseOnOppositeSignal</c> keys.
     /// When <see langword="false"/> the planner reports the presence of
     /// money-management v1 AST keys (<c>fixedPercent</c> /
@@ -1240,8 +1239,7 @@ public static class LegacyStrategyExecutionMappingPlanner
     }
 
     // -------------------------------------------------------------
-    // Risk profile / position protection mapping (refactored from
-    // BacktestAppService and extended with unknown-rule walking)
+    // Risk profile / position protection mapping, reporting unknown rules
     // -------------------------------------------------------------
     private static RiskProfile? BuildRiskProfile(
         IReadOnlyList<RiskRuleAst> riskRules,
