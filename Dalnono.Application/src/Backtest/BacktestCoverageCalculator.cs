@@ -1,4 +1,3 @@
-using System.Globalization;
 using Dalnono.Domain.Market.Repositories;
 
 namespace Dalnono.Application.Backtest;
@@ -12,7 +11,7 @@ public static class BacktestCoverageCalculator
         IReadOnlyDictionary<string, CandleCoverageMetadata> symbolCoverage,
         string interval)
     {
-        var intervalDuration = TryParseIntervalDuration(interval);
+        var intervalDuration = BacktestIntervalHelper.TryParseIntervalDuration(interval);
         var coverage = new List<BacktestSymbolCoverage>(symbols.Count);
         var messages = new List<string>();
 
@@ -128,36 +127,6 @@ public static class BacktestCoverageCalculator
             lastAvailableEnd,
             coverage,
             messages);
-    }
-
-    /// <summary>
-    /// For example, "15m" is 15 minutes and "2w" is 14 days. NumberStyles.None rejects signs, and a
-    /// bare unit with no digits returns null, and so does an uppercase month unit ("1M").
-    /// </summary>
-    private static TimeSpan? TryParseIntervalDuration(string interval)
-    {
-        if (string.IsNullOrWhiteSpace(interval) || interval.Trim().EndsWith('M'))
-        {
-            return null;
-        }
-
-        var text = interval.Trim().ToLowerInvariant();
-        var unit = text[^1];
-        var numberPart = text[..^1];
-
-        if (!int.TryParse(numberPart, NumberStyles.None, CultureInfo.InvariantCulture, out var value) || value <= 0)
-        {
-            return null;
-        }
-
-        return unit switch
-        {
-            'm' => TimeSpan.FromMinutes(value),
-            'h' => TimeSpan.FromHours(value),
-            'd' => TimeSpan.FromDays(value),
-            'w' => TimeSpan.FromDays(value * 7),
-            _ => null
-        };
     }
 }
 
