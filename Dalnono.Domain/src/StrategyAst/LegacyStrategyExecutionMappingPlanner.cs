@@ -83,12 +83,10 @@ public static class LegacyStrategyExecutionMappingPlanner
         // rejected by the walker because the condition tree would
         // contain an EventConditionAst.
         // -------------------------------------------------------------
-        if (TryMatchAlwaysBuyOnce(ast, out var alwaysBuyPlan))
+        if (TryMatchAlwaysBuyOnce(ast, issues, out var alwaysBuyPlan))
         {
-            // AlwaysBuyOnce builds its plan's risk mapping with a throwaway issue list, so the risk
-            // rules are checked again here. Unknown risk rule kinds or a time stop without
-            // thresholds fail the mapping.
-            BuildPositionProtection(ast.RiskRules, issues);
+            // Unknown risk rule kinds or a time stop without thresholds, added while the template
+            // builds its position protection, fail the mapping.
             return issues.Count > 0 ? Failure(issues) : Success(alwaysBuyPlan!, issues);
         }
 
@@ -262,6 +260,7 @@ public static class LegacyStrategyExecutionMappingPlanner
     // -------------------------------------------------------------
     private static bool TryMatchAlwaysBuyOnce(
         StrategyAst ast,
+        List<LegacyStrategyExecutionMappingIssue> issues,
         out LegacyStrategyExecutionPlan? plan)
     {
         plan = null;
@@ -305,7 +304,7 @@ public static class LegacyStrategyExecutionMappingPlanner
             ExitRule = null,
             ExitRuleIndex = -1,
             RiskProfile = BuildRiskProfile(ast.RiskRules, new List<LegacyStrategyExecutionMappingIssue>()),
-            PositionProtection = BuildPositionProtection(ast.RiskRules, new List<LegacyStrategyExecutionMappingIssue>()),
+            PositionProtection = BuildPositionProtection(ast.RiskRules, issues),
         };
         return true;
     }
