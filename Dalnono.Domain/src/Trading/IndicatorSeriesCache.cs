@@ -22,8 +22,6 @@ public sealed class IndicatorSeriesCache
     /// every key, whichever key saw the shift first.
     /// </summary>
     private readonly Dictionary<string, CachedSeries> _series = new(StringComparer.Ordinal);
-    private long _lastSeenOpenTimeTicks;
-    private int _lastHistoryCount;
 
     /// <summary>
     /// Gets the indicator series up to (and including) <paramref name="targetIndex"/>.
@@ -74,9 +72,7 @@ public sealed class IndicatorSeriesCache
             cached.Values.AddRange(delta);
         }
 
-        _lastSeenOpenTimeTicks = history.Count > 0 ? history[0].OpenTime.Ticks : 0L;
-        _lastHistoryCount = historyCount;
-        cached.OpenTimeTicks = _lastSeenOpenTimeTicks;
+        cached.OpenTimeTicks = history.Count > 0 ? history[0].OpenTime.Ticks : 0L;
 
         return cached.Values;
     }
@@ -111,8 +107,6 @@ public sealed class IndicatorSeriesCache
     public void Clear()
     {
         _series.Clear();
-        _lastSeenOpenTimeTicks = 0L;
-        _lastHistoryCount = 0;
     }
 
     public int Count => _series.Count;
