@@ -79,15 +79,7 @@ public sealed class LiveTradeJournalStore : IAsyncDisposable
         // A limit of 0 or less falls back to 50, and larger limits are capped at 200; for example,
         // 1000 returns at most 200 entries.
         var take = limit <= 0 ? 50 : Math.Min(limit, 200);
-        _gate.Wait();
-        try
-        {
-            return all.OrderByDescending(item => item.ClosedAt).Take(take).ToList();
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        return ReadUnderGate(() => all.OrderByDescending(item => item.ClosedAt).Take(take).ToList());
     }
 
     /// <summary>
@@ -101,28 +93,29 @@ public sealed class LiveTradeJournalStore : IAsyncDisposable
         {
             return Array.Empty<LiveTradeJournalEntry>();
         }
-        _gate.Wait();
-        try
-        {
-            return all.OrderBy(item => item.ClosedAt).ToList();
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        return ReadUnderGate(() => all.OrderBy(item => item.ClosedAt).ToList());
     }
 
     public IReadOnlyDictionary<string, IReadOnlyList<LiveTradeJournalEntry>> GetAll()
     {
+        return ReadUnderGate(() => _tradesByBot.ToDictionary(
+            pair => pair.Key,
+            pair => (IReadOnlyList<LiveTradeJournalEntry>)pair.Value
+                .OrderByDescending(item => item.ClosedAt)
+                .ToList(),
+            StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Readers copy a bot's list under the same gate AppendAsync holds while it adds to it, so a
+    /// read never enumerates a list that is being changed.
+    /// </summary>
+    private T ReadUnderGate<T>(Func<T> read)
+    {
         _gate.Wait();
         try
         {
-            return _tradesByBot.ToDictionary(
-                pair => pair.Key,
-                pair => (IReadOnlyList<LiveTradeJournalEntry>)pair.Value
-                    .OrderByDescending(item => item.ClosedAt)
-                    .ToList(),
-                StringComparer.OrdinalIgnoreCase);
+            return read();
         }
         finally
         {

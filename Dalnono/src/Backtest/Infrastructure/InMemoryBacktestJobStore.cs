@@ -126,10 +126,8 @@ public sealed class InMemoryBacktestJobStore : IBacktestJobStore
 
         // Going through Publish keeps subscribers informed of the terminal state with the same
         // fields just stored.
-        var terminal = new BacktestProgressEvent(jobId, state.Status, state.Percent,
-            state.ProcessedBars, state.TotalBars, state.Message, state.UpdatedAt);
-        Publish(terminal);
-        CloseChannel(terminal);
+        PublishTerminal(new BacktestProgressEvent(jobId, state.Status, state.Percent,
+            state.ProcessedBars, state.TotalBars, state.Message, state.UpdatedAt));
 
         _ = PersistAsync(CancellationToken.None);
     }
@@ -142,16 +140,16 @@ public sealed class InMemoryBacktestJobStore : IBacktestJobStore
         state.Error = ex.ToString();
         state.UpdatedAt = DateTimeOffset.UtcNow;
 
-        var terminal = new BacktestProgressEvent(jobId, state.Status, state.Percent,
-            state.ProcessedBars, state.TotalBars, "Failed: " + ex.Message, state.UpdatedAt);
-        Publish(terminal);
-        CloseChannel(terminal);
+        PublishTerminal(new BacktestProgressEvent(jobId, state.Status, state.Percent,
+            state.ProcessedBars, state.TotalBars, "Failed: " + ex.Message, state.UpdatedAt));
 
         _ = PersistAsync(CancellationToken.None);
     }
 
-    private void CloseChannel(BacktestProgressEvent last)
+    private void PublishTerminal(BacktestProgressEvent last)
     {
+        Publish(last);
+
         // Current readers drain and finish; later subscribers only see the terminal event.
         _channels[last.JobId].Writer.TryComplete();
         var closed = Channel.CreateUnbounded<BacktestProgressEvent>();
