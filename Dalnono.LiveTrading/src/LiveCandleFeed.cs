@@ -142,12 +142,7 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
         }
         catch
         {
-            var remaining = _subscriptionRefCounts.AddOrUpdate(subscription.Key, 0, (_, current) => Math.Max(0, current - 1));
-            if (remaining == 0)
-            {
-                _subscriptionRefCounts.TryRemove(new KeyValuePair<string, int>(subscription.Key, 0));
-            }
-
+            ReleaseSubscription(subscription.Key);
             throw;
         }
 
@@ -168,17 +163,9 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
         LiveCandleSubscription subscription,
         CancellationToken cancellationToken = default)
     {
-        // Unsubscribing an unknown key stores zero and proceeds to the exchange unsubscribe; extra
-        // unsubscribes clamp at zero instead of going negative.
-        var count = _subscriptionRefCounts.AddOrUpdate(subscription.Key, 0, (_, current) => Math.Max(0, current - 1));
-        if (count > 0)
-        {
-            return;
-        }
-
         // The entry is removed before the exchange call, so a failing unsubscribe still leaves the
         // count cleared.
-        if (!_subscriptionRefCounts.TryRemove(new KeyValuePair<string, int>(subscription.Key, 0)))
+        if (!ReleaseSubscription(subscription.Key))
         {
             return;
         }
@@ -192,6 +179,18 @@ internal sealed class LiveCandleFeed : ILiveCandleFeed, IAsyncDisposable
             subscription.MarketType,
             subscription.Symbol,
             subscription.Timeframe);
+    }
+
+    /// <summary>
+    /// Takes one holder off the key's count and removes the entry once the count is zero, so the
+    /// caller that gets true is the one to close the exchange stream. An unknown key stores zero and
+    /// is removed at once; extra releases clamp at zero instead of going negative. The entry is
+    /// removed only while still zero, so a subscribe that arrived in between keeps its count.
+    /// </summary>
+    private bool ReleaseSubscription(string key)
+    {
+        var count = _subscriptionRefCounts.AddOrUpdate(key, 0, (_, current) => Math.Max(0, current - 1));
+        return count == 0 && _subscriptionRefCounts.TryRemove(new KeyValuePair<string, int>(key, 0));
     }
 
     public async ValueTask DisposeAsync()
