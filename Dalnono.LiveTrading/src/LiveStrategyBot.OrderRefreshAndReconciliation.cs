@@ -20,7 +20,9 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            var index = _recentOrders.FindIndex(item => string.Equals(item.LocalOrderId, localOrderId, StringComparison.OrdinalIgnoreCase));
+            int FindOrderIndex() => _recentOrders.FindIndex(item => string.Equals(item.LocalOrderId, localOrderId, StringComparison.OrdinalIgnoreCase));
+
+            var index = FindOrderIndex();
             if (index < 0)
             {
                 return null;
@@ -53,7 +55,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                 _gate,
                 cancellationToken);
 
-            index = _recentOrders.FindIndex(item => string.Equals(item.LocalOrderId, localOrderId, StringComparison.OrdinalIgnoreCase));
+            index = FindOrderIndex();
             if (index < 0)
             {
                 return null;
@@ -87,7 +89,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, IMarketHe
                     _gate,
                     cancellationToken);
 
-                index = _recentOrders.FindIndex(item => string.Equals(item.LocalOrderId, localOrderId, StringComparison.OrdinalIgnoreCase));
+                index = FindOrderIndex();
                 if (index < 0)
                 {
                     return null;

@@ -603,9 +603,10 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
 
         // Fees are added before PnL so a closing fill's fee is included in the net result of
         // CloseTrackedTrade. A reversal fill adds only the share of its fee for the closing part.
-        _activeTradeAccumulatedFees += isClosingFill && fill.Quantity > closingQty
+        var feeForCurrentTrade = isClosingFill && fill.Quantity > closingQty
             ? fill.Fee * closingQty / fill.Quantity
             : fill.Fee;
+        _activeTradeAccumulatedFees += feeForCurrentTrade;
 
         if (isClosingFill)
         {
@@ -632,7 +633,7 @@ public sealed partial class LiveStrategyBot : ILiveStrategyRuntimeBot, ILiveTrad
         if (_position.Quantity != 0m && Math.Sign(_position.Quantity) != Math.Sign(quantityBefore))
         {
             CloseTrackedTrade(fill, reason);
-            _activeTradeAccumulatedFees = fill.Fee - fill.Fee * closingQty / fill.Quantity;
+            _activeTradeAccumulatedFees = fill.Fee - feeForCurrentTrade;
             _activeTradeId = Guid.NewGuid().ToString("N");
             _activeTradeEpoch++;
             _activeTradeDirection = _position.Quantity > 0m ? "long" : "short";
