@@ -143,20 +143,14 @@ public sealed class LiveStrategyBotTests : IDisposable
     }
 
     /// <summary>Paper execution whose caller gives up (its token is cancelled) just after the fill.</summary>
-    private sealed class CancelAfterFillExecutor(CancellationTokenSource caller) : ILiveOrderExecutor
+    private sealed class CancelAfterFillExecutor(CancellationTokenSource caller) : PaperBackedExecutor
     {
-        private readonly PaperLiveOrderExecutor _paper = new();
-        public string ExecutionMode => _paper.ExecutionMode;
-        public bool SupportsExchangeBracketOrders => false;
-        public async ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default)
+        public override async ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default)
         {
-            var execution = await _paper.ExecuteAsync(request, cancellationToken);
+            var execution = await Paper.ExecuteAsync(request, cancellationToken);
             caller.Cancel();
             return execution;
         }
-        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => _paper.CancelAsync(request, cancellationToken);
-        public ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) => _paper.QueryOrderAsync(request, cancellationToken);
-        public ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) => _paper.ReconcileAsync(request, cancellationToken);
     }
 
     [Fact]
@@ -194,16 +188,12 @@ public sealed class LiveStrategyBotTests : IDisposable
     }
 
     /// <summary>Execution that cannot reach the exchange: reconcile and order queries fail.</summary>
-    private sealed class UnreachableExecutor : ILiveOrderExecutor
+    private sealed class UnreachableExecutor : PaperBackedExecutor
     {
-        private readonly PaperLiveOrderExecutor _paper = new();
-        public string ExecutionMode => "live";
-        public bool SupportsExchangeBracketOrders => false;
-        public ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default) => _paper.ExecuteAsync(request, cancellationToken);
-        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => _paper.CancelAsync(request, cancellationToken);
-        public ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) =>
+        public override string ExecutionMode => "live";
+        public override ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) =>
             throw new HttpRequestException("Connection refused.");
-        public ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) =>
+        public override ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) =>
             throw new HttpRequestException("Connection refused.");
     }
 
@@ -240,15 +230,21 @@ public sealed class LiveStrategyBotTests : IDisposable
     }
 
     /// <summary>Paper execution whose submit answer is lost on the way back (a timeout).</summary>
-    private sealed class LostAnswerExecutor : ILiveOrderExecutor
+    private sealed class LostAnswerExecutor : PaperBackedExecutor
     {
-        private readonly PaperLiveOrderExecutor _paper = new();
-        public string ExecutionMode => _paper.ExecutionMode;
-        public bool SupportsExchangeBracketOrders => false;
-        public ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default) =>
+        public override ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default) =>
             throw new TimeoutException("No answer from the exchange.");
-        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => _paper.CancelAsync(request, cancellationToken);
-        public ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) => _paper.QueryOrderAsync(request, cancellationToken);
-        public ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) => _paper.ReconcileAsync(request, cancellationToken);
+    }
+
+    /// <summary>Paper execution that a test double changes in one or two of its calls.</summary>
+    private abstract class PaperBackedExecutor : ILiveOrderExecutor
+    {
+        protected readonly PaperLiveOrderExecutor Paper = new();
+        public virtual string ExecutionMode => Paper.ExecutionMode;
+        public bool SupportsExchangeBracketOrders => false;
+        public virtual ValueTask<LiveOrderExecution> ExecuteAsync(LiveOrderRequest request, CancellationToken cancellationToken = default) => Paper.ExecuteAsync(request, cancellationToken);
+        public ValueTask<LiveOrderCancelResult> CancelAsync(LiveOrderCancelRequest request, CancellationToken cancellationToken = default) => Paper.CancelAsync(request, cancellationToken);
+        public virtual ValueTask<LiveOrderStatusResult> QueryOrderAsync(LiveOrderStatusRequest request, CancellationToken cancellationToken = default) => Paper.QueryOrderAsync(request, cancellationToken);
+        public virtual ValueTask<LiveExecutionReconciliation> ReconcileAsync(LiveExecutionReconciliationRequest request, CancellationToken cancellationToken = default) => Paper.ReconcileAsync(request, cancellationToken);
     }
 }
