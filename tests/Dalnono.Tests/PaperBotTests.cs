@@ -97,6 +97,13 @@ public sealed class PaperBotTests : IClassFixture<HostFixture>
             Assert.Empty(check.GetProperty("botFailures").EnumerateObject());
             Assert.NotEqual(0, check.GetProperty("checkResults").GetArrayLength());
 
+            // With another bot running, the unpaid plan's running-bot quota refuses the batch's bot as it refuses a single launch.
+            await JsonAsync(await client.PostAsJsonAsync(Runtime, DirectBot("running-binance", "binance", "1s", "ETHUSDT")), HttpStatusCode.OK);
+            var refused = await JsonAsync(await client.PostAsJsonAsync("/api/live/bots/batch-launch", new { botIds = new[] { botId }, confirmationText = "", languageCode = "en" }), HttpStatusCode.OK);
+            Assert.Equal(0, refused.GetProperty("launchedCount").GetInt32());
+            Assert.Equal("membership_required_max_running_bots", refused.GetProperty("results")[0].GetProperty("code").GetString());
+            await JsonAsync(await client.DeleteAsync($"{Runtime}/running-binance"), HttpStatusCode.OK);
+
             var batch = await JsonAsync(await client.PostAsJsonAsync("/api/live/bots/batch-launch", new { botIds = new[] { botId }, confirmationText = "", languageCode = "en" }), HttpStatusCode.OK);
             Assert.Equal(1, batch.GetProperty("launchedCount").GetInt32());
             await WaitForBotAsync(client, botId, item => item.GetProperty("positionQuantity").GetDecimal() > 0m);

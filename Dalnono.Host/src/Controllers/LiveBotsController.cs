@@ -850,6 +850,14 @@ public sealed class LiveBotsController : ControllerBase
                     continue;
                 }
 
+                var launchError = await ValidateBatchLaunchItemAsync(def, moneyResolution, cancellationToken);
+                if (launchError is not null)
+                {
+                    results.Add(new BatchBotLaunchItemResult(def.BotId, false, launchError.Code, launchError.Message, null));
+                    failed++;
+                    continue;
+                }
+
                 var runtimeDef = await FreezeMoneyForStartAsync(def, moneyResolution);
 
                 await _runtimeBotManager.RegisterAsync(runtimeDef.ToLiveDefinition(), cancellationToken);
@@ -899,6 +907,63 @@ public sealed class LiveBotsController : ControllerBase
         // are included. Because of that, launched + failed + preflightFailed can be lower than the
         // total.
         return Ok(new BatchBotLaunchResponse(request.BotIds.Count, launched, failed, preflightFailed, results));
+    }
+
+    /// <summary>
+    /// The feature-gate, symbol-quota, credential, execution-binding, quantity-unit and running-bot
+    /// quota checks that a single launch makes, for one bot of a batch; the first failure is returned.
+    /// </summary>
+    private async Task<SafetyValidationError?> ValidateBatchLaunchItemAsync(
+        BotDefinitionRecord definition,
+        Dalnono.LiveTrading.Money.RobotMoneyResolution moneyResolution,
+        CancellationToken cancellationToken)
+    {
+        if (FeatureAccessHelpers.IsAdvancedStrategyRequest(definition.StrategyTemplateId, definition.StrategyConfig)
+            && await _featureAccessService.CheckAsync(FeatureGate.AdvancedStrategies, cancellationToken) is { Allowed: false } advancedCheck)
+        {
+            return new SafetyValidationError(advancedCheck.Code, advancedCheck.Message);
+        }
+
+        if (LiveStrategySymbolNormalizer.Normalize(definition.Symbol, definition.Symbols).Count > 1
+            && await _featureAccessService.CheckAsync(FeatureGate.MultiSymbolBot, cancellationToken) is { Allowed: false } multiSymbolCheck)
+        {
+            return new SafetyValidationError(multiSymbolCheck.Code, multiSymbolCheck.Message);
+        }
+
+        if (await ValidateBotSymbolQuotaAsync(definition.Symbol, definition.Symbols, cancellationToken) is ObjectResult { Value: { } symbolQuotaBody })
+        {
+            return ToSafetyValidationError(symbolQuotaBody);
+        }
+
+        var isLive = !string.Equals(definition.ExecutionMode, "paper", StringComparison.OrdinalIgnoreCase);
+        var bindingError = ValidateCredentialBinding(definition)
+            ?? (isLive ? ValidateCredentialTradeCapability(_credentialStore.GetSummary(definition.CredentialId), definition.MarketType) : null)
+            ?? ValidateExecutionBinding(definition.Exchange, definition.ExecutionMode, definition.MarketType);
+        if (bindingError is not null)
+        {
+            return bindingError;
+        }
+
+        if (ValidateQuantityUnitForLaunch(definition, moneyResolution.UsesMoneyManagementService) is { } quantityBody)
+        {
+            return ToSafetyValidationError(quantityBody);
+        }
+
+        var quotaValidation = await _quotaValidator.ValidateAsync(
+            definition.BotId,
+            definition.Exchange,
+            definition.ExecutionMode,
+            cancellationToken);
+        return quotaValidation.Allowed
+            ? null
+            : new SafetyValidationError(quotaValidation.ErrorCode!, quotaValidation.ErrorMessage!);
+    }
+
+    /// <summary>Reads the code and message of an error body that a single launch answers with.</summary>
+    private static SafetyValidationError ToSafetyValidationError(object body)
+    {
+        var json = System.Text.Json.JsonSerializer.SerializeToElement(body);
+        return new SafetyValidationError(json.GetProperty("code").GetString()!, json.GetProperty("message").GetString()!);
     }
 
     /// <summary>
