@@ -214,6 +214,33 @@ public sealed class RealTradingTests : IClassFixture<HostFixture>
         Assert.Equal("real_trading_disabled", await CodeOf(notAllowed));
         Assert.Equal(HttpStatusCode.BadRequest, wrongText.StatusCode);
         Assert.Equal("confirmation_failed", await CodeOf(wrongText));
+
+        // A USD-M bot saved under the alias "usdm" is a derivative bot too.
+        await Ok(await client.PostAsJsonAsync("/api/live/bots", Bot("bot-gate-usdm", "binance", "usdm", "BTCUSDT", "1s", "cred-bn-gate")));
+        await Ok(await client.PutAsJsonAsync("/api/live/settings/safety", Safety(allowReal: true, allowDerivative: false)));
+        using var derivative = await client.PostAsJsonAsync("/api/live/bots/bot-gate-usdm/launch", new { confirmationText = "CONFIRM REAL" });
+        await Ok(await client.PutAsJsonAsync("/api/live/settings/safety", Safety(allowReal: true)));
+        Assert.Equal(HttpStatusCode.BadRequest, derivative.StatusCode);
+        Assert.Equal("derivative_trading_disabled", await CodeOf(derivative));
+    }
+
+    [Fact]
+    public async Task A_credential_that_another_bot_uses_stays_when_a_bot_moves_to_paper_or_to_another_credential()
+    {
+        using var client = await SignedInClientAsync();
+        await Ok(await client.PostAsJsonAsync("/api/live/credentials", Credential("cred-bn-shared", "binance", "bnshared", marketType: "usdm")));
+        await Ok(await client.PostAsJsonAsync("/api/live/credentials", Credential("cred-bn-other", "binance", "bnother", marketType: "usdm")));
+        await Ok(await client.PostAsJsonAsync("/api/live/bots", Bot("bot-share-a", "binance", "um", "BTCUSDT", "1s", "cred-bn-shared")));
+        await Ok(await client.PostAsJsonAsync("/api/live/bots", Bot("bot-share-b", "binance", "um", "ETHUSDT", "1s", "cred-bn-shared")));
+
+        await Ok(await client.PutAsJsonAsync("/api/live/bots/bot-share-a", Bot("bot-share-a", "binance", "um", "BTCUSDT", "1s", "cred-bn-shared", executionMode: "paper")));
+        using var afterPaper = await Ok(await client.GetAsync("/api/live/credentials/cred-bn-shared"));
+        await Ok(await client.PutAsJsonAsync("/api/live/bots/bot-share-a", Bot("bot-share-a", "binance", "um", "BTCUSDT", "1s", "cred-bn-shared")));
+        await Ok(await client.PutAsJsonAsync("/api/live/bots/bot-share-a", Bot("bot-share-a", "binance", "um", "BTCUSDT", "1s", "cred-bn-other")));
+        using var afterRebind = await Ok(await client.GetAsync("/api/live/credentials/cred-bn-shared"));
+
+        Assert.True(afterPaper.RootElement.GetProperty("isEnabled").GetBoolean());
+        Assert.True(afterRebind.RootElement.GetProperty("isEnabled").GetBoolean());
     }
 
     [Fact]
@@ -270,13 +297,13 @@ public sealed class RealTradingTests : IClassFixture<HostFixture>
         canRead = true, canTrade = true, isEnabled = true
     };
 
-    private static object Safety(bool allowReal) => new
+    private static object Safety(bool allowReal, bool allowDerivative = true) => new
     {
-        allowRealTrading = allowReal, allowDerivativeTrading = true, requireExplicitConfirmation = true,
+        allowRealTrading = allowReal, allowDerivativeTrading = allowDerivative, requireExplicitConfirmation = true,
         useLocalizedConfirmationText = false, confirmationText = "CONFIRM REAL"
     };
 
-    private static object Bot(string id, string exchange, string marketType, string symbol, string timeframe, string credentialId, decimal stopLossPercent = 0m) => new
+    private static object Bot(string id, string exchange, string marketType, string symbol, string timeframe, string credentialId, decimal stopLossPercent = 0m, string? executionMode = null) => new
     {
         positionProtection = new
         {
@@ -284,7 +311,7 @@ public sealed class RealTradingTests : IClassFixture<HostFixture>
             enableStructureStopLoss = false, enableTakeProfit = false, takeProfitPercent = 0m, enableTimeStop = false, timeStopMinutes = 240,
             enableTrailingTakeProfit = false, trailingTakeProfitPercent = 0m
         },
-        botId = id, name = id, notes = "", tags = Array.Empty<string>(), exchange, marketType, symbol, symbols = new[] { symbol }, timeframe, strategyDefinitionId = "", strategyTemplateId = "alwaysbuyonce", executionMode = exchange,
+        botId = id, name = id, notes = "", tags = Array.Empty<string>(), exchange, marketType, symbol, symbols = new[] { symbol }, timeframe, strategyDefinitionId = "", strategyTemplateId = "alwaysbuyonce", executionMode = executionMode ?? exchange,
         strategyConfig = new Dictionary<string, object>(), riskConfig = new Dictionary<string, object>(), capitalConfig = new Dictionary<string, object>(),
         initialCash = 10000m, orderQuantity = 0.001m, capitalMode = "QuoteAmount", orderSizingValue = 100m,
         credential = new { credentialId, preserveExistingSecrets = true, reuseOnly = true }

@@ -436,11 +436,7 @@ public sealed class LiveBotsController : ControllerBase
         // result from DeleteAsync below still leaves the credential deleted.
         if (!string.IsNullOrWhiteSpace(definition.CredentialId))
         {
-            var sharedByOtherBot = _definitionStore.GetAll()
-                .Any(other =>
-                    !string.Equals(other.BotId, botId, StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(other.CredentialId, definition.CredentialId, StringComparison.OrdinalIgnoreCase));
-            if (!sharedByOtherBot)
+            if (!IsCredentialSharedByOtherBot(definition.CredentialId, botId))
             {
                 await _credentialStore.DeleteAsync(definition.CredentialId, cancellationToken);
             }
@@ -1633,8 +1629,21 @@ public sealed class LiveBotsController : ControllerBase
     }
 
     /// <summary>
+    /// True when another stored definition than <paramref name="botId"/> refers to the credential,
+    /// using a case-insensitive id match.
+    /// </summary>
+    private bool IsCredentialSharedByOtherBot(string? credentialId, string botId)
+    {
+        return _definitionStore.GetAll()
+            .Any(other =>
+                !string.Equals(other.BotId, botId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(other.CredentialId, credentialId, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
     /// Returns the credential summary to attach to the bot, or null for none. Replaced bot-specific
-    /// credentials are deleted here, so callers must not delete them again.
+    /// credentials are deleted here, unless another bot still uses them, so callers must not delete
+    /// them again.
     /// </summary>
     private async ValueTask<ExchangeCredentialSummary?> UpsertCredentialIfNeededAsync(
         BotDefinitionRecord? existing,
@@ -1643,11 +1652,15 @@ public sealed class LiveBotsController : ControllerBase
         CancellationToken cancellationToken)
     {
         // Pure paper bots never carry credentialId. Any stale credential left on
-        // the bot record is physically deleted so a later edit back to live
-        // mode cannot silently re-bind an orphaned record.
+        // the bot record and used by no other bot is physically deleted so a later
+        // edit back to live mode cannot silently re-bind an orphaned record.
         if (string.Equals(request.ExecutionMode, "paper", StringComparison.OrdinalIgnoreCase))
         {
-            await _credentialStore.DeleteAsync(existing?.CredentialId, cancellationToken);
+            if (!IsCredentialSharedByOtherBot(existing?.CredentialId, resolvedBotId))
+            {
+                await _credentialStore.DeleteAsync(existing?.CredentialId, cancellationToken);
+            }
+
             return null;
         }
 
@@ -1698,10 +1711,12 @@ public sealed class LiveBotsController : ControllerBase
                 referencedId);
 
             // Detach the legacy bot-bound credential: the bot has just bound itself to a
-            // shared credential, so the previous instance can be removed to avoid orphans.
+            // shared credential, so the previous instance, unless another bot uses it, can be
+            // removed to avoid orphans.
             if (!string.IsNullOrWhiteSpace(existing?.CredentialId)
                 && !string.Equals(existing!.CredentialId, referencedSummary.CredentialId, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(existing.ExecutionMode, request.ExecutionMode, StringComparison.OrdinalIgnoreCase))
+                && string.Equals(existing.ExecutionMode, request.ExecutionMode, StringComparison.OrdinalIgnoreCase)
+                && !IsCredentialSharedByOtherBot(existing.CredentialId, resolvedBotId))
             {
                 await _credentialStore.DeleteAsync(existing.CredentialId, cancellationToken);
             }
@@ -1715,10 +1730,11 @@ public sealed class LiveBotsController : ControllerBase
         var storeRequest = request.Credential.ToStoreRequest(resolvedBotId, executionMode, existing?.CredentialId);
         var summary = await _credentialStore.UpsertAsync(storeRequest, cancellationToken);
 
-        // If the store issued a new id, the previous credential is removed so it cannot be left
-        // behind.
+        // If the store issued a new id, the previous credential is removed, unless another bot
+        // uses it, so it cannot be left behind.
         if (!string.IsNullOrWhiteSpace(existing?.CredentialId)
-            && !string.Equals(existing!.CredentialId, summary.CredentialId, StringComparison.OrdinalIgnoreCase))
+            && !string.Equals(existing!.CredentialId, summary.CredentialId, StringComparison.OrdinalIgnoreCase)
+            && !IsCredentialSharedByOtherBot(existing.CredentialId, resolvedBotId))
         {
             await _credentialStore.DeleteAsync(existing.CredentialId, cancellationToken);
         }
@@ -2157,8 +2173,8 @@ public sealed class LiveBotsController : ControllerBase
     }
 
     /// <summary>
-    /// Only the exact tokens "swap", "um" and "cm" count, case-insensitively and without trimming.
-    /// Aliases that NormalizeMarketType accepts are not treated as derivatives here.
+    /// "swap" and every alias that NormalizeMarketType maps to USD-M or Coin-M futures count,
+    /// case-insensitively.
     /// </summary>
     private static bool IsDerivativeMarketType(string? marketType)
     {
@@ -2167,9 +2183,7 @@ public sealed class LiveBotsController : ControllerBase
             return false;
         }
 
-        return string.Equals(marketType, "swap", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(marketType, "um", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(marketType, "cm", StringComparison.OrdinalIgnoreCase);
+        return NormalizeMarketType(marketType) is "swap" or "usdmfutures" or "coinmfutures";
     }
 
     private LiveLaunchPreflightResponse BuildPreflightResponse(
